@@ -55,13 +55,12 @@ namespace Bridedex.obroMex.CalsaLor
             // session add nothing.
             if (!WCSSessionList.Exists(p => p.SessionID == session.SessionID))
             {
-                // Entries whose RemoteEndPoint.Address compares equal by == to the newcomer's are
-                // dropped first. The port is not compared.
+                // Entries from the newcomer's address are dropped first. The port is not compared.
                 WCSSessionList.RemoveAll(a => a.RemoteEndPoint.Address
-                     == session.RemoteEndPoint.Address
+                     .Equals(session.RemoteEndPoint.Address)
                      );
                 var delquery = from p in WCSSessionList
-                               where (p.RemoteEndPoint.Address == session.RemoteEndPoint.Address)
+                               where (p.RemoteEndPoint.Address.Equals(session.RemoteEndPoint.Address))
                                select p;
                 foreach (var item in delquery)
                 {

@@ -2,7 +2,7 @@ using Bridedex.obroMex.Common;
 using Bridedex.obroMex.DeviceDriver;
 using Bridedex.obroMex.Model;
 using Bridedex.obroMex.MData;
-using MESHelper;
+using static Bridedex.obroMex.JalbeTix.MESHelper;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;

@@ -13,7 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using static Settings;
+using static Bridedex.obroMex.JalbeTix.Settings;
 
 namespace Bridedex.obroMex.JalbeTix
 {

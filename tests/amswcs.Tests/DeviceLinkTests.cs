@@ -14,6 +14,11 @@ namespace amswcs.Tests
 {
     public class DeviceLinkTests
     {
+        public DeviceLinkTests()
+        {
+            Plant.Ready();
+        }
+
         private static string Receive(Socket socket, int count)
         {
             var buffer = new byte[count];

@@ -309,7 +309,7 @@ namespace Bridedex.obroMex.JalbeTix
                 {
 
                     if (mst.CN_S_BUSS_TYPE.Contains("包装取料"))
-                        PLCControl.CheckUpReqUnload(plcInfo.ip, mst.CN_S_TASK_NO);
+                        PLCControl.CheckUpReqUnload(mst.CN_S_END_BIT, mst.CN_S_TASK_NO);
                 }
 
                 //下料请求完成

@@ -468,9 +468,7 @@ namespace Bridedex.obroMex.JalbeTix
                                     // from being synced twice by a later drop signal.
                                     MongoDBSingleton.Instance.Remove<MESHelper.TimeCuoInfoCom>(Query.EQ("_id", tcInfo._id), RemoveFlags.Single);
 
-                                    // The field set here is "timeStamp", while the link is read
-                                    // from timeCuo.
-                                    MongoDBSingleton.Instance.Update<ConnectingBits>(Query.EQ("_id", connInfo._id), Update.Set("timeStamp", ""));
+                                    MongoDBSingleton.Instance.Update<ConnectingBits>(Query.EQ("_id", connInfo._id), Update.Set("timeCuo", ""));
                                 }
                             }
 

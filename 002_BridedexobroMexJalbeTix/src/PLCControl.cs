@@ -2360,7 +2360,7 @@ namespace Bridedex.obroMex.JalbeTix
                         if (getTime.result[0] == 3)
                         {
                             Settings.PlcInfo plc1 = Settings.GetPlcInfo().Where(a => a.enable == 1 && a.deviceType == "12").FirstOrDefault();
-                            TN_I_TASK_MST mst2 = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("Ext3", eleBit), "TN_I_TASK_MST");
+                            TN_I_TASK_MST mst2 = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("Ext3", model1.location), "TN_I_TASK_MST");
 
                             bool judge = false;
                             TN_I_TASK_MST mst3 = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("CN_S_START_BIT", plc1.location), "TN_I_TASK_MST");
@@ -2378,23 +2378,23 @@ namespace Bridedex.obroMex.JalbeTix
                 }
 
 
-                if (!string.IsNullOrEmpty(eleBit) && model11 != null)
+                if (string.IsNullOrEmpty(eleBit) && model11 != null)
                 {
                     CMMLog.Info("进入三楼电梯2判断是否开启");
                     //判断该电梯是否可用
                     OITcpHelper.RegisterReadOutPutResult getTime = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                     {
-                        addr = model1.readAddr,
+                        addr = model11.readAddr,
                         dataNum = 1,
-                        host = model1.ip,
-                        port = model1.port
+                        host = model11.ip,
+                        port = model11.port
                     });
                     if (getTime != null && getTime.result.Length != 0)
                     {
                         if (getTime.result[0] == 3)
                         {
                             Settings.PlcInfo plc = Settings.GetPlcInfo().Where(a => a.enable == 1 && a.deviceType == "13").FirstOrDefault();
-                            TN_I_TASK_MST mst2 = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("Ext3", eleBit), "TN_I_TASK_MST");
+                            TN_I_TASK_MST mst2 = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("Ext3", model11.location), "TN_I_TASK_MST");
                             bool judge = false;
                             TN_I_TASK_MST mst3 = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("CN_S_START_BIT", plc.location), "TN_I_TASK_MST");
                             if (mst3 != null)
@@ -2405,7 +2405,7 @@ namespace Bridedex.obroMex.JalbeTix
                             else
                                 judge = true;
                             if (mst2 == null && judge)
-                                eleBit = model1.location;
+                                eleBit = model11.location;
                         }
                     }
                 }

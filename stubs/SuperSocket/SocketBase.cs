@@ -222,8 +222,7 @@ namespace SuperSocket.SocketBase
 
 namespace SuperSocket.SocketBase.Config
 {
-    internal static class ServerConfigDefaults
+    internal static class NamespaceAnchor
     {
-        public const int ReceiveBufferSize = 4096;
     }
 }

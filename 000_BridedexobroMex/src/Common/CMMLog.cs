@@ -38,13 +38,9 @@ namespace Bridedex.obroMex.Common
     }
 
     /// <summary>
-    /// A named logger over CMMLog.
+    /// A logger object for a component; its lines go through CMMLog.
     /// </summary>
     public class Logger
     {
-        public void Info(string message)
-        {
-            CMMLog.Info(message);
-        }
     }
 }

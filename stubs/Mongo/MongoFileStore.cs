@@ -43,8 +43,12 @@ namespace MongoDB.Driver
             if (string.IsNullOrWhiteSpace(text))
                 return new List<BsonDocument>();
             var documents = BsonSerializer.Deserialize<BsonArray>(text).Select(v => v.AsBsonDocument).ToList();
-            foreach (var document in documents.Where(d => !d.Contains("_id")))
+            var missing = documents.Where(d => !d.Contains("_id")).ToList();
+            foreach (var document in missing)
                 document.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
+            // The new ids are stored at once, so a document found by its _id can be updated or removed by it.
+            if (missing.Count > 0)
+                Write(name, documents);
             return documents;
         }
 

@@ -1,0 +1,81 @@
+// Stands in for the Modbus gateway behind OITcpHelper (/api/modbus/...): it keeps the registers and
+// coils of every controller by host, port and address. Reads return what was written (0 if never);
+// a try plays a controller by writing its registers through writeoutput like any client.
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace Peers
+{
+    public class Modbus
+    {
+        private readonly Dictionary<string, int> registers = new Dictionary<string, int>();
+        private readonly Dictionary<string, int> coils = new Dictionary<string, int>();
+
+        public int Get(string host, int port, int addr)
+        {
+            lock (this)
+                return Read(registers, host, port, addr);
+        }
+
+        public void Set(string host, int port, int addr, params int[] values)
+        {
+            lock (this)
+                for (int i = 0; i < values.Length; i++)
+                    registers[Key(host, port, addr + i)] = values[i];
+        }
+
+        public void Reset()
+        {
+            lock (this) { registers.Clear(); coils.Clear(); }
+        }
+
+        internal PeerReply Handle(PeerRequest request)
+        {
+            var body = JObject.Parse(request.Body);
+            string host = (string)body["host"];
+            int port = (int?)body["port"] ?? 502, addr = (int?)body["addr"] ?? 0;
+            string path = request.Path.ToLowerInvariant();
+            string kind = path.Contains("/relay/") ? "relay" : "register";
+            var table = kind == "relay" ? coils : registers;
+            lock (this)
+            {
+                switch (path.Substring(path.LastIndexOf('/') + 1))
+                {
+                    case "readoutput":
+                        int count = (int?)body[kind == "relay" ? "bitNum" : "dataNum"] ?? 1;
+                        return Ok(Enumerable.Range(addr, count).Select(a => Read(table, host, port, a)).ToArray());
+                    case "readinput":
+                        if (kind == "relay")
+                            return Ok(Read(table, host, port, addr));
+                        return Ok(Enumerable.Range(addr, (int?)body["dataNum"] ?? 1).Select(a => Read(table, host, port, a)).ToArray());
+                    case "writeoutput":
+                        table[Key(host, port, addr)] = kind == "relay" ? ((bool)body["status"] ? 1 : 0) : (int)body["data"];
+                        return Ok(null);
+                    case "writeoutputmulti":
+                        var data = body["data"].Select(v => (int)v).ToArray();
+                        for (int i = 0; i < data.Length; i++)
+                            table[Key(host, port, addr + i)] = data[i];
+                        return Ok(null);
+                }
+            }
+            return null;
+        }
+
+        private static PeerReply Ok(object result)
+        {
+            return PeerReply.Json(new { errCode = 0, errMsg = "", result = result });
+        }
+
+        private static int Read(Dictionary<string, int> table, string host, int port, int addr)
+        {
+            int value;
+            return table.TryGetValue(Key(host, port, addr), out value) ? value : 0;
+        }
+
+        private static string Key(string host, int port, int addr)
+        {
+            return host + ":" + port + ":" + addr;
+        }
+    }
+}

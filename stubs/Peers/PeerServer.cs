@@ -1,6 +1,7 @@
 // Stands in for the outside systems' servers as a whole: one HttpListener on one port that hands
 // each request to the system owning its path (/ams/, /agv/, /wms/, /mes/, /erp/, /api/modbus/),
-// records every request, and serves that record at GET /peers/received?path=...
+// records every request, and serves that record at GET /peers/received?path=... (POSTs under
+// /peers/ fill the systems' state from outside).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,6 +10,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Peers
 {
@@ -128,7 +130,7 @@ namespace Peers
                 var request = Read(context.Request);
                 PeerReply reply;
                 if (request.Path.StartsWith("/peers/", StringComparison.OrdinalIgnoreCase))
-                    reply = request.Path.Equals("/peers/received", StringComparison.OrdinalIgnoreCase) ? PeerReply.Json(Received(request.Arg("path"))) : null;
+                    reply = Own(request);
                 else
                 {
                     lock (received)
@@ -156,6 +158,29 @@ namespace Peers
             {
                 try { response.Close(); } catch (Exception) { }
             }
+        }
+
+        /// <summary>
+        /// What a try outside the process reads or sets: GET /peers/received?path=..., and POSTs
+        /// that fill the state the systems answer from (the same as the in-process calls).
+        /// </summary>
+        private PeerReply Own(PeerRequest request)
+        {
+            if (request.Path.Equals("/peers/received", StringComparison.OrdinalIgnoreCase))
+                return PeerReply.Json(Received(request.Arg("path")));
+            var body = request.Method == "POST" ? JObject.Parse(request.Body) : null;
+            switch (request.Method == "POST" ? request.Path.ToLowerInvariant() : "")
+            {
+                case "/peers/mes/machine": Mes.AddMachine(body); break;
+                case "/peers/mes/timecuo": Mes.AddTimeStamp(body); break;
+                case "/peers/mes/timecuo1": Mes.AddTimeStamp(body, true); break;
+                case "/peers/wms/slot": Wms.SetSlot((string)body["StockArea"], (string)body["LocationCode"], (string)body["UseState"], (int)body["PlcCode"]); break;
+                case "/peers/wms/route": Wms.Route((string)body["location"], (string)body["newLocation"]); break;
+                case "/peers/agv/order": Agv.Add((string)body["No"], (string)body["From"], (string)body["To"]); break;
+                case "/peers/reset": Reset(); break;
+                default: return null;
+            }
+            return PeerReply.Json(new { success = true });
         }
 
         private static PeerRequest Read(HttpListenerRequest request)

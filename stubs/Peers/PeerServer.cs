@@ -31,7 +31,7 @@ namespace Peers
         }
     }
 
-    /// <summary>A peer's answer; Body null means 404.</summary>
+    /// <summary>A peer's answer (a peer returns null for a path it does not serve: 404).</summary>
     public class PeerReply
     {
         public string Body;

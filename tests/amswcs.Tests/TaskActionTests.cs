@@ -17,7 +17,7 @@ namespace amswcs.Tests
     /// AMS task actions as the plant gives them: vehicle task states in Mongo_AGV_TASK_STATE,
     /// replayed by listener 1027 into ProtocolAnalysis.workflowToDeviceDriver.
     /// Controllers: B1 .2, B2 .3, FC1 .5, FC2 .6, HC1 .8, HC3 .9, DP3 .15, elevators .16/.17,
-    /// DT1W .18, door 1 .20, AGV 1 .31, 三元车间 .32 (all 127.0.0.x:502, readAddr 100, writeAddr 200).
+    /// DT1W/DT3W .18/.19, door 1 .20, AGV 1 .31, 三元车间 .32 (all 127.0.0.x:502, readAddr 100, writeAddr 200).
     /// </summary>
     public class TaskActionTests
     {

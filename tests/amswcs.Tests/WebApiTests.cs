@@ -125,5 +125,62 @@ namespace amswcs.Tests
             Assert.Equal(2, Docs("SecondWeighState").Single()["secondNg"].ToInt32());
             Assert.Equal("ok", Docs("secondResult").Single()["Status"].AsString);
         }
+
+        [Fact]
+        public void SendTaskCreatesTheAmsTaskOfItsType()
+        {
+            var labels = new[] { "空托出库", "成品出库", "空托线边" };
+            for (int type = 1; type <= 3; type++)
+            {
+                Plant.Peers.Ams.Reset();
+                Assert.True((bool)PostJ("SendTask", new { startBit = "S" + type, endBit = "E" + type, taskType = type })["success"]);
+                var sent = JArray.Parse(Plant.Peers.Received("/ams/HHAms/AddTask").Last().Body).Single();
+                Assert.Equal(labels[type - 1], (string)sent["businessType"]);
+                var task = Plant.Peers.Ams.Task((string)sent["taskNo"]);
+                Assert.Equal("S" + type, (string)task["locationFrom"]);
+                Assert.Equal("E" + type, (string)task["locationTo"]);
+            }
+        }
+
+        [Fact]
+        public void SendTaskOfAnotherTypeFailsAndSendsNothing()
+        {
+            int before = Plant.Peers.Received("/ams/HHAms/AddTask").Count;
+            Assert.False((bool)PostJ("SendTask", new { startBit = "S", endBit = "E", taskType = 9 })["success"]);
+            Assert.Equal(before, Plant.Peers.Received("/ams/HHAms/AddTask").Count);
+        }
+
+        [Fact]
+        public void EmptyShelfIsUnboundAtTheWmsAndForgottenOnSuccess()
+        {
+            Clear("CameraTable");
+            Assert.False((bool)PostJ("CameraInfo", new { site = "CAM1", state = 0 })["success"]);
+            Assert.Equal(1, Docs("CameraTable").Single()["time"].ToInt32());
+            Plant.Peers.Wms.SetSlot("K1", "CAM1", "满", 1);
+            Assert.True((bool)PostJ("CameraInfo", new { site = "CAM1", state = 0 })["success"]);
+            Assert.Equal("CAM1", Plant.Peers.Received("/wms/UnbindLocation").Last().Query["locationCode"]);
+            Assert.Equal("空", Plant.Peers.Wms.GetSlot("CAM1").UseState);
+            Assert.Empty(Docs("CameraTable"));
+        }
+
+        [Fact]
+        public void AgvStatusIsStoredAndWrittenToTheWorkshopOnlyWhenItMoves()
+        {
+            Clear("AGV_STATE");
+            Func<int[]> registers = () => Enumerable.Range(207, 5).Select(a => Plant.Peers.Modbus.Get("127.0.0.32", 502, a)).ToArray();
+            Action unset = () => Plant.Peers.Modbus.Set("127.0.0.32", 502, 207, -1, -1, -1, -1, -1);
+            unset();
+            Post("AGVDeviceReceiveSet", new { forkliftNo = "2", xPos = "70000", yPos = "5", Degree = "90", battery = "80" });
+            Assert.Equal(new[] { 1, 4464, 0, 5, 90 }, registers());
+            unset();
+            Post("AGVDeviceReceiveSet", new { forkliftNo = "2", xPos = "70000", yPos = "5", Degree = "90", battery = "50" });
+            Assert.Equal("80", Docs("AGV_STATE").Single()["battery"].AsString);
+            Assert.Equal(new[] { -1, -1, -1, -1, -1 }, registers());
+            Post("AGVDeviceReceiveSet", new { forkliftNo = "2", xPos = "70000", yPos = "5", Degree = "180", battery = "50" });
+            Assert.Equal("50", Docs("AGV_STATE").Single()["battery"].AsString);
+            Assert.Equal(new[] { 1, 4464, 0, 5, 180 }, registers());
+            Post("AGVDeviceReceiveSet", new { forkliftNo = "", xPos = "1" });
+            Assert.Equal("2", Docs("AGV_STATE").Single()["forkliftNo"].AsString);
+        }
     }
 }

@@ -1159,7 +1159,7 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 // The flag picks which controller receives the frame, following the pairing in the
                 // comment above.
-                TcpClient client = result ? new TcpClient("10.50.129.8", 3001) : new TcpClient("10.50.129.127", 3001);
+                TcpClient client = result ? new TcpClient(Settings.InfoIpTN1, Settings.InfoPort) : new TcpClient(Settings.InfoIpCom, Settings.InfoPort);
                 CMMLog.Info("WriteEmpAndItemInfoTwo 已连接到服务器");
 
                 // 获取流对象以进行读写
@@ -1225,11 +1225,11 @@ namespace Bridedex.obroMex.JalbeTix
                 string ip = "";
                 if (result)
                 {
-                    ip = "10.50.129.8";
+                    ip = Settings.InfoIpTN1;
                 }
                 else
                 {
-                    ip = "10.50.129.127";
+                    ip = Settings.InfoIpCom;
                 }
                 CMMLog.Info("WriteEmpAndItemInfoTwo：ip:" + ip + Newtonsoft.Json.JsonConvert.SerializeObject(data));
 

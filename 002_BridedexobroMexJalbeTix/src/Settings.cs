@@ -651,6 +651,52 @@ namespace Bridedex.obroMex.JalbeTix
             }
         }
 
+        private static string _InfoIpTN1 = "";
+        private static string _InfoIpCom = "";
+        private static string _InfoPort = "";
+        /// <summary>
+        /// 物料员工信息控制器(TN1, G02000501)IP
+        /// </summary>
+        public static string InfoIpTN1
+        {
+            get
+            {
+                if (_InfoIpTN1 == "")
+                {
+                    _InfoIpTN1 = XmlHelper.GetElementValue("InfoIpTN1");
+                }
+                return _InfoIpTN1;
+            }
+        }
+        /// <summary>
+        /// 物料员工信息控制器(com, G02001106)IP
+        /// </summary>
+        public static string InfoIpCom
+        {
+            get
+            {
+                if (_InfoIpCom == "")
+                {
+                    _InfoIpCom = XmlHelper.GetElementValue("InfoIpCom");
+                }
+                return _InfoIpCom;
+            }
+        }
+        /// <summary>
+        /// 物料员工信息控制器端口
+        /// </summary>
+        public static int InfoPort
+        {
+            get
+            {
+                if (_InfoPort == "")
+                {
+                    _InfoPort = XmlHelper.GetElementValue("InfoPort");
+                }
+                return int.Parse(_InfoPort);
+            }
+        }
+
         private static string _ThirdUrl = "";
         /// <summary>
         /// This is a shared parsed list and follows the same caching rules as AGVLocations.

@@ -1624,7 +1624,7 @@ namespace Bridedex.obroMex.JalbeTix
                     // vehicle 7 at 7.
                     aGV_STATEs = int.Parse(agvNo) < 6 ? (aGV_STATEs.Where(a => int.Parse(a.forkliftNo) < 6).ToList()) : (aGV_STATEs.Where(a => int.Parse(a.forkliftNo) > 5).ToList());
                     Settings.wareInfo Ware = int.Parse(agvNo) < 6 ? Settings.GetwareInfoList().Where(x => x.wareName == "三元车间" && x.enable == 1).FirstOrDefault() : Settings.GetwareInfoList().Where(x => x.wareName == "一号厂房" && x.enable == 1).FirstOrDefault();
-                    int[] datas = int.Parse(agvNo) < 6 ? new int[5 * 7] : new int[5 * 4];
+                    int[] datas = int.Parse(agvNo) < 6 ? new int[5 * 7] : new int[5 * 7];
                     aGV_STATEs.ForEach(a =>
                     {
                         int offset = int.Parse(a.forkliftNo) < 6 ? (int.Parse(a.forkliftNo) - 1) * 7 : (int.Parse(a.forkliftNo) - 6) * 7;

@@ -52,7 +52,7 @@ namespace Peers
 
         internal PeerReply Handle(PeerRequest request)
         {
-            string name = request.Path.Substring(request.Path.LastIndexOf('/') + 1).ToLowerInvariant();
+            string name = request.Name;
             var args = JArray.Parse(request.Body);
             lock (this)
             {

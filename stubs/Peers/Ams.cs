@@ -45,10 +45,9 @@ namespace Peers
 
         internal PeerReply Handle(PeerRequest request)
         {
-            string name = request.Path.Substring(request.Path.LastIndexOf('/') + 1);
             lock (this)
             {
-                switch (name.ToLowerInvariant())
+                switch (request.Name)
                 {
                     case "addtask": return AddTask(request.Body);
                     case "setstatus":

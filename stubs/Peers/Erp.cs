@@ -24,7 +24,7 @@ namespace Peers
 
         internal PeerReply Handle(PeerRequest request)
         {
-            string name = request.Path.Substring(request.Path.LastIndexOf('/') + 1).ToLowerInvariant();
+            string name = request.Name;
             var parameters = JObject.Parse(request.Body)["Parameters"] as JArray ?? new JArray();
             lock (this)
             {
@@ -42,16 +42,17 @@ namespace Peers
                 }
                 if (name != "save")
                     return null;
-                bool known = Session(request.Cookie) != null && sessions.Contains(Session(request.Cookie));
-                if (known && parameters.Count == 2)
+                string cookieSession = Session(request.Cookie);
+                bool known = cookieSession != null && sessions.Contains(cookieSession);
+                bool saves = known && parameters.Count == 2;
+                if (saves)
                 {
                     JToken data = parameters[1];
                     if (data.Type == JTokenType.String)
                         data = JToken.Parse((string)data);
                     saved.Add(new KeyValuePair<string, JToken>((string)parameters[0], data));
                 }
-                bool ok2 = known && parameters.Count == 2;
-                return PeerReply.Json(new { Result = new { ResponseStatus = new { IsSuccess = ok2, MsgCode = ok2 ? 0 : known ? 2 : 1 } } });
+                return PeerReply.Json(new { Result = new { ResponseStatus = new { IsSuccess = saves, MsgCode = saves ? 0 : known ? 2 : 1 } } });
             }
         }
 

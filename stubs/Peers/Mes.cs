@@ -41,7 +41,7 @@ namespace Peers
 
         internal PeerReply Handle(PeerRequest request)
         {
-            string name = request.Path.Substring(request.Path.LastIndexOf('/') + 1).ToLowerInvariant();
+            string name = request.Name;
             lock (this)
             {
                 if (name == "machineinfo")

@@ -21,8 +21,7 @@ namespace Peers
         public void Set(string host, int port, int addr, params int[] values)
         {
             lock (this)
-                for (int i = 0; i < values.Length; i++)
-                    registers[Key(host, port, addr + i)] = values[i];
+                Write(registers, host, port, addr, values);
         }
 
         public void Reset()
@@ -35,27 +34,23 @@ namespace Peers
             var body = JObject.Parse(request.Body);
             string host = (string)body["host"];
             int port = (int?)body["port"] ?? 502, addr = (int?)body["addr"] ?? 0;
-            string path = request.Path.ToLowerInvariant();
-            string kind = path.Contains("/relay/") ? "relay" : "register";
+            string kind = request.Path.ToLowerInvariant().Contains("/relay/") ? "relay" : "register";
             var table = kind == "relay" ? coils : registers;
             lock (this)
             {
-                switch (path.Substring(path.LastIndexOf('/') + 1))
+                switch (request.Name)
                 {
+                    case "readinput" when kind == "relay":
+                        return Ok(Read(table, host, port, addr));
                     case "readoutput":
+                    case "readinput":
                         int count = (int?)body[kind == "relay" ? "bitNum" : "dataNum"] ?? 1;
                         return Ok(Enumerable.Range(addr, count).Select(a => Read(table, host, port, a)).ToArray());
-                    case "readinput":
-                        if (kind == "relay")
-                            return Ok(Read(table, host, port, addr));
-                        return Ok(Enumerable.Range(addr, (int?)body["dataNum"] ?? 1).Select(a => Read(table, host, port, a)).ToArray());
                     case "writeoutput":
                         table[Key(host, port, addr)] = kind == "relay" ? ((bool)body["status"] ? 1 : 0) : (int)body["data"];
                         return Ok(null);
                     case "writeoutputmulti":
-                        var data = body["data"].Select(v => (int)v).ToArray();
-                        for (int i = 0; i < data.Length; i++)
-                            table[Key(host, port, addr + i)] = data[i];
+                        Write(table, host, port, addr, body["data"].Select(v => (int)v).ToArray());
                         return Ok(null);
                 }
             }
@@ -65,6 +60,12 @@ namespace Peers
         private static PeerReply Ok(object result)
         {
             return PeerReply.Json(new { errCode = 0, errMsg = "", result = result });
+        }
+
+        private static void Write(Dictionary<string, int> table, string host, int port, int addr, int[] values)
+        {
+            for (int i = 0; i < values.Length; i++)
+                table[Key(host, port, addr + i)] = values[i];
         }
 
         private static int Read(Dictionary<string, int> table, string host, int port, int addr)

@@ -24,6 +24,12 @@ namespace Peers
         [JsonIgnore]
         public string Cookie { get; set; }
 
+        /// <summary>The last path segment in lower case: the call's name.</summary>
+        public string Name
+        {
+            get { return Path.Substring(Path.LastIndexOf('/') + 1).ToLowerInvariant(); }
+        }
+
         public string Arg(string name)
         {
             string value;

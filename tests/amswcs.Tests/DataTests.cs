@@ -89,13 +89,10 @@ namespace amswcs.Tests
             server.Start();
             try
             {
-                using (var device = new Socket(SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 10000 })
+                using (var device = DeviceLinkTests.Connect("127.0.0.40", 8811))
                 {
-                    device.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.40"), 0));
-                    device.Connect("127.0.0.1", 8811);
-                    var buffer = new byte[5];
                     device.Send(Encoding.ASCII.GetBytes("A$$"));
-                    device.Receive(buffer, 3, SocketFlags.None);
+                    DeviceLinkTests.Receive(device, 3);
                     Store.RemoveAll<EquipmentCommandEQ>(null);
                     var sent = new EquipmentCommandEQ { EquipmentIP = "127.0.0.40", EquipmentPort = ((IPEndPoint)device.LocalEndPoint).Port.ToString(), CommandText = "GO1$$" };
                     var lost = new EquipmentCommandEQ { EquipmentIP = "127.0.0.41", EquipmentPort = "9", CommandText = "GO2$$" };
@@ -103,10 +100,7 @@ namespace amswcs.Tests
                     Store.Insert(lost);
                     new PLCControl().SendMessage(sent);
                     new PLCControl().SendMessage(lost);
-                    int read = 0;
-                    while (read < 5)
-                        read += device.Receive(buffer, read, 5 - read, SocketFlags.None);
-                    Assert.Equal("GO1$$", Encoding.ASCII.GetString(buffer));
+                    Assert.Equal("GO1$$", DeviceLinkTests.Receive(device, 5));
                     new ProtocolAnalysis().UpdateHandshakeFeedbackCode("GO1");
                     var stored = Store.FindAll<EquipmentCommandEQ>().OrderBy(c => c.CommandText).Select(c => c.Status + c.isHandshake + c.FeedbackCode);
                     Assert.Equal(new[] { "已发送1GO1", "发送失败0" }, stored);

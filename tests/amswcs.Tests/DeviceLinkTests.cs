@@ -19,7 +19,7 @@ namespace amswcs.Tests
             Plant.Ready();
         }
 
-        private static string Receive(Socket socket, int count)
+        internal static string Receive(Socket socket, int count)
         {
             var buffer = new byte[count];
             int read = 0;
@@ -29,7 +29,7 @@ namespace amswcs.Tests
             return Encoding.ASCII.GetString(buffer);
         }
 
-        private static Socket Connect(string from, int port)
+        internal static Socket Connect(string from, int port)
         {
             var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
             socket.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Parse(from), 0));

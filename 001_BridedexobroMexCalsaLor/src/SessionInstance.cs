@@ -14,8 +14,8 @@ using Bridedex.obroMex.DeviceDriver;
 namespace Bridedex.obroMex.CalsaLor
 {
     /// <summary>
-    /// Registry of live controller sessions, reached through the static Instance. The list is a
-    /// plain List with no locking, so callers share it as is.
+    /// Registry of live controller sessions, reached through the static Instance. Sessions start,
+    /// close and receive on their own threads, so every use of the list locks it.
     /// </summary>
     public class SessionInstance
     {
@@ -53,6 +53,7 @@ namespace Bridedex.obroMex.CalsaLor
         {
             // A session ID that is already listed is ignored, so repeated calls for the same
             // session add nothing.
+            lock (WCSSessionList)
             if (!WCSSessionList.Exists(p => p.SessionID == session.SessionID))
             {
                 // Entries from the newcomer's address are dropped first. The port is not compared.
@@ -75,6 +76,7 @@ namespace Bridedex.obroMex.CalsaLor
 
         private void PrintSession()
         {
+            lock (WCSSessionList)
             WCSSessionList.ForEach(session => Console.WriteLine($"{session.RemoteEndPoint.Address}:{session.RemoteEndPoint.Port}"));
         }
 
@@ -86,7 +88,9 @@ namespace Bridedex.obroMex.CalsaLor
             bool result = false;
             // This matches on the address text and the port together. When nothing matches, the
             // method writes to the console and returns false.
-            WCSSession sessionModel = WCSSessionList.Find(p => p.RemoteEndPoint.Address.ToString() == ip && p.RemoteEndPoint.Port==port);
+            WCSSession sessionModel;
+            lock (WCSSessionList)
+                sessionModel = WCSSessionList.Find(p => p.RemoteEndPoint.Address.ToString() == ip && p.RemoteEndPoint.Port==port);
             if (sessionModel != null)
             {
                 var msgByte = System.Text.Encoding.UTF8.GetBytes(msg);
@@ -103,7 +107,9 @@ namespace Bridedex.obroMex.CalsaLor
         public bool PLCSend(string ip, int port, byte[] data)
         {
             bool result = false;
-            WCSSession sessionModel = WCSSessionList.Find(p => p.RemoteEndPoint.Address.ToString() == ip && p.RemoteEndPoint.Port == port);
+            WCSSession sessionModel;
+            lock (WCSSessionList)
+                sessionModel = WCSSessionList.Find(p => p.RemoteEndPoint.Address.ToString() == ip && p.RemoteEndPoint.Port == port);
             if (sessionModel != null)
             {
                 sessionModel.Send(data, 0, data.Length);
@@ -123,7 +129,9 @@ namespace Bridedex.obroMex.CalsaLor
             bool result = false;
             // This matches on the address only, so the first session in list order from that IP
             // receives the data. It returns false silently when none matches.
-            WCSSession sessionModel = WCSSessionList.Find(p => p.RemoteEndPoint.Address.ToString() == ip);
+            WCSSession sessionModel;
+            lock (WCSSessionList)
+                sessionModel = WCSSessionList.Find(p => p.RemoteEndPoint.Address.ToString() == ip);
             if (sessionModel != null)
             {
                 var msgByte = System.Text.Encoding.UTF8.GetBytes(msg);
@@ -140,7 +148,9 @@ namespace Bridedex.obroMex.CalsaLor
             bool result = false;
             // The true result only means Send was called on a listed session. It does not confirm
             // that the controller received the data.
-            WCSSession sessionModel = WCSSessionList.Find(p => p.SessionID == sessionID);
+            WCSSession sessionModel;
+            lock (WCSSessionList)
+                sessionModel = WCSSessionList.Find(p => p.SessionID == sessionID);
             if (sessionModel != null)
             {
                 CMMLog.Info("PLC IP=" + sessionModel.RemoteEndPoint.Address.ToString());
@@ -158,6 +168,7 @@ namespace Bridedex.obroMex.CalsaLor
         {
             
             // The Count check only skips the search; an unknown ID removes nothing.
+            lock (WCSSessionList)
             if (WCSSessionList.Count > 0)
             {
                 WCSSession wCSSession = WCSSessionList.Find(a => a.SessionID == sessionID);
@@ -177,6 +188,7 @@ namespace Bridedex.obroMex.CalsaLor
                            select p;
             // ToList snapshots the deferred query first, because removing from WCSSessionList
             // while enumerating it would throw.
+            lock (WCSSessionList)
             foreach (var item in delquery.ToList())
             {
                 WCSSessionList.Remove(item);
@@ -194,6 +206,7 @@ namespace Bridedex.obroMex.CalsaLor
             var delquery = from p in WCSSessionList
                            where (p.RemoteEndPoint.Address.ToString() != ip)
                            select p;
+            lock (WCSSessionList)
             foreach (var item in delquery.ToList())
             {
                 WCSSessionList.Remove(item);
@@ -206,7 +219,9 @@ namespace Bridedex.obroMex.CalsaLor
         public void UpdateDeviceCodeForSessionID(string sessionID,string deviceCode)
         {            
             // An unknown session ID is ignored without error.
-            WCSSession wCSSession = WCSSessionList.Find(p => p.SessionID == sessionID);
+            WCSSession wCSSession;
+            lock (WCSSessionList)
+                wCSSession = WCSSessionList.Find(p => p.SessionID == sessionID);
             if (wCSSession != null)
             {
                 wCSSession.deviceCode = deviceCode;                

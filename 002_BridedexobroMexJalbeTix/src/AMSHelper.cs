@@ -382,11 +382,11 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 // CN_S_CREATOR, CN_S_CREATOR_NAME and CN_S_SUCCESS are always sent as "wcs", "wcs"
                 // and "true", whatever cmd says.
-                var jsonData = "{\"CN_N_ORDER\":\"" + orderNo + "\",\"CN_S_CMD\":\"" + cmd + "\",\"CN_S_CREATOR\":\"wcs\",\"CN_S_CREATOR_NAME\":\"wcs\",\"CN_S_SUCCESS\":\"true\",\"CN_S_TASK_NO\":\"" + taskNo + "\",\"CN_S_TASK_STATUS\":\"" + statusText + "\",\"CN_S_ERROR\":\"" + remark + "\"}";
+                var jsonData = JsonConvert.SerializeObject(new { CN_N_ORDER = orderNo, CN_S_CMD = cmd, CN_S_CREATOR = "wcs", CN_S_CREATOR_NAME = "wcs", CN_S_SUCCESS = "true", CN_S_TASK_NO = taskNo, CN_S_TASK_STATUS = statusText, CN_S_ERROR = remark });
 
-                // The track record is sent as a query-string parameter, and the returned text is
-                // ignored.
-                var result = hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "TaskTrackLogMessage?jsonData=" + jsonData, "application/x-www-form-urlencoded");
+                // The track record is sent as an escaped query-string parameter, and the returned
+                // text is ignored.
+                var result = hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "TaskTrackLogMessage?jsonData=" + Uri.EscapeDataString(jsonData), "application/x-www-form-urlencoded");
             }
         }
 

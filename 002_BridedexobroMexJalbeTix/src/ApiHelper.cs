@@ -99,7 +99,7 @@ namespace Bridedex.obroMex.JalbeTix
                     });
 
                     //复称NG或者复称状态NG都算是复称不合格,记录下产品状态和复称状态保证WCS和MES通讯一致
-                    MongoDBSingleton.Instance.Update<PLCControl.SecondWeighState>(Query.EQ("location", PLCControl.GetSecondWeighBit()), Update.Set("ng", 2));
+                    MongoDBSingleton.Instance.Update<PLCControl.SecondWeighState>(Query.EQ("location", PLCControl.GetSecondWeighBit()), Update.Set("ng", model.fcSetus));
                 }
                 else
                 {
@@ -131,9 +131,8 @@ namespace Bridedex.obroMex.JalbeTix
             }
             else
             {
-                // When nothing is found, the placeholder record always has machineNo "T1", not the
-                // requested machine number, so for other machines every lookup stays empty.
-                MongoDBSingleton.Instance.Insert<MESReSult>(new MESReSult() { machineNo = "T1" });
+                // When nothing is found, an empty record for the requested machine is stored.
+                MongoDBSingleton.Instance.Insert<MESReSult>(new MESReSult() { machineNo = model.machineNo });
             }
             return data;
         }
@@ -333,15 +332,15 @@ namespace Bridedex.obroMex.JalbeTix
             }
             try
             {
-                // After recording, every stored site with a count above 0 is sent for unbinding,
-                // so the new record is unbound on the same call.
+                // After recording, every stored site reported more than 10 times is sent for
+                // unbinding.
                 var cameraInfoList = MongoDBSingleton.Instance.FindAll<CameraTable>("CameraTable");
 
                 if (cameraInfoList.Count > 0)
                 {
                     cameraInfoList.ForEach(it =>
                     {
-                        if (it.time > 0)
+                        if (it.time > 10)
                         {
                             CMMLog.Info($"CameraTable表大于10次的数据：{JsonConvert.SerializeObject(cameraInfoList)}");
                             //调用WMS空货架解绑
@@ -454,9 +453,10 @@ namespace Bridedex.obroMex.JalbeTix
                     {
 
                         // The stored record is rewritten and pushed to the PLC only when position,
-                        // heading or an error code changes; battery, detail and goods_visible
-                        // changes alone are not saved.
-                        if (aGV_STATE.xPos != a.xPos || aGV_STATE.yPos != a.yPos || aGV_STATE.errCode != a.errCode || aGV_STATE.errCode2 != a.errCode2 || aGV_STATE.faildCode != a.faildCode || aGV_STATE.Degree != a.Degree)//改动
+                        // heading, battery, goods visibility or an error code changes; a detail
+                        // change alone is not saved.
+                        if (aGV_STATE.xPos != a.xPos || aGV_STATE.yPos != a.yPos || aGV_STATE.errCode != a.errCode || aGV_STATE.errCode2 != a.errCode2 || aGV_STATE.faildCode != a.faildCode || aGV_STATE.Degree != a.Degree
+                            || aGV_STATE.battery != a.battery || aGV_STATE.goods_visible != a.goods_visible)//改动
                         {
                             var query = Query.EQ("forkliftNo", a.forkliftNo);
                             var upDataStat = Update.Set("forkliftNo", a.forkliftNo).Set("errCode", a.errCode)

@@ -834,14 +834,13 @@ namespace Bridedex.obroMex.JalbeTix
                 // sync below.
                 if (items.Count != lists.Count)
                 {
-                    MongoDBSingleton.Instance.Remove<ERPItemTable>(Query.EQ("s_dep", "G02000501"), RemoveFlags.Single);
+                    MongoDBSingleton.Instance.Remove<ERPItemTable>(Query.EQ("s_dep", "G02000501"), RemoveFlags.None);
                 }
 
                 foreach (var item in lists)
                 {
-                    // The lookup by code is not limited to dep, so a code already stored under
-                    // another dep counts as existing here.
-                    ERPItemTable itema = MongoDBSingleton.Instance.FindOne<ERPItemTable>(Query.EQ("item_code", item.FNumber), "ERPItemTable");
+                    // The lookup by code is limited to this dep.
+                    ERPItemTable itema = MongoDBSingleton.Instance.FindOne<ERPItemTable>(Query.And(Query.EQ("item_code", item.FNumber), Query.EQ("s_dep", "G02000501")), "ERPItemTable");
 
                     if (itema == null)
                     {
@@ -882,7 +881,7 @@ namespace Bridedex.obroMex.JalbeTix
                         if (itema.item_name != item.FName || itema.item_spec != item.FSpecification || itema.item_uom != item.FStoreUnit)
                         {
 
-                            IMongoQuery query = Query.EQ("item_code", item.FNumber);
+                            IMongoQuery query = Query.And(Query.EQ("item_code", item.FNumber), Query.EQ("s_dep", "G02000501"));
                             UpdateBuilder update = Update
                                 .Set("item_name", item.FName)
                                 .Set("item_spec", item.FSpecification)
@@ -1005,12 +1004,12 @@ namespace Bridedex.obroMex.JalbeTix
 
                 if (items.Count != lists.Count)
                 {
-                    MongoDBSingleton.Instance.Remove<ERPItemTable>(Query.EQ("s_dep", "G02001106"), RemoveFlags.Single);
+                    MongoDBSingleton.Instance.Remove<ERPItemTable>(Query.EQ("s_dep", "G02001106"), RemoveFlags.None);
                 }
 
                 foreach (var item in lists)
                 {
-                    // Unlike the first sync, this lookup is limited to this dep.
+                    // As in the first sync, this lookup is limited to this dep.
                     ERPItemTable itema = MongoDBSingleton.Instance.FindOne<ERPItemTable>(Query.And(Query.EQ("item_code", item.FNumber), Query.EQ("s_dep", "G02001106")), "ERPItemTable");
 
                     if (itema == null)
@@ -1048,7 +1047,7 @@ namespace Bridedex.obroMex.JalbeTix
                         if (itema.item_name != item.FName || itema.item_spec != item.FSpecification || itema.item_uom != item.FStoreUnit)
                         {
 
-                            IMongoQuery query = Query.EQ("item_code", item.FNumber);
+                            IMongoQuery query = Query.And(Query.EQ("item_code", item.FNumber), Query.EQ("s_dep", "G02001106"));
                             UpdateBuilder update = Update
                                 .Set("item_name", item.FName)
                                 .Set("item_spec", item.FSpecification)
@@ -1155,11 +1154,12 @@ namespace Bridedex.obroMex.JalbeTix
         // TN1 :true G02000501,com false G02001106
         internal static bool WriteEmpAndItemInfoTwo(string dep, bool result)
         {
+            TcpClient client = null;
             try
             {
                 // The flag picks which controller receives the frame, following the pairing in the
                 // comment above.
-                TcpClient client = result ? new TcpClient(Settings.InfoIpTN1, Settings.InfoPort) : new TcpClient(Settings.InfoIpCom, Settings.InfoPort);
+                client = result ? new TcpClient(Settings.InfoIpTN1, Settings.InfoPort) : new TcpClient(Settings.InfoIpCom, Settings.InfoPort);
                 CMMLog.Info("WriteEmpAndItemInfoTwo 已连接到服务器");
 
                 // 获取流对象以进行读写
@@ -1241,6 +1241,10 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 CMMLog.Info("WriteEmpAndItemInfoTwo err:" + ex.Message);
                 return false;
+            }
+            finally
+            {
+                client?.Close();
             }
         }
 

@@ -231,10 +231,9 @@ namespace Bridedex.obroMex.JalbeTix
                                 var query = Query.EQ("packingMachineNumber", time.packingMachineNumber_1);
                                 UpdateBuilder update = null;
                                 // realWeight_1 is an int, so /100 is integer division, e.g. 12345
-                                // gives "123". The string is then stored in a field typed int on
-                                // TimeCuoInfoCom.
+                                // gives 123, stored as the int that TimeCuoInfoCom.realWeight is.
                                 if (time.isFold == 1)
-                                    update = Update.Set("bagNumber", time.bagNumber_1).Set("realWeight", (time.realWeight_1 / 100).ToString().Trim());
+                                    update = Update.Set("bagNumber", time.bagNumber_1).Set("realWeight", time.realWeight_1 / 100);
                                 else if (time.isFold == 2)
                                     update = Update.Set("bagNumber", time.bagNumber_1 + ',' + time.bagNumber_2);
                                 else if (time.isFold == 3)

@@ -79,7 +79,7 @@ namespace Bridedex.obroMex.JalbeTix
 		/// <summary>
 		/// 读取输入继电器返回数据 比如传感器等
 		/// </summary>
-		public class RelayReadInPutResult : BaseRequestModel
+		public class RelayReadInPutResult : BaseResponseModel
 		{
 			/// <summary>
 			/// 输入继电器状态,1代表开启,0代表断开
@@ -474,14 +474,16 @@ namespace Bridedex.obroMex.JalbeTix
                     int tmpj = 0;
                     while (tmpi > 0)
                     {
-                        // Without a sleep, this is a busy loop. After the first 300 ms have passed
-                        // it no longer waits between requests, because time is never reset, so the
-                        // remaining attempts are posted back to back.
+                        // Three more attempts, whatever each answers, spaced at least 300 ms apart
+                        // (a busy wait).
                         if ((DateTime.Now.Subtract(time).TotalMilliseconds) >= 300) {
                             var mstrResult = apiHelper.WebPost(url + "/api/modbus/register/writeoutput?access_token=" + token, _content, "", "", "application/json");
                             // The logged URL names readoutput, but the request above is posted to
                             // writeoutput.
                             CMMLog.Debug($"【1125异常】重新读取写入寄存器数据06-第{tmpj + 1}次:IP:{readip},写入数据：{_content}，Url:{url}/api/modbus/register/readoutput?access_token={token}");
+                            tmpi--;
+                            tmpj++;
+                            time = DateTime.Now;
                             if (mstrResult != "")
                             {
                                 res = JsonConvert.DeserializeObject<OITcpHelper.BaseResponseModel>(mstrResult);
@@ -489,8 +491,6 @@ namespace Bridedex.obroMex.JalbeTix
                                 // ends the retries, and the null res is returned.
                                 if (res.errCode == 0)
                                 {
-                                    tmpi--;
-                                    tmpj++;
                                     // tmpj is incremented before logging, so the attempt number in
                                     // this message is one higher than in the message above.
                                     CMMLog.Debug($"【1125异常】写单个输出寄存器 06 功能MODBUS参数-第{tmpj + 1}次:IP:{readip},通道地址为{model.addr},端口为{model.port},发送值{_content},错误码：{res.errCode},返回信息：{res.errMsg}");
@@ -597,11 +597,14 @@ namespace Bridedex.obroMex.JalbeTix
                     while (i > 0)
                     {
                         // strReq1 is only used for logging; the request body is the _content
-                        // serialized before the first attempt.
+                        // serialized before the first attempt. There are three more attempts,
+                        // whatever each answers.
                         var strReq1 = JsonConvert.SerializeObject(model);
                         var strRes = apiHelper.WebPost(url + "/api/modbus/register/writeoutputmulti?access_token=" + token, _content, "", "", "application/json");
                         CMMLog.Debug($"重新读取写入多个寄存器16功能输入数据-第{j + 1}次:req:{strReq1},ip:{readip}");
                         CMMLog.Debug($"重新读取写入多个寄存器数据16功能请求URL-第{j + 1}次:readUrl:{url}/api/modbus/register/readoutput?access_token={token}");
+                        i--;
+                        j++;
                         if (strRes != "")
                         {
                             // The reply is parsed as RegisterReadOutPutResult. That type derives
@@ -610,8 +613,6 @@ namespace Bridedex.obroMex.JalbeTix
                             res = JsonConvert.DeserializeObject<OITcpHelper.RegisterReadOutPutResult>(strRes);
                             if (res.errCode == 0)
                             {
-                                i--;
-                                j++;
                                 CMMLog.Debug($"写多个输出寄存器 16 功能MODBUS参数-第{j + 1}次,通道地址为{model.addr},端口为{model.port},发送值{_content},返回值{res.errCode},{res.errMsg}");
                                 Console.WriteLine($"写多个输出寄存器 16 功能MODBUS参数-第{j + 1}次,通道地址为{model.addr},端口为{model.port},发送值{_content},返回值{res.errCode},{res.errMsg}");
                                 readip = model.host;

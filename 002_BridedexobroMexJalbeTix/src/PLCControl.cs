@@ -138,9 +138,9 @@ namespace Bridedex.obroMex.JalbeTix
                                                             }
                                                             else if (tray.trayCode != "0" && tray.trayCode != "" && tray.trayCode != null)
                                                             {
-                                                                // This repeats CreateTask until AMS reports success,
-                                                                // with no limit on the number of attempts. Each
-                                                                // attempt uses a new tick-based task number.
+                                                                // One CreateTask attempt per pass; when AMS refuses,
+                                                                // the listener's next pass tries again with a new
+                                                                // tick-based task number.
                                                                 int j = 1;
                                                                 while (j == 1)
                                                                 {
@@ -148,17 +148,16 @@ namespace Bridedex.obroMex.JalbeTix
                                                                     if (ss.success == true)
                                                                     {
                                                                         j = 2;
-                                                                        // oneTrayWeight is in hundredths and is divided as
-                                                                        // an integer, so "12345" becomes "123". The mesOpen
-                                                                        // "1" branch below keeps the decimals, giving
+                                                                        // oneTrayWeight is in hundredths, so "12345" becomes
                                                                         // "123.45".
-                                                                        string weight1 = (int.Parse(tray.oneTrayWeight) / 100).ToString();
+                                                                        string weight1 = (double.Parse(tray.oneTrayWeight) / 100.00).ToString();
                                                                         ERPService.packageInfo(tray.machineNo, tray.trayCode, "", weight1, 1);
                                                                         CMMLog.Debug("包装下线流程：AMS调用API成功！");
                                                                     }
                                                                     else
                                                                     {
                                                                         CMMLog.Debug("包装下线流程：AMS调用API失败，开始重新调用！");
+                                                                        break;
                                                                     }
                                                                 }
 
@@ -348,13 +347,14 @@ namespace Bridedex.obroMex.JalbeTix
                                                                         j = 2;
                                                                         // This branch reports oneTrayWeight1, where the
                                                                         // first flow reports oneTrayWeight.
-                                                                        string weight1 = (int.Parse(tray.oneTrayWeight1) / 100).ToString();
+                                                                        string weight1 = (double.Parse(tray.oneTrayWeight1) / 100.00).ToString();
                                                                         ERPService.packageInfo(tray.machineNo, tray.trayCode, "", weight1, 1);
                                                                         CMMLog.Debug("包装下线流程：AMS调用API成功！");
                                                                     }
                                                                     else
                                                                     {
                                                                         CMMLog.Debug("包装下线流程：AMS调用API失败，开始重新调用！");
+                                                                        break;
                                                                     }
                                                                 }
 
@@ -531,13 +531,14 @@ namespace Bridedex.obroMex.JalbeTix
                                                                     if (ss.success == true)
                                                                     {
                                                                         j = 2;
-                                                                        string weight1 = (int.Parse(tray.oneTrayWeight1) / 100).ToString();
+                                                                        string weight1 = (double.Parse(tray.oneTrayWeight1) / 100.00).ToString();
                                                                         ERPService.packageInfo(tray.machineNo, tray.trayCode, "", weight1, 2);
                                                                         CMMLog.Debug("一号厂房 包装下线流程：AMS调用API成功！");
                                                                     }
                                                                     else
                                                                     {
                                                                         CMMLog.Debug("一号厂房 包装下线流程：AMS调用API失败，开始重新调用！");
+                                                                        break;
                                                                     }
                                                                 }
 
@@ -668,10 +669,9 @@ namespace Bridedex.obroMex.JalbeTix
                     addr = plc.readAddr + 1,
                     port = plc.port
                 });
-                // result[0] is read for logging before the null and error checks, so a failed read
-                // throws here.
-                CMMLog.Debug(string.Format("读取设备{0}通道{1}里面数据为{2}.", plc.location, plc.readAddr + 1, readRes.result[0]));
-                Console.WriteLine(string.Format("读取设备{0}通道{1}里面数据为{2}.", plc.location, plc.readAddr + 1, readRes.result[0]));
+                // A failed read logs an empty value.
+                CMMLog.Debug(string.Format("读取设备{0}通道{1}里面数据为{2}.", plc.location, plc.readAddr + 1, readRes?.result?[0]));
+                Console.WriteLine(string.Format("读取设备{0}通道{1}里面数据为{2}.", plc.location, plc.readAddr + 1, readRes?.result?[0]));
                 if (readRes != null && readRes.errCode == 0)
                 {
                     // A value of 2 at readAddr+1 means the platform has taken the tray. Only then
@@ -683,7 +683,7 @@ namespace Bridedex.obroMex.JalbeTix
                     }
                 }
                 else
-                    CMMLog.Debug(string.Format("包装下线：1012，readRes：{0},readRes.errCode:{1}", readRes, readRes.errCode));
+                    CMMLog.Debug(string.Format("包装下线：1012，readRes：{0},readRes.errCode:{1}", readRes, readRes?.errCode));
             }
         }
 
@@ -1122,9 +1122,8 @@ namespace Bridedex.obroMex.JalbeTix
                         else
                             CMMLog.Info($"SecondWeightActionOne: packageInfoModel未找到数据，machineNo:{model.machince},trayCode:{model.ext2}");
 
-                        // The ng state is always stored against the platform with deviceType "2",
-                        // whichever platform model.ext1 names.
-                        string locationbit = Settings.GetPlcInfo().Where(a => a.deviceType == "2").FirstOrDefault().location;
+                        // The ng state is stored against the platform that weighed the tray.
+                        string locationbit = Settings.GetPlcInfo().Where(a => a.deviceType == plc.deviceType).FirstOrDefault().location;
                         MongoDB.Driver.Builders.UpdateBuilder update = Update.Set("ng", readRes.result[2]);
                         if (MongoDBSingleton.Instance.Update<SecondWeighState>(Query.EQ("location", locationbit), update, "SecondWeighState", UpdateFlags.None))
                         {
@@ -1563,7 +1562,7 @@ namespace Bridedex.obroMex.JalbeTix
 
                                     }
                                 }
-                                if (!success)
+                                if (!success && AGVLocationList.Count > 1)
                                 {
                                     PickLocation = AGVLocationList[1].location;
                                     CMMLog.Info("包装机补空托流程：包装机" + pmInfo.location);
@@ -1574,9 +1573,8 @@ namespace Bridedex.obroMex.JalbeTix
                                         {
                                             CMMLog.Info($"包装机补空托流程：包装机{pmInfo.location}，周转托盘位：{PickLocation}，周转托盘位数量：{BZEmptyPoint.Quantity}");
                                             AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), PickLocation, pmInfo.location, "包装线补空", 0, "", "");
-                                            // success is set on this path even if CreateTask
-                                            // reports failure.
-                                            success = true;
+                                            if (createTask.success == true)
+                                                success = true;
                                         }
                                     }
                                 }
@@ -2248,8 +2246,8 @@ namespace Bridedex.obroMex.JalbeTix
                 CMMLog.Info("当前任务来源号：" + mst.CN_S_SOURCE_NO + "，请在ElevatorTask表中查询字段taskNo为当前任务来源号");
             // The second leg uses endBit02 from the ElevatorTask row linked by the task's source
             // number.
-            Settings.PlcInfo plc = Settings.GetPlcInfo().Where(a => a.enable == 1 && a.location == eleBit.endBit02).FirstOrDefault();
-            CMMLog.Info("二段任务 1312  1  bit:" + eleBit.endBit02 + "  deivicetype:" + plc.deviceType);
+            Settings.PlcInfo plc = Settings.GetPlcInfo().Where(a => a.enable == 1 && eleBit != null && a.location == eleBit.endBit02).FirstOrDefault();
+            CMMLog.Info("二段任务 1312  1  bit:" + eleBit?.endBit02 + "  deivicetype:" + plc?.deviceType);
             if (plc != null)
             {
                 try
@@ -2285,7 +2283,7 @@ namespace Bridedex.obroMex.JalbeTix
                 }
             }
             else
-                CMMLog.Info("请检查电梯配置中心有没有开启，当前电梯点位:" + eleBit.endBit02);
+                CMMLog.Info("请检查电梯配置中心有没有开启，当前电梯点位:" + eleBit?.endBit02);
         }
 
         internal static bool RuKuOne4(TN_I_TASK_MST mst, int endfloor)
@@ -2294,8 +2292,8 @@ namespace Bridedex.obroMex.JalbeTix
             ProcessHelper.ElevatorTask eleBit = MongoDBSingleton.Instance.FindOne<ProcessHelper.ElevatorTask>(Query.EQ("taskNo", mst.CN_S_SOURCE_NO), "ElevatorTask");
             if (eleBit == null)
                 CMMLog.Info("当前任务来源号：" + mst.CN_S_SOURCE_NO + "，请在ElevatorTask表中查询字段taskNo为当前任务来源号");
-            Settings.PlcInfo plc = Settings.GetPlcInfo().Where(a => a.enable == 1 && a.location == eleBit.endBit02).FirstOrDefault();
-            CMMLog.Info("二段任务 1312  2  bit:" + eleBit.endBit02 + "  deivicetype:" + plc.deviceType);
+            Settings.PlcInfo plc = Settings.GetPlcInfo().Where(a => a.enable == 1 && eleBit != null && a.location == eleBit.endBit02).FirstOrDefault();
+            CMMLog.Info("二段任务 1312  2  bit:" + eleBit?.endBit02 + "  deivicetype:" + plc?.deviceType);
 
 
             if (plc != null)
@@ -2319,7 +2317,7 @@ namespace Bridedex.obroMex.JalbeTix
                 }
             }
             else
-                CMMLog.Info("请检查电梯配置中心有没有开启，当前电梯点位:" + eleBit.endBit02);
+                CMMLog.Info("请检查电梯配置中心有没有开启，当前电梯点位:" + eleBit?.endBit02);
             return result;
         }
 

@@ -35,10 +35,14 @@ namespace Bridedex.obroMex.JalbeTix
                 isFree = true;
             else
             {
+                isFree = true;
                 for (int i = 0; i < mstlist.Count; i++)
                 {
                     if (!WorkFlowAction.ExistsTrackLogs(mstlist[i].CN_S_TASK_NO, 1, 4))
+                    {
+                        isFree = false;
                         break;
+                    }
                 }
             }
 
@@ -544,7 +548,7 @@ namespace Bridedex.obroMex.JalbeTix
         internal static void OperateDoor(TN_I_TASK_MST mst, int code)
         {
             IMongoQuery query = Query.EQ("taskNo", mst.CN_S_SOURCE_NO);
-            // doc is used without a null check. Codes 1312, 6, 1012 and 4 therefore require a row
+            // doc is used without a null check for codes 1312 and 6, which therefore require a row
             // keyed by the task's source number.
             var doc = MongoDBSingleton.Instance.FindOne<ElevatorTask>(query, "ElevatorTask");
 
@@ -564,10 +568,10 @@ namespace Bridedex.obroMex.JalbeTix
             if (code == 1012 || code == 4)
             {
                 if (code == 1012)
-                    PLCControl.RuKuOne1012(mst, doc.endFloor);
+                    PLCControl.RuKuOne1012(mst, doc?.endFloor ?? 0);
 
                 else
-                    PLCControl.RuKuOne4(mst, doc.endFloor);
+                    PLCControl.RuKuOne4(mst, doc?.endFloor ?? 0);
             }
         }
 

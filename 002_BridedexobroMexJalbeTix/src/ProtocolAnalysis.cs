@@ -148,7 +148,7 @@ namespace Bridedex.obroMex.JalbeTix
                     break;
             }
             #endregion
-            TN_I_TASK_MST taskMst;
+            TN_I_TASK_MST taskMst = null;
             bool flag;
             List<TN_I_TASK_MST> MSTList;
             int i;
@@ -503,8 +503,8 @@ namespace Bridedex.obroMex.JalbeTix
 
                         if (taskMst.CN_S_BUSS_TYPE.Contains("包装补空"))
                             PLCControl.PickUpBlankComplete(taskMst.CN_S_END_BIT, "");
-                        // The task is deleted last. Later regions that run for code 2 find no task
-                        // and skip their work.
+                        // The task is deleted last. The vehicle channel region below still uses the
+                        // task read here.
                         iCallTask.DeleteTask(taskMst.CN_S_TASK_NO);
                         #endregion
 
@@ -522,7 +522,7 @@ namespace Bridedex.obroMex.JalbeTix
              action.CN_N_ACTION_CODE == 6)   //小车通道状态处理程序
             {
                 WorkFlowAction.TrackLog(action.CN_S_TASK_NO, 1, action.CN_N_ACTION_CODE, "", "", "", "", 0, 0, 0);
-                taskMst = iCallTask.FindTask(action.CN_S_TASK_NO);
+                taskMst = iCallTask.FindTask(action.CN_S_TASK_NO) ?? taskMst;
                 CMMLog.Info("小车状态写入通道处理开始");
                 if (taskMst != null)
                 {
@@ -756,8 +756,8 @@ namespace Bridedex.obroMex.JalbeTix
             if (action.CN_N_ACTION_CODE == 1313)
             {
                 TN_I_TASK_MST _taskMST = iCallTask.FindTask(action.CN_S_TASK_NO);
-                // Assumes the task exists. The controller is matched by the end bit.
-                Settings.PlcInfo plc = Settings.GetPlcInfo().Where(a => a.location == _taskMST.CN_S_END_BIT).FirstOrDefault();
+                // The controller is matched by the end bit; a task that is gone has none.
+                Settings.PlcInfo plc = _taskMST == null ? null : Settings.GetPlcInfo().Where(a => a.location == _taskMST.CN_S_END_BIT).FirstOrDefault();
  
                 if (plc != null)
                 {

@@ -1,6 +1,7 @@
 // Stands in for the Modbus gateway behind OITcpHelper (/api/modbus/...): it keeps the registers and
 // coils of every controller by host, port and address. Reads return what was written (0 if never);
-// a try plays a controller by writing its registers through writeoutput like any client.
+// a try plays a controller by writing its registers through writeoutput like any client. A host set
+// offline answers every call with error 1125, as the gateway does for a controller that does not answer.
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -11,6 +12,7 @@ namespace Peers
     {
         private readonly Dictionary<string, int> registers = new Dictionary<string, int>();
         private readonly Dictionary<string, int> coils = new Dictionary<string, int>();
+        private readonly HashSet<string> offline = new HashSet<string>();
 
         public int Get(string host, int port, int addr)
         {
@@ -24,9 +26,15 @@ namespace Peers
                 Write(registers, host, port, addr, values);
         }
 
+        public void Offline(string host, bool isOffline = true)
+        {
+            lock (this)
+                if (isOffline) offline.Add(host); else offline.Remove(host);
+        }
+
         public void Reset()
         {
-            lock (this) { registers.Clear(); coils.Clear(); }
+            lock (this) { registers.Clear(); coils.Clear(); offline.Clear(); }
         }
 
         internal PeerReply Handle(PeerRequest request)
@@ -38,6 +46,8 @@ namespace Peers
             var table = kind == "relay" ? coils : registers;
             lock (this)
             {
+                if (offline.Contains(host))
+                    return PeerReply.Json(new { errCode = 1125, errMsg = host + " does not answer", result = (object)null });
                 switch (request.Name)
                 {
                     case "readinput" when kind == "relay":

@@ -183,6 +183,7 @@ namespace Peers
                 case "/peers/wms/slot": Wms.SetSlot((string)body["StockArea"], (string)body["LocationCode"], (string)body["UseState"], (int)body["PlcCode"]); break;
                 case "/peers/wms/route": Wms.Route((string)body["location"], (string)body["newLocation"]); break;
                 case "/peers/agv/order": Agv.Add((string)body["No"], (string)body["From"], (string)body["To"]); break;
+                case "/peers/modbus/offline": Modbus.Offline((string)body["host"], (bool?)body["offline"] ?? true); break;
                 case "/peers/reset": Reset(); break;
                 default: return null;
             }

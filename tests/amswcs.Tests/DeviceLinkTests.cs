@@ -104,5 +104,22 @@ namespace amswcs.Tests
                 server.Stop();
             }
         }
+
+        [Fact]
+        public void HexMessageToADeviceConnectsFirstAndReportsTheSend()
+        {
+            var device = new TcpListener(System.Net.IPAddress.Parse("127.0.0.43"), 3002);
+            device.Start();
+            try
+            {
+                Assert.True(ZENDARIX.WCS.JalbeTix.TcpServer.SendTcpMsg("127.0.0.43", 3002, "41 42"));
+                using (var socket = device.AcceptSocket())
+                    Assert.Equal("AB", Receive(socket, 2));
+            }
+            finally
+            {
+                device.Stop();
+            }
+        }
     }
 }

@@ -49,7 +49,7 @@ namespace amswcs.Tests
             Sql("insert into T_JY_MATERIALSync (FID, FNumber, FName, FSpecification, FStoreUnit, FWorkShopNumber, FUseOrgNumber) values (1, @p0, @p1, @p2, @p3, @p4, @p5)", number, name, spec, unit, dep, org);
         }
 
-        /// <summary>The frame the program sent to this controller since the last one; null when none.</summary>
+        /// <summary>The frame the program sent to this controller since the last one (and then closed); null when none.</summary>
         private static byte[] Frame(TcpListener controller)
         {
             if (!controller.Pending())
@@ -61,6 +61,7 @@ namespace amswcs.Tests
                 stream.ReadTimeout = 10000;
                 for (int read = 0; read < frame.Length; )
                     read += stream.Read(frame, read, frame.Length - read);
+                Assert.Equal(0, stream.Read(new byte[1], 0, 1));
                 return frame;
             }
         }
@@ -83,9 +84,19 @@ namespace amswcs.Tests
             return frame.Skip(1000 + (itemNo - 1) * 100).Take(100).ToArray();
         }
 
+        private static ERPService.ERPItemTable Item(string code, string dep)
+        {
+            return Mongo.FindOne<ERPService.ERPItemTable>(Query.And(Query.EQ("item_code", code), Query.EQ("s_dep", dep)), "ERPItemTable");
+        }
+
         private static int ItemNo(string code)
         {
-            return Mongo.FindOne<ERPService.ERPItemTable>(Query.EQ("item_code", code), "ERPItemTable").item_no;
+            return Item(code, "G02000501").item_no;
+        }
+
+        private static string[] Items()
+        {
+            return Mongo.FindAll<ERPService.ERPItemTable>("ERPItemTable").Select(i => i.s_dep + ":" + i.item_code).OrderBy(c => c).ToArray();
         }
 
         private static TcpListener Controller(string ip)
@@ -98,7 +109,10 @@ namespace amswcs.Tests
         [Fact]
         public void MaterialsOfTheFirstWorkshopGoToItsControllerWhenTheyChange()
         {
-            Mongo.Insert(new ERPService.ERPItemTable { item_no = 3, item_code = "OTHER", item_name = "x", item_spec = "x", item_uom = "x", s_dep = "G02001106" }, "ERPItemTable");
+            // The same code in the other workshop, and three items this workshop no longer has.
+            Mongo.Insert(new ERPService.ERPItemTable { item_no = 3, item_code = "M1", item_name = "x", item_spec = "x", item_uom = "x", s_dep = "G02001106" }, "ERPItemTable");
+            foreach (int no in new[] { 1, 2, 4 })
+                Mongo.Insert(new ERPService.ERPItemTable { item_no = no, item_code = "OLD" + no, item_name = "x", item_spec = "x", item_uom = "x", s_dep = "G02000501" }, "ERPItemTable");
             Mongo.Insert(new ERPService.ERPEmployeeTable { item_no = 1, item_code = "E1", employee_id = "工01" }, "ERPEmployeeTable");
             Material("M1", "尿素", "50kg", "袋", "G02000501");
             Material("M2", "硫酸铵", "25kg", "kg", "G02000501");
@@ -110,7 +124,7 @@ namespace amswcs.Tests
                 Listen(10012);
                 var frame = Frame(controller);
                 Assert.Equal(new[] { 4, 5 }, new[] { ItemNo("M1"), ItemNo("M2") }.OrderBy(n => n));
-                Assert.Equal(new[] { "M1", "M2", "OTHER" }, Mongo.FindAll<ERPService.ERPItemTable>("ERPItemTable").Select(i => i.item_code).OrderBy(c => c));
+                Assert.Equal(new[] { "G02000501:M1", "G02000501:M2", "G02001106:M1" }, Items());
                 Assert.Equal(Field(Gb2312, "工01", 10), frame.Take(10));
                 Assert.Equal(ItemSlot("50kg", "M1", "尿素", "袋"), Slot(frame, ItemNo("M1")));
                 Assert.Equal(ItemSlot("25kg", "M2", "硫酸铵", "kg"), Slot(frame, ItemNo("M2")));
@@ -123,6 +137,7 @@ namespace amswcs.Tests
                 Listen(10012);
                 frame = Frame(controller);
                 Assert.Equal(ItemSlot("50kg", "M1", "尿素N", "袋"), Slot(frame, ItemNo("M1")));
+                Assert.Equal("x", Item("M1", "G02001106").item_name);
             }
             finally
             {
@@ -132,13 +147,14 @@ namespace amswcs.Tests
             // The controller is gone: the workshop's items are dropped so the next pass sends them all.
             Sql("update T_JY_MATERIALSync set FSpecification = @p0 where FNumber = 'M2'", "20kg");
             Listen(10012);
-            Assert.Equal(new[] { "OTHER" }, Mongo.FindAll<ERPService.ERPItemTable>("ERPItemTable").Select(i => i.item_code));
+            Assert.Equal(new[] { "G02001106:M1" }, Items());
         }
 
         [Fact]
         public void SecondWorkshopAndEmployeesGoToTheControllersTheyConcern()
         {
             Material("N1", "复合肥", "40kg", "袋", "G02001106");
+            Mongo.Insert(new ERPService.ERPItemTable { item_no = 1, item_code = "N1", item_name = "x", item_spec = "x", item_uom = "x", s_dep = "G02000501" }, "ERPItemTable");
             Sql("insert into T_JY_EMPINFOSync (FID, FNumber, FName, FStaffNumber) values (1, 'E1', @p0, '0101'), (2, 'E2', @p1, '0102')", "张三", "李四");
             var first = Controller("127.0.0.40");
             var second = Controller("127.0.0.41");
@@ -151,12 +167,13 @@ namespace amswcs.Tests
                     int no = Mongo.FindOne<ERPService.ERPEmployeeTable>(Query.EQ("employee_id", staff), "ERPEmployeeTable").item_no;
                     Assert.Equal(Field(Gb2312, staff, 10), frame.Skip((no - 1) * 10).Take(10));
                 }
-                Assert.Equal(ItemSlot("40kg", "N1", "复合肥", "袋"), Slot(frame, 1));
+                Assert.Equal(ItemSlot("40kg", "N1", "复合肥", "袋"), Slot(frame, Item("N1", "G02001106").item_no));
                 Assert.Equal(frame.Take(1000), Frame(first).Take(1000));
 
                 Sql("update T_JY_MATERIALSync set FName = @p0 where FNumber = 'N1'", "复合肥2");
                 Listen(10013);
-                Assert.Equal(ItemSlot("40kg", "N1", "复合肥2", "袋"), Slot(Frame(second), 1));
+                Assert.Equal(ItemSlot("40kg", "N1", "复合肥2", "袋"), Slot(Frame(second), Item("N1", "G02001106").item_no));
+                Assert.Equal("x", Item("N1", "G02000501").item_name);
                 Assert.Null(Frame(first));
             }
             finally

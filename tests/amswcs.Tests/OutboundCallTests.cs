@@ -79,6 +79,19 @@ namespace amswcs.Tests
             Assert.Equal(0, write.errCode);
             Assert.Equal(new[] { 0, 5 }, read.result);
             Assert.Equal(new[] { 0 }, other.result);
+
+            // A controller that does not answer: each write is tried three more times, then its error is returned.
+            Plant.Peers.Modbus.Offline("127.0.0.42");
+            var offline = System.Threading.Tasks.Task.Run(() => new[]
+            {
+                OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel { host = "127.0.0.42", port = 502, addr = 10, data = 5 }),
+                OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti { host = "127.0.0.42", port = 502, addr = 10, data = new[] { 5 } })
+            });
+            Assert.True(offline.Wait(30000));
+            Plant.Peers.Modbus.Offline("127.0.0.42", false);
+            Assert.Equal(new[] { 1125, 1125 }, offline.Result.Select(r => r.errCode));
+            foreach (var path in new[] { "/api/modbus/register/writeoutput", "/api/modbus/register/writeoutputmulti" })
+                Assert.Equal(4, Plant.Peers.Received(path).Count(r => r.Body.Contains("127.0.0.42")));
         }
 
         [Fact]

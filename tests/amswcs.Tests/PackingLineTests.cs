@@ -44,9 +44,9 @@ namespace amswcs.Tests
         /// <summary>
         /// Settings keeps the mesOpen it first reads for the life of the application domain, so a
         /// pass with the MES in use ("0") runs in a second domain whose Settings.xml says so and
-        /// points at this domain's data folder.
+        /// points at this domain's data folder (and, when amsDown, at an AMS that is not there).
         /// </summary>
-        private static void RunWithMes(int code)
+        private static void RunWithMes(int code, bool amsDown = false)
         {
             string home = AppDomain.CurrentDomain.BaseDirectory, dir = Path.Combine(home, "mesOpen0");
             Directory.CreateDirectory(dir);
@@ -55,6 +55,8 @@ namespace amswcs.Tests
             var settings = XDocument.Load(Path.Combine(home, "Settings.xml"));
             settings.Root.Element("mesOpen").Value = "0";
             settings.Root.Element("MongoDBFolder").Value = Path.Combine(home, settings.Root.Element("MongoDBFolder").Value);
+            if (amsDown)
+                settings.Root.Element("HardwareAccess").Value = settings.Root.Element("HardwareAccess").Value.Replace("/ams/", "/ams-down/");
             settings.Save(Path.Combine(dir, "Settings.xml"));
             var domain = AppDomain.CreateDomain("mesOpen0", null, new AppDomainSetup { ApplicationBase = dir });
             try
@@ -135,6 +137,14 @@ namespace amswcs.Tests
                 Assert.Empty(AmsTasks());
                 Assert.Empty(All<MESHelper.MachineInfo>());
             }
+            else
+            {
+                // No answer from the AMS: one attempt in this pass, the next pass tries again.
+                Plant.Peers.Modbus.Set(ip, Port, 100, 1);
+                Assert.True(System.Threading.Tasks.Task.Run(() => RunWithMes(code, true)).Wait(60000));
+                Assert.Single(Plant.Peers.Received("/ams-down/HHAms/AddTask"));
+                Assert.Empty(All<ERPService.packageInfoModel>());
+            }
 
             Plant.Peers.Modbus.Set(ip, Port, 100, 1);
             if (shippedMesOpen)
@@ -145,10 +155,10 @@ namespace amswcs.Tests
             var task = Assert.Single(AmsTasks());
             Assert.Equal(new[] { type, machine, platform, "TR0001" }, new[] { (string)task["businessType"], (string)task["locationFrom"], (string)task["locationTo"], (string)task["batchNo"] });
             var row = Assert.Single(All<ERPService.packageInfoModel>());
-            Assert.Equal(new[] { machine, "TR0001", ware, shippedMesOpen ? "123.45" : "123", shippedMesOpen ? "L001" : "" },
+            Assert.Equal(new[] { machine, "TR0001", ware, "123.45", shippedMesOpen ? "L001" : "" },
                 new[] { row.machineNo, row.trayCode, row.wareCode, row.weight, row.batchNo });
             Assert.Equal(shippedMesOpen ? "L001" : "MESLOT", Assert.Single(All<MESHelper.MachineInfo>()).lotNo);
-            Assert.Equal(shippedMesOpen ? 0 : 1, Plant.Peers.Received("/mes/machineinfo").Count);
+            Assert.Equal(shippedMesOpen ? 0 : 2, Plant.Peers.Received("/mes/machineinfo").Count);
             Assert.Empty(Writes());
         }
 
@@ -203,6 +213,9 @@ namespace amswcs.Tests
             Plant.Peers.Modbus.Set("127.0.0.10", Port, 110, 25, 61600);
             Plant.Peers.Modbus.Set("127.0.0.11", Port, 101, 2);
             Plant.Peers.Modbus.Set("127.0.0.11", Port, 110, 25, 61600);
+            // A task from the line whose load the vehicle has already taken does not hold it.
+            MongoDBSingleton.Instance.Insert(new TN_I_TASK_MST { CN_S_TASK_NO = "PL-OLD", CN_S_START_BIT = "XX1", CN_S_END_BIT = "KB2" });
+            Bridedex.obroMex.Business.WorkFlowAction.TrackLog("PL-OLD", 1, 4, "", "", "", "", 0, 0, 0);
             Run(10008);
 
             var request = Assert.Single(Wms("GlmInSendTask"));
@@ -215,6 +228,13 @@ namespace amswcs.Tests
             Assert.Equal(new[] { "XX1", "1700000" }, new[] { link.Bit, link.timeCuo });
             Assert.Empty(Plant.Peers.Received("/mes/timecuo1"));
             Assert.Empty(Writes());
+
+            // The next pallet of the machine, not folded: its weight is kept in hundreds.
+            Plant.Peers.Mes.AddTimeStamp(new { timeStamp = 1700001, isFold = 1, packingMachineNumber_1 = "B1", bagNumber_1 = "BAG5", realWeight_1 = 12345, batchNumber = "LOT8", productModel = "PM8", materialCode = "M8", isNeedTray = 1 });
+            Plant.Peers.Modbus.Set("127.0.0.10", Port, 110, 25, 61601);
+            Run(10008);
+            stored = Assert.Single(All<MESHelper.TimeCuoInfoCom>());
+            Assert.Equal(new object[] { 1700001, "BAG5", 123 }, new object[] { stored.timeStamp, stored.bagNumber, stored.realWeight });
         }
 
         [Fact]

@@ -225,10 +225,10 @@ namespace amswcs.Tests
             Db.Insert(new MESHelper.TimeCuoInfoCom { timeStamp = 12345, barcode = "BC-E", materialCode = "M1", batchNumber = "L1", measurementUnit = "kg", totalWeight = 1200, BusinessDate = "20261214", employeeId = "E1" }, "TimeCuoInfoCom");
             Task("F", "电梯取货", "DTW1", "KB2");
             Db.Insert(new ProcessHelper.ElevatorTask { taskNo = "SF", wmsTaskNo = "WF", wmsSourceNo = "SWF" }, "ElevatorTask");
-            State(2, "F"); State(1, "A"); State(6, "D"); State(6, "E"); State(4, "B"); State(4, "C"); State(4, "C2"); State(5, "A"); State(2, "V0");
+            State(1, "A"); State(6, "D"); State(6, "E"); State(4, "B"); State(4, "C"); State(4, "C2"); State(5, "A"); State(2, "F"); State(2, "V0");
             Drain();
 
-            Assert.Equal(new[] { "SWF:2", "SA:1", "SD:6", "SE:6", "SB:4", "SC:4", "SC2:4" }, WmsStates());
+            Assert.Equal(new[] { "SA:1", "SD:6", "SE:6", "SB:4", "SC:4", "SC2:4", "SWF:2" }, WmsStates());
             Assert.Equal(new[] { "1", "5" }, AmsStatuses("A"));
             Assert.Equal(new[] { "2" }, AmsStatuses("WF"));
             Assert.Equal(new[] { "2" }, AmsStatuses("V0"));
@@ -236,9 +236,10 @@ namespace amswcs.Tests
             foreach (var row in new[] { "A:1:开始卸货", "B:1:取货完成", "D:1:卸货完成", "F:1:完成" })
                 Assert.Equal(row, Sql("select CN_S_TASK_NO || ':' || CN_N_AGV_NO || ':' || CN_S_STATUS from tn_am_task_mst where CN_S_TASK_NO = @p0", row.Substring(0, 1)));
             var agv = Db.FindAll<ApiHelper.AGV_STATE>("AGV_STATE").Single();
-            Assert.Equal(new[] { 1, 1 }, new[] { agv.agvState, agv.haveItem });
-            Assert.Equal(new[] { 1, 4464, 0, 5, 0, 1, 1 }, Reg("32", 200, 7));
-            Assert.Equal(new[] { 1, 1 }, Reg("31", 205, 2));
+            // Vehicle 1 ends with F's 2: its task is done (channel 205 back to 0), still loaded.
+            Assert.Equal(new[] { 0, 1 }, new[] { agv.agvState, agv.haveItem });
+            Assert.Equal(new[] { 1, 4464, 0, 5, 0, 0, 1 }, Reg("32", 200, 7));
+            Assert.Equal(new[] { 0, 1 }, Reg("31", 205, 2));
             // 4 包装取料: tray data to the re-weigh platform, 3 to the packing machine.
             Assert.Equal(TrayData, Reg("5", 210, 18));
             Assert.Equal(new[] { 1, 4464 }, Reg("5", 204, 2));
@@ -275,6 +276,10 @@ namespace amswcs.Tests
             Db.Insert(new ProcessHelper.ElevatorTask { taskNo = "ST9", wmsTaskNo = "W9", endBit02 = "DT1W", occupy = "DT1" }, "ElevatorTask");
             Task("T8", "电梯取货", "DTW1", "KB2");
             Db.Insert(new ProcessHelper.ElevatorTask { taskNo = "ST8", wmsTaskNo = "W8", endBit02 = "DT3W", occupy = "DT3" }, "ElevatorTask");
+            // 电梯取货 whose elevator point has no controller, and one whose elevator record is gone.
+            Task("T7", "电梯取货", "DTW1", "KB2");
+            Db.Insert(new ProcessHelper.ElevatorTask { taskNo = "ST7", wmsTaskNo = "W7", endBit02 = "DT9W", occupy = "DT9" }, "ElevatorTask");
+            Task("T6", "电梯取货", "DTW1", "KB2");
             foreach (var no in new[] { "T1", "T2", "T8", "T9" })
                 Plant.Peers.Agv.Add(no + "_1");
             // B1 and FC1 answer 2, B2 and FC2 stay 0; both elevators are ready but T4 holds elevator 1.
@@ -282,7 +287,7 @@ namespace amswcs.Tests
             Play("16", 100, 3); Play("17", 100, 3);
             Play("18", 100, 0, 0, 2, 0, 1);
             State(1012, "T1"); State(1012, "T2"); State(1013, "T1"); State(1013, "T2"); State(1112, "T1");
-            State(1113, "T1"); State(1112, "T2"); State(1213, "T1"); State(1113, "T2"); State(1312, "T3"); State(1312, "T9"); State(1312, "T8"); State(1012, "T0");
+            State(1113, "T1"); State(1112, "T2"); State(1213, "T1"); State(1113, "T2"); State(1312, "T3"); State(1312, "T9"); State(1312, "T8"); State(1312, "T7"); State(1312, "T6"); State(1012, "T0");
             Drain();
 
             Assert.Equal(new[] { "T1_1,10,1", "T1_1,10,3", "T1_1,10,2", "T9_1,1,41" }, GoTo());

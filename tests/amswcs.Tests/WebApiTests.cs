@@ -81,11 +81,11 @@ namespace amswcs.Tests
             Clear("NgTaskModel");
             SeedSecondWeighState();
             PostJ("NgTask", new { fcBit = 4, fcSetus = 1, bzBit = 3 });
-            Assert.Equal(2, Docs("SecondWeighState").Single()["ng"].ToInt32());
-            PostJ("NgTask", new { fcBit = 4, fcSetus = 1, bzBit = 5 });
+            Assert.Equal(1, Docs("SecondWeighState").Single()["ng"].ToInt32());
+            PostJ("NgTask", new { fcBit = 4, fcSetus = 2, bzBit = 5 });
             var stored = Docs("NgTaskModel").Single();
             Assert.Equal(5, stored["bzBit"].ToInt32());
-            Assert.Equal(1, Docs("SecondWeighState").Single()["ng"].ToInt32());
+            Assert.Equal(2, Docs("SecondWeighState").Single()["ng"].ToInt32());
         }
 
         [Fact]
@@ -98,7 +98,8 @@ namespace amswcs.Tests
             Assert.Equal("3", (string)known["overlappingLayers"]);
             var unknown = PostJ("MESTest", new { machineNo = "M2" });
             Assert.True(unknown.Properties().All(p => p.Value.Type == JTokenType.Null));
-            Assert.Equal(new[] { "M1", "T1" }, Docs("MESReSult").Select(d => d["machineNo"].AsString).ToArray());
+            PostJ("MESTest", new { machineNo = "M2" });
+            Assert.Equal(new[] { "M1", "M2" }, Docs("MESReSult").Select(d => d["machineNo"].AsString).ToArray());
         }
 
         [Fact]
@@ -151,12 +152,15 @@ namespace amswcs.Tests
         }
 
         [Fact]
-        public void EmptyShelfIsUnboundAtTheWmsAndForgottenOnSuccess()
+        public void EmptyShelfReportedMoreThanTenTimesIsUnboundAtTheWmsAndForgottenOnSuccess()
         {
             Clear("CameraTable");
             Assert.False((bool)PostJ("CameraInfo", new { site = "CAM1", state = 0 })["success"]);
             Assert.Equal(1, Docs("CameraTable").Single()["time"].ToInt32());
             Plant.Peers.Wms.SetSlot("K1", "CAM1", "满", 1);
+            for (int i = 2; i <= 10; i++)
+                Assert.False((bool)PostJ("CameraInfo", new { site = "CAM1", state = 0 })["success"]);
+            Assert.Equal("满", Plant.Peers.Wms.GetSlot("CAM1").UseState);
             Assert.True((bool)PostJ("CameraInfo", new { site = "CAM1", state = 0 })["success"]);
             Assert.Equal("CAM1", Plant.Peers.Received("/wms/UnbindLocation").Last().Query["locationCode"]);
             Assert.Equal("空", Plant.Peers.Wms.GetSlot("CAM1").UseState);
@@ -173,8 +177,8 @@ namespace amswcs.Tests
             Post("AGVDeviceReceiveSet", new { forkliftNo = "2", xPos = "70000", yPos = "5", Degree = "90", battery = "80" });
             Assert.Equal(new[] { 1, 4464, 0, 5, 90 }, registers());
             unset();
-            Post("AGVDeviceReceiveSet", new { forkliftNo = "2", xPos = "70000", yPos = "5", Degree = "90", battery = "50" });
-            Assert.Equal("80", Docs("AGV_STATE").Single()["battery"].AsString);
+            Post("AGVDeviceReceiveSet", new { forkliftNo = "2", xPos = "70000", yPos = "5", Degree = "90", battery = "80", detail = "d" });
+            Assert.Equal("", Docs("AGV_STATE").Single()["detail"].AsString);
             Assert.Equal(new[] { -1, -1, -1, -1, -1 }, registers());
             Post("AGVDeviceReceiveSet", new { forkliftNo = "2", xPos = "70000", yPos = "5", Degree = "180", battery = "50" });
             Assert.Equal("50", Docs("AGV_STATE").Single()["battery"].AsString);

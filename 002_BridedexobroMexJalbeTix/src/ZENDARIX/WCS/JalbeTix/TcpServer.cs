@@ -43,10 +43,12 @@ namespace ZENDARIX.WCS.JalbeTix
             }
             catch (SocketException se)
             {
+                clientSocket.Close();
                 Console.WriteLine($"Error: {se.Message}");
             }
             catch (Exception ep)
             {
+                clientSocket.Close();
                 Console.WriteLine($"Error: {ep.Message}");
             }
         }
@@ -54,7 +56,7 @@ namespace ZENDARIX.WCS.JalbeTix
 
         /// <summary>
         /// Returns true only when the bytes were handed to Socket.Send; a failed send or a closed
-        /// socket removes the IP from clients without closing it.
+        /// socket is closed and removed from clients.
         /// </summary>
         public static bool SendTcpMsg(string ip, int port, string msg)
         {
@@ -85,12 +87,14 @@ namespace ZENDARIX.WCS.JalbeTix
                         {
                             Bridedex.obroMex.Common.CMMLog.Info($"【SendTcpMsg】 66666666");
                             Console.WriteLine(se.Message);
+                            client.Close();
                             clients.Remove(ip);
                         }
 
                     }
                     else
                     {
+                        client.Close();
                         clients.Remove(ip);
                     }
 
@@ -100,9 +104,8 @@ namespace ZENDARIX.WCS.JalbeTix
                     Bridedex.obroMex.Common.CMMLog.Info($"【SendTcpMsg】 777777777777");
                     Console.WriteLine("未找到设备的链接：" + ip);
                     ReConnect(ip, port);
-                    // The result of the retried send is not passed back, so this path returns
-                    // false even when the retry succeeds.
-                    if (clients.Keys.Contains(ip)) SendTcpMsg(ip, port, msg);
+                    // The retried send's result is passed back.
+                    if (clients.Keys.Contains(ip)) return SendTcpMsg(ip, port, msg);
                 }
             }
             catch (Exception e)

@@ -22,7 +22,7 @@ namespace Bridedex.obroMex.CalsaLor
     public class WCSServer : AppServer<WCSSession, BinaryRequestInfo>
     {
         public WCSServer()
-            : base(new YourReceiveFilter())
+            : base(new MsgPackReceiveFilterFactory())
         {
             // These run in order before any session exists. SessionInstance.Initialize must come
             // before the first frame arrives, because HandleUnknownRequest calls
@@ -80,7 +80,7 @@ namespace Bridedex.obroMex.CalsaLor
         /// own filter, and the partial-frame state a terminator filter buffers between reads stays
         /// separate.
         /// </summary>
-        public class YourReceiveFilter : IReceiveFilterFactory<BinaryRequestInfo>
+        public class MsgPackReceiveFilterFactory : IReceiveFilterFactory<BinaryRequestInfo>
         {
             public IReceiveFilter<BinaryRequestInfo> CreateFilter(IAppServer appServer, IAppSession appSession, IPEndPoint remoteEndPoint)
             {
@@ -111,8 +111,7 @@ namespace Bridedex.obroMex.CalsaLor
             /// </summary>
             protected override BinaryRequestInfo ProcessMatchedRequest(byte[] data, int offset, int length)
             {
-                var data1= new BinaryRequestInfo("", data.Skip(offset).Take(length).ToList().ToArray());
-                return data1;
+                return new BinaryRequestInfo("", data.Skip(offset).Take(length).ToArray());
             }
         }
     }

@@ -84,7 +84,7 @@ namespace amswcs.Tests
         public void CommandsGoToConnectedDevicesAndTheEchoIsRecorded()
         {
             SessionInstance.Instance.Initialize();
-            var server = new AppServer<WCSSession, BinaryRequestInfo>(new WCSServer.YourReceiveFilter());
+            var server = new AppServer<WCSSession, BinaryRequestInfo>(new WCSServer.MsgPackReceiveFilterFactory());
             server.Setup(8811);
             server.Start();
             try

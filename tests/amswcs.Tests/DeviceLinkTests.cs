@@ -75,7 +75,7 @@ namespace amswcs.Tests
         public void SessionsAreKeptOnePerAddressUntilClosed()
         {
             SessionInstance.Instance.Initialize();
-            var server = new AppServer<WCSSession, BinaryRequestInfo>(new WCSServer.YourReceiveFilter());
+            var server = new AppServer<WCSSession, BinaryRequestInfo>(new WCSServer.MsgPackReceiveFilterFactory());
             server.Setup(8810);
             server.Start();
             try

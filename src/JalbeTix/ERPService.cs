@@ -577,7 +577,7 @@ namespace Bridedex.obroMex.JalbeTix
             int n = startIndex - 1 + content.Length;
             for (int i = startIndex; i <= n; i++)
             {
-                num[i] = Test.ConvertToAscii(char.Parse(content.Substring(j, 1)));
+                num[i] = AsciiHelper.ConvertToAscii(char.Parse(content.Substring(j, 1)));
                 j += 1;
             }
 

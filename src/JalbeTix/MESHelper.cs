@@ -31,7 +31,7 @@ namespace Bridedex.obroMex.JalbeTix
         internal static MachineInfoCache GetPackingMachineInfo(string location)
         {
             MachineInfoCache pkInfoCache = new MachineInfoCache();
-            e<string> eCache = new e<string>(location);
+            MesRequest<string> eCache = new MesRequest<string>(location);
 
             CMMLog.Info("向MES发送数据" + JsonConvert.SerializeObject(eCache)+",接口地址为："+mesurl);
             string receviedMsg = helper.WebPost(mesurl, JsonConvert.SerializeObject(eCache), "", "", "application/json");
@@ -102,14 +102,14 @@ namespace Bridedex.obroMex.JalbeTix
         internal static TimeChuoInfo TimeCuo(string timeStamp, string deviceType, ref string deviceNo)
         {
             TimeChuoInfo info = new TimeChuoInfo();
-            e<string> e = new e<string>(timeStamp);
+            MesRequest<string> request = new MesRequest<string>(timeStamp);
 
             // Device type "29" is served by the second endpoint; every other type uses the first.
             string url = deviceType == "29" ? timeur2 : timeurl;
 
-            CMMLog.Info("TimeCuo-01:SendMsg:" + JsonConvert.SerializeObject(e)+",url:"+ url);
+            CMMLog.Info("TimeCuo-01:SendMsg:" + JsonConvert.SerializeObject(request)+",url:"+ url);
             // The timestamp is appended to the URL without escaping, so it must already be
-            // URL-safe. The serialized e object is only logged and is never sent.
+            // URL-safe. The serialized request is only logged and is never sent.
             string receviedMsg = helper.WebGet(url + "?timeStamp=" + timeStamp);
 
             CMMLog.Info("TimeCuo-02:ReqMsg:" + JsonConvert.SerializeObject(receviedMsg)+",url:" + url);

@@ -1,19 +1,11 @@
 namespace Bridedex.obroMex.JalbeTix
 {
-    public static class Test
-    {
-        public static int ConvertToAscii(char c)
-        {
-            return c;
-        }
-    }
-
     /// <summary>
     /// A MES request body holding one value.
     /// </summary>
-    public class e<T>
+    public class MesRequest<T>
     {
-        public e(T data)
+        public MesRequest(T data)
         {
             this.data = data;
         }

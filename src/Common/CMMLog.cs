@@ -38,7 +38,7 @@ namespace Bridedex.obroMex.Common
     }
 
     /// <summary>
-    /// A logger object for a component; its lines go through CMMLog.
+    /// A logger object a component may hold; it has no members, the program logs through CMMLog.
     /// </summary>
     public class Logger
     {

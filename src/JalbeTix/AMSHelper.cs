@@ -3,7 +3,6 @@ using Bridedex.obroMex.Common;
 using Bridedex.obroMex.DeviceDriver;
 using Bridedex.obroMex.CalsaLor;
 using Bridedex.obroMex.Model;
-using Bridedex.obroMex.Model.BusinessModels;
 using Bridedex.obroMex.MData;
 using MongoDB.Bson;
 using MongoDB.Driver;

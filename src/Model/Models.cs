@@ -96,10 +96,3 @@ namespace Bridedex.obroMex.Model.AMS
         public string agvBattery { get; set; }
     }
 }
-
-namespace Bridedex.obroMex.Model.BusinessModels
-{
-    internal static class NamespaceAnchor
-    {
-    }
-}

@@ -390,9 +390,9 @@ namespace Bridedex.obroMex.JalbeTix
                                 data = data
                             });
 
-                            int itemIndffoAddrResult = baseRes != null ? baseRes.errCode : 1;
+                            int itemWriteResult = baseRes != null ? baseRes.errCode : 1;
 
-                            CMMLog.Debug($"WriteItemInfo:发送物料信息。序号：{a.item_no},写入结果：{itemIndffoAddrResult}。ip:{plcInfo.ip},port:{plcInfo.port},写入起始地址:{addr},写入数据:{Newtonsoft.Json.JsonConvert.SerializeObject(data)}");
+                            CMMLog.Debug($"WriteItemInfo:发送物料信息。序号：{a.item_no},写入结果：{itemWriteResult}。ip:{plcInfo.ip},port:{plcInfo.port},写入起始地址:{addr},写入数据:{Newtonsoft.Json.JsonConvert.SerializeObject(data)}");
 
                         });
                     }
@@ -478,9 +478,9 @@ namespace Bridedex.obroMex.JalbeTix
                                     data = data
                                 });
 
-                                int empIndffoAddrResult = baseRes != null ? baseRes.errCode : 1;
+                                int empWriteResult = baseRes != null ? baseRes.errCode : 1;
 
-                                CMMLog.Debug($"WriteEmpInfo:发送员工信息。序号：{a.item_no},写入结果：{empIndffoAddrResult}。ip:{plcInfo.ip},port:{plcInfo.port},写入起始地址:{addr},写入数据:{Newtonsoft.Json.JsonConvert.SerializeObject(data)}");
+                                CMMLog.Debug($"WriteEmpInfo:发送员工信息。序号：{a.item_no},写入结果：{empWriteResult}。ip:{plcInfo.ip},port:{plcInfo.port},写入起始地址:{addr},写入数据:{Newtonsoft.Json.JsonConvert.SerializeObject(data)}");
                             }
 
                         });
@@ -840,9 +840,9 @@ namespace Bridedex.obroMex.JalbeTix
                 foreach (var item in lists)
                 {
                     // The lookup by code is limited to this dep.
-                    ERPItemTable itema = MongoDBSingleton.Instance.FindOne<ERPItemTable>(Query.And(Query.EQ("item_code", item.FNumber), Query.EQ("s_dep", "G02000501")), "ERPItemTable");
+                    ERPItemTable existing = MongoDBSingleton.Instance.FindOne<ERPItemTable>(Query.And(Query.EQ("item_code", item.FNumber), Query.EQ("s_dep", "G02000501")), "ERPItemTable");
 
-                    if (itema == null)
+                    if (existing == null)
                     {
                         CMMLog.Info("中间表【ERPItemTable】未查询到数据，物料编码：" + item.FNumber);
       
@@ -878,7 +878,7 @@ namespace Bridedex.obroMex.JalbeTix
                     else
                     {
                         // Only name, spec or unit changes trigger an update and a push.
-                        if (itema.item_name != item.FName || itema.item_spec != item.FSpecification || itema.item_uom != item.FStoreUnit)
+                        if (existing.item_name != item.FName || existing.item_spec != item.FSpecification || existing.item_uom != item.FStoreUnit)
                         {
 
                             IMongoQuery query = Query.And(Query.EQ("item_code", item.FNumber), Query.EQ("s_dep", "G02000501"));
@@ -1010,9 +1010,9 @@ namespace Bridedex.obroMex.JalbeTix
                 foreach (var item in lists)
                 {
                     // As in the first sync, this lookup is limited to this dep.
-                    ERPItemTable itema = MongoDBSingleton.Instance.FindOne<ERPItemTable>(Query.And(Query.EQ("item_code", item.FNumber), Query.EQ("s_dep", "G02001106")), "ERPItemTable");
+                    ERPItemTable existing = MongoDBSingleton.Instance.FindOne<ERPItemTable>(Query.And(Query.EQ("item_code", item.FNumber), Query.EQ("s_dep", "G02001106")), "ERPItemTable");
 
-                    if (itema == null)
+                    if (existing == null)
                     {
                         CMMLog.Info("中间表【ERPItemTable】未查询到数据，物料编码：" + item.FNumber);
 
@@ -1044,7 +1044,7 @@ namespace Bridedex.obroMex.JalbeTix
                     }
                     else
                     {
-                        if (itema.item_name != item.FName || itema.item_spec != item.FSpecification || itema.item_uom != item.FStoreUnit)
+                        if (existing.item_name != item.FName || existing.item_spec != item.FSpecification || existing.item_uom != item.FStoreUnit)
                         {
 
                             IMongoQuery query = Query.And(Query.EQ("item_code", item.FNumber), Query.EQ("s_dep", "G02001106"));
@@ -1077,20 +1077,20 @@ namespace Bridedex.obroMex.JalbeTix
 
                 foreach (var item in empinfos)
                 {
-                    ERPEmployeeTable itema = MongoDBSingleton.Instance.FindOne<ERPEmployeeTable>(Query.EQ("item_code", item.FNumber), "ERPEmployeeTable");
+                    ERPEmployeeTable existing = MongoDBSingleton.Instance.FindOne<ERPEmployeeTable>(Query.EQ("item_code", item.FNumber), "ERPEmployeeTable");
 
-                    if (itema == null)
+                    if (existing == null)
                     {
 
                         CMMLog.Info("中间表【ERPEmployeeTable】未查询到数据，物料编码：" + item.FNumber);
 
                         int no = 1;
 
-                        List<ERPEmployeeTable> querData = MongoDBSingleton.Instance.FindAll<ERPEmployeeTable>("ERPEmployeeTable");
+                        List<ERPEmployeeTable> queryData = MongoDBSingleton.Instance.FindAll<ERPEmployeeTable>("ERPEmployeeTable");
 
-                        if (querData.Count > 0)
+                        if (queryData.Count > 0)
                         {
-                            ERPEmployeeTable table = querData.OrderByDescending(it => it.item_no).First();
+                            ERPEmployeeTable table = queryData.OrderByDescending(it => it.item_no).First();
 
                             if (table != null)
                                 no = table.item_no + 1;
@@ -1114,7 +1114,7 @@ namespace Bridedex.obroMex.JalbeTix
 
                         // Only an id change triggers an update. A name change alone is not
                         // written.
-                        if (itema.employee_id != item.FStaffNumber)
+                        if (existing.employee_id != item.FStaffNumber)
                         {
 
                             IMongoQuery query = Query.EQ("item_code", item.FNumber);
@@ -1152,14 +1152,14 @@ namespace Bridedex.obroMex.JalbeTix
             }
         }
         // TN1 :true G02000501,com false G02001106
-        internal static bool WriteEmpAndItemInfoTwo(string dep, bool result)
+        internal static bool WriteEmpAndItemInfoTwo(string dep, bool toTN1)
         {
             TcpClient client = null;
             try
             {
                 // The flag picks which controller receives the frame, following the pairing in the
                 // comment above.
-                client = result ? new TcpClient(Settings.InfoIpTN1, Settings.InfoPort) : new TcpClient(Settings.InfoIpCom, Settings.InfoPort);
+                client = toTN1 ? new TcpClient(Settings.InfoIpTN1, Settings.InfoPort) : new TcpClient(Settings.InfoIpCom, Settings.InfoPort);
                 CMMLog.Info("WriteEmpAndItemInfoTwo 已连接到服务器");
 
                 // 获取流对象以进行读写
@@ -1223,7 +1223,7 @@ namespace Bridedex.obroMex.JalbeTix
                 stream.Write(data, 0, data.Length);
 
                 string ip = "";
-                if (result)
+                if (toTN1)
                 {
                     ip = Settings.InfoIpTN1;
                 }
@@ -1250,22 +1250,22 @@ namespace Bridedex.obroMex.JalbeTix
 
 
         /// <summary>
-        /// The result flag picks the encoding: 1 is GB2312, 2 is UTF-16 big-endian, 3 is UTF-16
-        /// little-endian. The output is always exactly bit bytes, zero-padded or cut, and a cut can
+        /// The encodingType flag picks the encoding: 1 is GB2312, 2 is UTF-16 big-endian, 3 is UTF-16
+        /// little-endian. The output is always exactly length bytes, zero-padded or cut, and a cut can
         /// split a multi-byte character. A null value throws.
         /// </summary>
-        internal static byte[] getBuff(string value, int bit, int result)
+        internal static byte[] getBuff(string value, int length, int encodingType)
         {
             byte[] valueBytes = Encoding.GetEncoding("GB2312").GetBytes(value);
             // 16进制
-            if (result == 2)
+            if (encodingType == 2)
                 valueBytes = Encoding.BigEndianUnicode.GetBytes(value);
 
-            if (result == 3)
+            if (encodingType == 3)
                 valueBytes = Encoding.Unicode.GetBytes(value);
 
-            byte[] newBytes = new byte[bit];
-            Array.Copy(valueBytes, 0, newBytes, 0, Math.Min(valueBytes.Length, bit));
+            byte[] newBytes = new byte[length];
+            Array.Copy(valueBytes, 0, newBytes, 0, Math.Min(valueBytes.Length, length));
 
             return newBytes;
         }
@@ -1321,14 +1321,14 @@ namespace Bridedex.obroMex.JalbeTix
             }
         }
 
-        public static void updatePackageInfo(string machince, string trayCode, int[] result)
+        public static void updatePackageInfo(string machineNo, string trayCode, int[] result)
         {
             if (packageCont == "1")
             {
                 try
                 {
                     // Only records not yet reweighed are candidates.
-                    List<packageInfoModel> lists = MongoDBSingleton.Instance.Find<packageInfoModel>(Query.And(Query.EQ("machineNo", machince), Query.EQ("trayCode", trayCode), Query.EQ("weight2", "")), "packageInfoModel");
+                    List<packageInfoModel> lists = MongoDBSingleton.Instance.Find<packageInfoModel>(Query.And(Query.EQ("machineNo", machineNo), Query.EQ("trayCode", trayCode), Query.EQ("weight2", "")), "packageInfoModel");
 
                     if (lists.Count > 0)
                     {
@@ -1350,7 +1350,7 @@ namespace Bridedex.obroMex.JalbeTix
 
                             // Matching on time and on weight2 == "" means only that one record is
                             // updated, and each record gets its reweigh once.
-                            MongoDBSingleton.Instance.Update<packageInfoModel>(Query.And(Query.EQ("machineNo", machince), Query.EQ("time", model.time), Query.EQ("trayCode", model.trayCode), Query.EQ("weight2", "")),
+                            MongoDBSingleton.Instance.Update<packageInfoModel>(Query.And(Query.EQ("machineNo", machineNo), Query.EQ("time", model.time), Query.EQ("trayCode", model.trayCode), Query.EQ("weight2", "")),
                                     Update.Set("weight2", fuchengWeight).Set("weightDifference", weightDifference));
                         }
                         else
@@ -1360,7 +1360,7 @@ namespace Bridedex.obroMex.JalbeTix
                     }
                     else
                     {
-                        CMMLog.Debug("updatePackageInfo:packageInfoModel未找到数据，machineNo:"+ machince + ",trayCode:"+ trayCode);
+                        CMMLog.Debug("updatePackageInfo:packageInfoModel未找到数据，machineNo:"+ machineNo + ",trayCode:"+ trayCode);
                     }
                 }
                 catch (Exception ex)

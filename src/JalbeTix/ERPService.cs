@@ -335,7 +335,7 @@ namespace Bridedex.obroMex.JalbeTix
                         startItemNum+2,
                         startItemNum+3,
                         startItemNum+4,
-                        })), "ERPItemTable").ToList();
+                        })), "ERPItemTable");
 
                     int count = dataInfos != null ? dataInfos.Count : 0;
                     CMMLog.Debug($"WriteItemInfo:查询出ERP物料表数据数量为：{count}!备注：只有数量为5才会写入数据");
@@ -446,7 +446,7 @@ namespace Bridedex.obroMex.JalbeTix
                         startItemNum+7,
                         startItemNum+8,
                         startItemNum+9,
-                        })), "ERPEmployeeTable").ToList();
+                        })), "ERPEmployeeTable");
 
                     int count = dataInfos != null ? dataInfos.Count : 0;
                     CMMLog.Debug($"WriteEmpInfo:查询出ERP员工表数据数量为：{count}!备注：只有数量为10才会写入数据");
@@ -508,7 +508,7 @@ namespace Bridedex.obroMex.JalbeTix
             if (empInfo.Length % 2 != 0)
             {
                 content = "0" + empInfo;
-                fStr = empInfo.Substring(0, 1)!=null ? empInfo.Substring(0, 1): "";
+                fStr = empInfo.Substring(0, 1);
             }
 
             // n is the last register filled. With an empty string, n = startIndex-1, so the whole
@@ -545,7 +545,7 @@ namespace Bridedex.obroMex.JalbeTix
             if (itemInfo.Length % 2 != 0)
             {
                 content = "0" + itemInfo;
-                fStr = itemInfo.Substring(0, 1) != null ? itemInfo.Substring(0, 1) : "";
+                fStr = itemInfo.Substring(0, 1);
             }
 
             int n = startIndex - 1 + content.Length / 2;
@@ -592,7 +592,6 @@ namespace Bridedex.obroMex.JalbeTix
         //员工编码
         public static string GetEmployeeId(int readAddr, string ip, int port)
         {
-            string result = "";
             OITcpHelper.RegisterReadOutPutResult retResult = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
             {
                 addr = readAddr,
@@ -603,9 +602,7 @@ namespace Bridedex.obroMex.JalbeTix
 
             // The two registers are joined as binary text and parsed in base 2, so result[0]
             // supplies the high-order digits of the id.
-            result = Convert.ToInt32(PLCControl.Completion(retResult.result[0]) + PLCControl.Completion(retResult.result[1]), 2).ToString();
-
-            return result;
+            return Convert.ToInt32(PLCControl.Completion(retResult.result[0]) + PLCControl.Completion(retResult.result[1]), 2).ToString();
         }
 
 
@@ -949,7 +946,7 @@ namespace Bridedex.obroMex.JalbeTix
                             // There are 66 slots, indexed by PlcCode-1. A PlcCode outside 1..66 or
                             // a non-numeric one throws, is caught, and nothing is written. Slots
                             // missing from the reply stay 0, and any state other than "满" is 0.
-                            int[] array = new int[60 + 6];
+                            int[] array = new int[66];
                             resLoc.Data.ForEach(a =>
                             {
                                 int b = a.UseState == "满" ? 1 : 0;

@@ -19,7 +19,7 @@ namespace Bridedex.obroMex.JalbeTix
         {
         static string mesurl = Settings.MESUrl;
         static string timeurl = Settings.TimeCuo;
-        static string timeur2 = Settings.TimeCuo1;
+        static string timeurl2 = Settings.TimeCuo1;
 
         static WebApiHelper helper = new WebApiHelper();
 
@@ -34,11 +34,11 @@ namespace Bridedex.obroMex.JalbeTix
             e<string> eCache = new e<string>(location);
 
             CMMLog.Info("向MES发送数据" + JsonConvert.SerializeObject(eCache)+",接口地址为："+mesurl);
-            string receviedMsg = helper.WebPost(mesurl, JsonConvert.SerializeObject(eCache), "", "", "application/json");
-            if (!string.IsNullOrEmpty(receviedMsg))
+            string receivedMsg = helper.WebPost(mesurl, JsonConvert.SerializeObject(eCache), "", "", "application/json");
+            if (!string.IsNullOrEmpty(receivedMsg))
             {
-                CMMLog.Info(string.Format("MES获取到数据:{0}", JsonConvert.DeserializeObject(receviedMsg)));
-                MachineInfoCache pkInfo = JsonConvert.DeserializeObject<MachineInfoCache>(receviedMsg);
+                CMMLog.Info(string.Format("MES获取到数据:{0}", JsonConvert.DeserializeObject(receivedMsg)));
+                MachineInfoCache pkInfo = JsonConvert.DeserializeObject<MachineInfoCache>(receivedMsg);
                 if (pkInfo != null)
                 {
                     // A reply for a different machine is only logged; the caller still gets the
@@ -85,7 +85,7 @@ namespace Bridedex.obroMex.JalbeTix
             }
             else
             {
-                CMMLog.Info("MES接口：返回数据为空值！接受的数据为："+receviedMsg);
+                CMMLog.Info("MES接口：返回数据为空值！接受的数据为："+receivedMsg);
             }
             // An empty reply, a null parse or a machine mismatch all return a non-null object with
             // null fields; callers must check machineNo rather than null.
@@ -105,21 +105,21 @@ namespace Bridedex.obroMex.JalbeTix
             e<string> e = new e<string>(timeStamp);
 
             // Device type "29" is served by the second endpoint; every other type uses the first.
-            string url = deviceType == "29" ? timeur2 : timeurl;
+            string url = deviceType == "29" ? timeurl2 : timeurl;
 
             CMMLog.Info("TimeCuo-01:SendMsg:" + JsonConvert.SerializeObject(e)+",url:"+ url);
             // The timestamp is appended to the URL without escaping, so it must already be
             // URL-safe. The serialized e object is only logged and is never sent.
-            string receviedMsg = helper.WebGet(url + "?timeStamp=" + timeStamp);
+            string receivedMsg = helper.WebGet(url + "?timeStamp=" + timeStamp);
 
-            CMMLog.Info("TimeCuo-02:ReqMsg:" + JsonConvert.SerializeObject(receviedMsg)+",url:" + url);
+            CMMLog.Info("TimeCuo-02:ReqMsg:" + JsonConvert.SerializeObject(receivedMsg)+",url:" + url);
 
             try
             {
-                if (!string.IsNullOrEmpty(receviedMsg))
+                if (!string.IsNullOrEmpty(receivedMsg))
                 {
                     CMMLog.Info("time 02");
-                    TimeChuoInfo timeInfo = JsonConvert.DeserializeObject<TimeChuoInfo>(receviedMsg);
+                    TimeChuoInfo timeInfo = JsonConvert.DeserializeObject<TimeChuoInfo>(receivedMsg);
                     if (timeInfo != null)
                     {
                         CMMLog.Info("time 03");
@@ -539,11 +539,11 @@ namespace Bridedex.obroMex.JalbeTix
             // The text is encoded as GB2312 and then converted to UTF-8 bytes and decoded, so the
             // result matches the input except where GB2312 cannot represent a character. A null
             // text throws.
-            Encoding defaltutf8 = Encoding.GetEncoding("gb2312");
+            Encoding gb2312 = Encoding.GetEncoding("gb2312");
             // Convert the string into a byte[].
-            byte[] utf8Bytes = defaltutf8.GetBytes(text);
+            byte[] utf8Bytes = gb2312.GetBytes(text);
             // Perform the conversion from one encoding to the other.
-            utf8Bytes = Encoding.Convert(defaltutf8, utf8, utf8Bytes);
+            utf8Bytes = Encoding.Convert(gb2312, utf8, utf8Bytes);
             return utf8.GetString(utf8Bytes);
         }
 

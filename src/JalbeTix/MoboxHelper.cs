@@ -30,9 +30,8 @@ namespace Bridedex.obroMex.JalbeTix
 
         public bool AddNewData(string data)
         {
-            bool result = false;
-            var ret = new SqlHelper<WorkOrder>().ExecuteSql($"insert into dbo.TN_0004(S_ID,SQL_PLineNo) Values('{Guid.NewGuid()}','33333')", true);
-            return result;
+            new SqlHelper<WorkOrder>().ExecuteSql($"insert into dbo.TN_0004(S_ID,SQL_PLineNo) Values('{Guid.NewGuid()}','33333')", true);
+            return false;
         }
 
         /// <summary>
@@ -115,9 +114,8 @@ namespace Bridedex.obroMex.JalbeTix
 
         public bool DelData(string orderno)
         {
-            bool result = false;
             new SqlHelper<WorkOrder>().ExecuteSql("delete dbo.TN_0004 where SQL_PLineNo='2222222'", true);
-            return result;
+            return false;
         }
 
         /// <summary>

@@ -127,9 +127,9 @@ namespace Bridedex.obroMex.JalbeTix
                         // Only the two special ItemCode values reach this line. A trayCode that is
                         // not an integer throws here, before the try block, so the exception goes
                         // to the caller instead of being logged as a failed request.
-                        int parstTrayCode = int.Parse(trayCode);
-                        MESHelper.TimeCuoInfoCom timeCuoInfoCom = MongoDBSingleton.Instance.FindOne<MESHelper.TimeCuoInfoCom>(Query.EQ("timeStamp", parstTrayCode), "TimeCuoInfoCom");
-                        CMMLog.Info($"WMSIn-{startBit}:{ItemCode}：查询条件：timeStamp={parstTrayCode},读出 TimeCuoInfoCom 表数据为：{JsonConvert.SerializeObject(timeCuoInfoCom)}");
+                        int parsedTrayCode = int.Parse(trayCode);
+                        MESHelper.TimeCuoInfoCom timeCuoInfoCom = MongoDBSingleton.Instance.FindOne<MESHelper.TimeCuoInfoCom>(Query.EQ("timeStamp", parsedTrayCode), "TimeCuoInfoCom");
+                        CMMLog.Info($"WMSIn-{startBit}:{ItemCode}：查询条件：timeStamp={parsedTrayCode},读出 TimeCuoInfoCom 表数据为：{JsonConvert.SerializeObject(timeCuoInfoCom)}");
                         // For "time" with no matching record, nothing is added, and the request is
                         // still sent with an empty data list.
                         if (ItemCode == "time" && timeCuoInfoCom != null)

@@ -206,7 +206,6 @@ namespace Bridedex.obroMex.JalbeTix
                 }
                 string param = JsonConvert.SerializeObject(model);
 
-                string msgParam = "物料名=" + ItemCode + ";数量";
                 string feedback = "";
                 // param is already a JSON string, so serializing it again logs it as a quoted,
                 // escaped string.
@@ -276,7 +275,6 @@ namespace Bridedex.obroMex.JalbeTix
                 };
 
                 string param = JsonConvert.SerializeObject(model);
-                string msgParam = "物料名=" + ItemCode + ";";
                 string feedback = "";
 
                 string url = equipmentsHAO.WebUrl + "GlmOutSendAmsTask";
@@ -340,7 +338,6 @@ namespace Bridedex.obroMex.JalbeTix
                 };
 
                 string param = JsonConvert.SerializeObject(model);
-                string msgParam = "物料名=" + ItemCode + ";";
                 string feedback = "";
 
                 string url = equipmentsHAO.WebUrl + "TrayOutCallTask";
@@ -351,7 +348,7 @@ namespace Bridedex.obroMex.JalbeTix
                     if (!string.IsNullOrEmpty(feedback))
                     {
                         WMSResponseModel responseModel = JsonConvert.DeserializeObject<WMSResponseModel>(feedback);
-                        CMMLog.Info(string.Format($"{responseModel.Success}"));
+                        CMMLog.Info($"{responseModel.Success}");
                         if (responseModel.Success)
                         {
                             // Assumes a successful reply carries at least one task. A null or
@@ -384,7 +381,7 @@ namespace Bridedex.obroMex.JalbeTix
             }
             else
             {
-                msg = string.Format("调用wms失败，ams工作中心没有设置！");
+                msg = "调用wms失败，ams工作中心没有设置！";
             }
             CMMLog.Info(msg);
             Console.WriteLine(msg);
@@ -493,7 +490,7 @@ namespace Bridedex.obroMex.JalbeTix
                         // This reply type has no Code field, so the failure message carries only
                         // Msg.
                         WMSResponseModel1 responseModel = JsonConvert.DeserializeObject<WMSResponseModel1>(feedback);
-                        CMMLog.Info(string.Format($"{responseModel.Success}"));
+                        CMMLog.Info($"{responseModel.Success}");
                         if (responseModel.Success)
                         {
                             msg = "【调用wms解绑空托缓存位】成功！返回结果=" + responseModel.Success + "" + ";调用WebUrl=" + url + ";输入参数=" + param;
@@ -521,7 +518,7 @@ namespace Bridedex.obroMex.JalbeTix
             }
             else
             {
-                msg = string.Format("调用wms失败，ams工作中心没有设置！");
+                msg = "调用wms失败，ams工作中心没有设置！";
             }
             CMMLog.Info(msg);
             return res;

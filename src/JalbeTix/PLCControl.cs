@@ -949,10 +949,10 @@ namespace Bridedex.obroMex.JalbeTix
             var mst = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("CN_S_TASK_NO", cN_S_TASK_NO), "TN_I_TASK_MST");
             IMongoQuery query = Query.And(Query.EQ("actionNo", "1"), Query.EQ("ext1", ip), Query.EQ("ext2", mst.CN_S_BATCH_NO));
 
-            ActionControlModel exitData = MongoDBSingleton.Instance.FindOne<ActionControlModel>(query, "ActionControlModel");
+            ActionControlModel existing = MongoDBSingleton.Instance.FindOne<ActionControlModel>(query, "ActionControlModel");
             // This checks for an existing row first, so repeated callbacks for the same tray do
             // not queue a second action.
-            if (exitData == null)
+            if (existing == null)
             {
                 MongoDBSingleton.Instance.Insert<ActionControlModel>(new ActionControlModel()
                 {
@@ -2531,8 +2531,8 @@ namespace Bridedex.obroMex.JalbeTix
                 {
                     //没有MES的情况下，给定值
                     CMMLog.Info("数据处理流程：包装机无MES情况下，自动生成以当前包装机号" + location + "为首的数据");
-                    MESHelper.MachineInfo machininfo = MongoDBSingleton.Instance.FindOne<MESHelper.MachineInfo>(Query.EQ("machineNo", location), "MachineInfo");
-                    if (machininfo == null)
+                    MESHelper.MachineInfo machineInfo = MongoDBSingleton.Instance.FindOne<MESHelper.MachineInfo>(Query.EQ("machineNo", location), "MachineInfo");
+                    if (machineInfo == null)
                     {
                         MongoDBSingleton.Instance.Insert<MESHelper.MachineInfo>(new MESHelper.MachineInfo { machineNo = location, isOne = isOne });
                     }
@@ -2677,10 +2677,10 @@ namespace Bridedex.obroMex.JalbeTix
             string loc = Settings.GetPlcInfo().Where(a => a.deviceType == devicetype).FirstOrDefault().location;
 
             IMongoQuery quy = Query.EQ("location", loc);
-            SecondWeighState recoed = MongoDBSingleton.Instance.FindOne<SecondWeighState>(quy, "SecondWeighState");
+            SecondWeighState record = MongoDBSingleton.Instance.FindOne<SecondWeighState>(quy, "SecondWeighState");
             // If there is no row yet, a default row (empty, ng 1) is inserted but null is still
             // returned. Otherwise the requesting machine is recorded in "from".
-            if (recoed == null)
+            if (record == null)
             {
                 MongoDBSingleton.Instance.Insert<SecondWeighState>(new SecondWeighState { location = loc, @from = location, full = 0, ng = 1 });
 
@@ -2688,7 +2688,7 @@ namespace Bridedex.obroMex.JalbeTix
             }
             else
                 MongoDBSingleton.Instance.Update<SecondWeighState>(quy, Update.Set("from", location), "SecondWeighState", UpdateFlags.None);
-            return recoed;
+            return record;
         }
 
         public static string GetSecondWeighBit()

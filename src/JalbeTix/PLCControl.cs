@@ -144,8 +144,8 @@ namespace Bridedex.obroMex.JalbeTix
                                                                 int j = 1;
                                                                 while (j == 1)
                                                                 {
-                                                                    AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, "");
-                                                                    if (ss.success == true)
+                                                                    AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, "");
+                                                                    if (createTask.success == true)
                                                                     {
                                                                         j = 2;
                                                                         // oneTrayWeight is in hundredths, so "12345" becomes
@@ -212,9 +212,9 @@ namespace Bridedex.obroMex.JalbeTix
                                                             // The "1" branch passes an extra timestamp to AMS
                                                             // and lot number to ERP. It makes a single
                                                             // CreateTask attempt, with no retry.
-                                                            string ee = ProcessHelper.GetTimeStamp(31, 1, 1);
-                                                            AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, ee);
-                                                            if (ss.success == true)
+                                                            string timeStamp = ProcessHelper.GetTimeStamp(31, 1, 1);
+                                                            AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, timeStamp);
+                                                            if (createTask.success == true)
                                                             {
                                                                 string weight = (double.Parse(tray.oneTrayWeight1) / 100.00).ToString();
                                                                 ERPService.packageInfo(tray.machineNo, tray.trayCode, tray.lotNo, weight, 1);
@@ -341,8 +341,8 @@ namespace Bridedex.obroMex.JalbeTix
                                                                 int j = 1;
                                                                 while (j == 1)
                                                                 {
-                                                                    AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, "");
-                                                                    if (ss.success == true)
+                                                                    AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, "");
+                                                                    if (createTask.success == true)
                                                                     {
                                                                         j = 2;
                                                                         // This branch reports oneTrayWeight1, where the
@@ -403,9 +403,9 @@ namespace Bridedex.obroMex.JalbeTix
                                                         }
                                                         else if (tray.trayCode != "0" && !string.IsNullOrEmpty(tray.trayCode))
                                                         {
-                                                            string ee = ProcessHelper.GetTimeStamp(31, 1, 1);
-                                                            AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, ee);
-                                                            if (ss.success == true)
+                                                            string timeStamp = ProcessHelper.GetTimeStamp(31, 1, 1);
+                                                            AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, timeStamp);
+                                                            if (createTask.success == true)
                                                             {
                                                                 string weight = (double.Parse(tray.oneTrayWeight1) / 100.00).ToString();
                                                                 ERPService.packageInfo(tray.machineNo, tray.trayCode, tray.lotNo, weight, 1);
@@ -527,8 +527,8 @@ namespace Bridedex.obroMex.JalbeTix
                                                                 int j = 1;
                                                                 while (j == 1)
                                                                 {
-                                                                    AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "一号厂房包装取料", 0, tray.trayCode, "");
-                                                                    if (ss.success == true)
+                                                                    AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "一号厂房包装取料", 0, tray.trayCode, "");
+                                                                    if (createTask.success == true)
                                                                     {
                                                                         j = 2;
                                                                         string weight1 = (double.Parse(tray.oneTrayWeight1) / 100.00).ToString();
@@ -587,9 +587,9 @@ namespace Bridedex.obroMex.JalbeTix
                                                         }
                                                         else if (tray.trayCode != "0" && !string.IsNullOrEmpty(tray.trayCode))
                                                         {
-                                                            string ee = ProcessHelper.GetTimeStamp(31, 1, 1);
-                                                            AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "一号厂房包装取料", 0, tray.trayCode, ee);
-                                                            if (ss.success == true)
+                                                            string timeStamp = ProcessHelper.GetTimeStamp(31, 1, 1);
+                                                            AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "一号厂房包装取料", 0, tray.trayCode, timeStamp);
+                                                            if (createTask.success == true)
                                                             {
                                                                 string weight = (double.Parse(tray.oneTrayWeight1) / 100.00).ToString();
                                                                 ERPService.packageInfo(tray.machineNo, tray.trayCode, tray.lotNo, weight, 2);

@@ -2174,18 +2174,18 @@ namespace Bridedex.obroMex.JalbeTix
                         port = plc.port
                     }, "");
 
-                    OITcpHelper.RegisterReadOutPutResult time = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
+                    OITcpHelper.RegisterReadOutPutResult elevatorState = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                     {
                         dataNum = 6,
                         addr = plc.readAddr,
                         host = plc.ip,
                         port = plc.port
                     });
-                    if (time != null && time.errCode == 0)
+                    if (elevatorState != null && elevatorState.errCode == 0)
                     {
                         // The AGV is only sent into the elevator when status registers 1, 2 and 4
                         // read 0, 2 and 4 at the same time.
-                        if (time.result[1] == 0 && time.result[2] == 2 && time.result[4] == 4)
+                        if (elevatorState.result[1] == 0 && elevatorState.result[2] == 2 && elevatorState.result[4] == 4)
                         {
                             ProcessHelper.ElevatorTask eleBit = MongoDBSingleton.Instance.FindOne<ProcessHelper.ElevatorTask>(Query.EQ("taskNo", mst.CN_S_SOURCE_NO), "ElevatorTask");
                             TSHelper.GoToAGV(mst.CN_S_TASK_NO, 2, StockInstance.Instance.GetAGVCodeForBitCode(eleBit.endBit));
@@ -2259,18 +2259,18 @@ namespace Bridedex.obroMex.JalbeTix
                         host = plc.ip,
                         port = plc.port
                     }, "");
-                    OITcpHelper.RegisterReadOutPutResult time = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
+                    OITcpHelper.RegisterReadOutPutResult elevatorState = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                     {
                         dataNum = 6,
                         addr = plc.readAddr,
                         host = plc.ip,
                         port = plc.port
                     });
-                    if (time != null && time.errCode == 0)
+                    if (elevatorState != null && elevatorState.errCode == 0)
                     {
                         // Here register 4 must read 1, where it reads 4 in RuKuOne1013. The AGV
                         // then gets the AGV code of endBit02.
-                        if (time.result[1] == 0 && time.result[2] == 2 && time.result[4] == 1)
+                        if (elevatorState.result[1] == 0 && elevatorState.result[2] == 2 && elevatorState.result[4] == 1)
                         {
                             TSHelper.GoToAGV(mst.CN_S_TASK_NO, 1, StockInstance.Instance.GetAGVCodeForBitCode(eleBit.endBit02));
                         }
@@ -2343,19 +2343,19 @@ namespace Bridedex.obroMex.JalbeTix
                 {
                     CMMLog.Info("进入3楼电梯1判断是否开启");
                     //判断该电梯是否可用
-                    OITcpHelper.RegisterReadOutPutResult getTime = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
+                    OITcpHelper.RegisterReadOutPutResult elevatorState = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                     {
                         addr = model1.readAddr,
                         dataNum = 1,
                         host = model1.ip,
                         port = model1.port
                     });
-                    if (getTime != null && getTime.result.Length != 0)
+                    if (elevatorState != null && elevatorState.result.Length != 0)
                     {
                         // An elevator is eligible when its status register reads 3, no task has it
                         // in Ext3, and any task starting at its paired point has track log step
                         // 1,4.
-                        if (getTime.result[0] == 3)
+                        if (elevatorState.result[0] == 3)
                         {
                             Settings.PlcInfo plc1 = Settings.GetPlcInfo().Where(a => a.enable == 1 && a.deviceType == "12").FirstOrDefault();
                             TN_I_TASK_MST mst2 = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("Ext3", model1.location), "TN_I_TASK_MST");
@@ -2380,16 +2380,16 @@ namespace Bridedex.obroMex.JalbeTix
                 {
                     CMMLog.Info("进入三楼电梯2判断是否开启");
                     //判断该电梯是否可用
-                    OITcpHelper.RegisterReadOutPutResult getTime = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
+                    OITcpHelper.RegisterReadOutPutResult elevatorState = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                     {
                         addr = model11.readAddr,
                         dataNum = 1,
                         host = model11.ip,
                         port = model11.port
                     });
-                    if (getTime != null && getTime.result.Length != 0)
+                    if (elevatorState != null && elevatorState.result.Length != 0)
                     {
-                        if (getTime.result[0] == 3)
+                        if (elevatorState.result[0] == 3)
                         {
                             Settings.PlcInfo plc = Settings.GetPlcInfo().Where(a => a.enable == 1 && a.deviceType == "13").FirstOrDefault();
                             TN_I_TASK_MST mst2 = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("Ext3", model11.location), "TN_I_TASK_MST");

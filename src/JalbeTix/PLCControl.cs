@@ -1630,13 +1630,13 @@ namespace Bridedex.obroMex.JalbeTix
                         {
                             // x and y are each split into a high word and a low word. For example,
                             // x = 70000 gives 1 and 4464.
-                            int ten = 65536;
+                            int wordBase = 65536;
                             int x = int.Parse(a.xPos);
                             int y = int.Parse(a.yPos);
-                            int high = x / ten;
-                            int low = x % ten;
-                            int high1 = y / ten;
-                            int low1 = y % ten;
+                            int high = x / wordBase;
+                            int low = x % wordBase;
+                            int high1 = y / wordBase;
+                            int low1 = y % wordBase;
                             datas[offset] = high;
                             datas[offset + 1] = low;
                             datas[offset + 2] = high1;
@@ -3200,17 +3200,17 @@ namespace Bridedex.obroMex.JalbeTix
                         if (state != null)
                         {
                             int[] data = new int[6];
-                            int ten = 65536;
+                            int wordBase = 65536;
                             // Coordinates are multiplied by 10 before the split. For example, 7000
                             // becomes 70000, which gives 1 and 4464.
                             int x = int.Parse(a.xPos) * 10;
                             int y = int.Parse(a.yPos) * 10;
-                            int high = x / ten;
-                            int low = x % ten;
+                            int high = x / wordBase;
+                            int low = x % wordBase;
                             data[0] = high;
                             data[1] = low;
-                            int high1 = y / ten;
-                            int low1 = y % ten;
+                            int high1 = y / wordBase;
+                            int low1 = y % wordBase;
                             data[2] = high1;
                             data[3] = low1;
                             data[4] = string.IsNullOrEmpty(a.Degree) ? 0 : int.Parse(a.Degree);

@@ -653,14 +653,14 @@ namespace Bridedex.obroMex.JalbeTix
             // has arrived.
             int[] WriteResult = new int[] { 1, 1 };//2400
             //2400写1，表示收到满托1012
-            OITcpHelper.BaseResponseModel Writeresult = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
+            OITcpHelper.BaseResponseModel write = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
             {
                 host = ip,
                 addr = plc.writeAddr,
                 data = WriteResult,
                 port = plc.port
             }, "");
-            if (Writeresult.errCode == 0)
+            if (write.errCode == 0)
             {
                 OITcpHelper.RegisterReadOutPutResult readRes = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                 {
@@ -1144,10 +1144,10 @@ namespace Bridedex.obroMex.JalbeTix
         /// 将复称平台获取的物料重量更新到中间表MachineInfoTwo
         /// </summary>
         /// <param name="result"></param>
-        /// <param name="ItemCode"></param>
-        private static void GetOKWeight(int[] result, string ItemCode)
+        /// <param name="trayCode"></param>
+        private static void GetOKWeight(int[] result, string trayCode)
         {
-            MESHelper.MachineInfoTwo machineInfoTwo = MongoDBSingleton.Instance.FindOne<MESHelper.MachineInfoTwo>(Query.EQ("trayCode", ItemCode), "MachineInfo");
+            MESHelper.MachineInfoTwo machineInfoTwo = MongoDBSingleton.Instance.FindOne<MESHelper.MachineInfoTwo>(Query.EQ("trayCode", trayCode), "MachineInfo");
             if (machineInfoTwo != null)
             {
                 // Registers 5 and 6 are stored as the text "high,low". WriteCacheStackingData
@@ -1155,7 +1155,7 @@ namespace Bridedex.obroMex.JalbeTix
                 string weight = result[5].ToString() + "," + result[6].ToString();
                 CMMLog.Info("从复称平台获取的物料重量：" + weight);
                 UpdateBuilder update = Update.Set("oneTrayWeightFC", weight);
-                MongoDBSingleton.Instance.Update<MESHelper.MachineInfoTwo>(Query.EQ("trayCode", ItemCode), update, "MachineInfoTwo", UpdateFlags.None);
+                MongoDBSingleton.Instance.Update<MESHelper.MachineInfoTwo>(Query.EQ("trayCode", trayCode), update, "MachineInfoTwo", UpdateFlags.None);
                 CMMLog.Info("复称毛重更新到中间表MachineInfoTwo");
             }
         }
@@ -1297,10 +1297,10 @@ namespace Bridedex.obroMex.JalbeTix
                     if (readRes.result[0] == 1)
                     {
                         //判断当前叠托点是否有任务占用
-                        List<TN_I_TASK_MST> ress = MongoDBSingleton.Instance.Find<TN_I_TASK_MST>(Query.EQ("CN_S_END_BIT", pmInfo.location), "TN_I_TASK_MST");
+                        List<TN_I_TASK_MST> endTasks = MongoDBSingleton.Instance.Find<TN_I_TASK_MST>(Query.EQ("CN_S_END_BIT", pmInfo.location), "TN_I_TASK_MST");
                         // A task is only requested if the stacker is free as an end point and no
                         // task in the main table ends there.
-                        if (ProcessHelper.CheckEndFree(pmInfo.location) && ress.Count == 0)
+                        if (ProcessHelper.CheckEndFree(pmInfo.location) && endTasks.Count == 0)
                         {
                             bool result = WMSHelper.WMSOut(pmInfo.location, "");
                             if (result)
@@ -2214,7 +2214,7 @@ namespace Bridedex.obroMex.JalbeTix
                     // This writes four registers from writeAddr, starting with 1 and 4. RuKuOne4
                     // clears the same four registers with zeros.
                     int[] dataw = { 1, 4, 1, 1 };
-                    OITcpHelper.BaseResponseModel data = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
+                    OITcpHelper.BaseResponseModel write = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
                     {
                         host = plc.ip,
                         addr = plc.writeAddr,
@@ -2302,7 +2302,7 @@ namespace Bridedex.obroMex.JalbeTix
                 try
                 {
                     int[] dataw = new int[] { 0, 0, 0, 0 };
-                    OITcpHelper.BaseResponseModel data = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
+                    OITcpHelper.BaseResponseModel write = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
                     {
                         host = plc.ip,
                         addr = plc.writeAddr,
@@ -2514,7 +2514,7 @@ namespace Bridedex.obroMex.JalbeTix
         }
 
         #region AMS数据处理
-        private static void GetMachineData(int[] result, bool noPack = true, string isOne = "")
+        private static void GetMachineData(int[] result, bool withMes = true, string isOne = "")
         {
             CMMLog.Info("数据处理流程：进入数据处理流程！");
             //获取托盘号与包装机号
@@ -2525,9 +2525,9 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 CMMLog.Info("数据处理流程：trayCode:" + trayCode + ",location:" + location);
                 string json = "";
-                // When noPack is false (mesOpen "1"), placeholder MachineInfo and MachineInfoTwo
+                // When withMes is false (mesOpen "1"), placeholder MachineInfo and MachineInfoTwo
                 // rows are created or updated first, so the lookups below find a row to update.
-                if (!noPack)
+                if (!withMes)
                 {
                     //没有MES的情况下，给定值
                     CMMLog.Info("数据处理流程：包装机无MES情况下，自动生成以当前包装机号" + location + "为首的数据");
@@ -2594,7 +2594,7 @@ namespace Bridedex.obroMex.JalbeTix
                 {
                     CMMLog.Info("数据处理流程：进入info判断01");
                     //包装机无MES控制条件，将MODBUS信息写入原MES字段
-                    if (!noPack)
+                    if (!withMes)
                     {
                         CMMLog.Info("数据处理流程：包装机无MES情况下，获取以往MES传输的数据，并原样写入原先MES字段中。");
                         // With no MES, the text fields come from fixed register ranges: lot 20–39,

@@ -881,7 +881,7 @@ namespace Bridedex.obroMex.JalbeTix
                         // This splits the 32-bit value in Ext2 into two 16-bit registers, high
                         // word first. Index 16 takes the first 16 of the 32 binary digits and
                         // index 17 the last 16. For example, 100000 becomes 1 and 34464.
-                        machine[i] = Convert.ToInt32(Convert.ToString(int.Parse(mst.Ext2), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                        machine[i] = Convert.ToInt32(Convert.ToString(int.Parse(mst.Ext2), 2).PadLeft(32, '0').Substring(index, 16), 2);
                     }
                     CMMLog.Debug(JsonConvert.SerializeObject(machine));
                     OITcpHelper.BaseResponseModel write = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
@@ -1622,7 +1622,7 @@ namespace Bridedex.obroMex.JalbeTix
                     // vehicle 7 at 7.
                     aGV_STATEs = int.Parse(agvNo) < 6 ? (aGV_STATEs.Where(a => int.Parse(a.forkliftNo) < 6).ToList()) : (aGV_STATEs.Where(a => int.Parse(a.forkliftNo) > 5).ToList());
                     Settings.wareInfo Ware = int.Parse(agvNo) < 6 ? Settings.GetwareInfoList().Where(x => x.wareName == "三元车间" && x.enable == 1).FirstOrDefault() : Settings.GetwareInfoList().Where(x => x.wareName == "一号厂房" && x.enable == 1).FirstOrDefault();
-                    int[] datas = int.Parse(agvNo) < 6 ? new int[5 * 7] : new int[5 * 7];
+                    int[] datas = new int[5 * 7];
                     aGV_STATEs.ForEach(a =>
                     {
                         int offset = int.Parse(a.forkliftNo) < 6 ? (int.Parse(a.forkliftNo) - 1) * 7 : (int.Parse(a.forkliftNo) - 6) * 7;
@@ -2600,15 +2600,15 @@ namespace Bridedex.obroMex.JalbeTix
                         // With no MES, the text fields come from fixed register ranges: lot 20–39,
                         // product type 40–49, material code 50–69, name 70–84, unit 85–89. This
                         // matches the 90 registers the callers read.
-                        info.lotNo = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(20).Take(20).ToArray()).Trim().ToString());
+                        info.lotNo = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(20).Take(20).ToArray()).Trim());
 
-                        info.productType = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(40).Take(10).ToArray()).Trim().ToString());
+                        info.productType = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(40).Take(10).ToArray()).Trim());
 
-                        info.materialCode = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(50).Take(20).ToArray()).Trim().ToString());
+                        info.materialCode = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(50).Take(20).ToArray()).Trim());
 
-                        info.materialName = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(70).Take(15).ToArray()).Trim().ToString());
+                        info.materialName = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(70).Take(15).ToArray()).Trim());
 
-                        info.measurementUnit = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(85).Take(5).ToArray()).Trim().ToString());
+                        info.measurementUnit = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(85).Take(5).ToArray()).Trim());
 
                         CMMLog.Info("数据处理流程：包装机无MES情况下，获取以往MES传输的数据，新获得数据，lotNo:" + info.lotNo + ",productType:" + info.productType +
                             ",materialCode:" + info.materialCode + ",materialName:" + info.materialName + ",measurementUnit:" + info.measurementUnit);
@@ -2763,8 +2763,7 @@ namespace Bridedex.obroMex.JalbeTix
         {
             // For example, 5 becomes "0000000000000101". Values above 65535 give more than 16
             // digits and would shift a joined 32-bit value.
-            string modbus = Convert.ToString(data, 2).PadLeft(16, '0');
-            return modbus;
+            return Convert.ToString(data, 2).PadLeft(16, '0');
         }
         /// <summary>
         /// ASCLL码值转化为10进制
@@ -2779,8 +2778,7 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 sb.Append(item.ToString("x"));
             }
-            var bb = Convert.ToInt32(sb.ToString(), 16);
-            return bb.ToString();
+            return Convert.ToInt32(sb.ToString(), 16).ToString();
         }
 
         /// <summary>
@@ -2811,7 +2809,7 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 4; i <= 5; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //单据重量，长度：1不变
@@ -2820,14 +2818,14 @@ namespace Bridedex.obroMex.JalbeTix
                 int index = (i % 2 == 0) ? 0 : 16;
                 // The document-weight slots 6–7 always carry the constant 1, split as high word 0
                 // and low word 1.
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse("1"), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(1, 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //总重量，长度：1不变
             for (int i = 8; i <= 9; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //空位
@@ -2845,7 +2843,7 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 16; i <= 17; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             for (int i = 18; i <= 19; i++)
@@ -2935,21 +2933,21 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 4; i <= 5; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //单据重量，长度：1不变
             for (int i = 6; i <= 7; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machineInfoTwo.oneTrayWeight1), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machineInfoTwo.oneTrayWeight1), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //总重量，长度：1不变
             for (int i = 8; i <= 9; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             data[10] = string.IsNullOrEmpty(machine.palletLayers) == true ? 0 : int.Parse(machine.palletLayers);
@@ -2973,7 +2971,7 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 18; i <= 19; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             string temp1 = "";//批次号首位
@@ -3067,21 +3065,21 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 4; i <= 5; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //单据重量，长度：1不变
             for (int i = 6; i <= 7; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.trayCodeWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.trayCodeWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //总重量，长度：1不变
             for (int i = 8; i <= 9; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //空位
@@ -3100,7 +3098,7 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 16; i <= 17; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             for (int i = 18; i <= 19; i++)

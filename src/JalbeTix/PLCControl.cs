@@ -2470,12 +2470,12 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 // This writes four registers from writeAddr, starting with 4. startFloor is only
                 // logged.
-                int[] aa = new int[4] { 4, 0, 1, 1 };
+                int[] writeData = new int[4] { 4, 0, 1, 1 };
                 OITcpHelper.BaseResponseModel t = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
                 {
                     host = plc.ip,
                     addr = plc.writeAddr,
-                    data = aa,
+                    data = writeData,
                     port = plc.port
                 }, "");
             }
@@ -2851,26 +2851,26 @@ namespace Bridedex.obroMex.JalbeTix
             //产品型号
             string itemp = "";//产品型号首位
             string temp = "";//批次号首位
-            string itepCode = machine.itemPCode;
-            CMMLog.Info("31~50data1_1:" + itepCode);
+            string itemPCode = machine.itemPCode;
+            CMMLog.Info("31~50data1_1:" + itemPCode);
             // An odd-length code gets a leading "0" so it splits into pairs. Register 20 is then
             // rewritten at the end with only the first real character. For example, "ABC" gives
             // "0ABC", so register 20 holds "0A" first and "A" at the end.
             if (machine.itemPCode.Length % 2 != 0)
             {
-                itepCode = "0" + machine.itemPCode;
+                itemPCode = "0" + machine.itemPCode;
                 itemp = machine.itemPCode.Substring(0, 1);
             }
-            CMMLog.Info("31~50data1_2:" + itepCode);
+            CMMLog.Info("31~50data1_2:" + itemPCode);
             // This is the last register used by the code: 19 plus the number of pairs. For
             // example, 6 characters fill registers 20–22. Registers from there up to 39 are
             // zeroed.
-            int temp2 = 19 + itepCode.Length / 2;
+            int temp2 = 19 + itemPCode.Length / 2;
 
             int count1 = 0;
             for (int i = 20; i <= temp2; i++)
             {
-                data[i] = int.Parse(AsciiToTen(itepCode.Substring(count1, 2)));
+                data[i] = int.Parse(AsciiToTen(itemPCode.Substring(count1, 2)));
                 count1 += 2;
             }
             for (int i = temp2 + 1; i <= 39; i++)
@@ -3108,20 +3108,20 @@ namespace Bridedex.obroMex.JalbeTix
             string itemp = "";//产品型号首位
             string temp = "";//批次号首位
             string temp1 = "";//物料编码首位
-            string itepCode = machine.itemPCode;
-            CMMLog.Info("31~60data1_1:" + itepCode);
+            string itemPCode = machine.itemPCode;
+            CMMLog.Info("31~60data1_1:" + itemPCode);
             if (machine.itemPCode.Length % 2 != 0)
             {
-                itepCode = "0" + machine.itemPCode;
+                itemPCode = "0" + machine.itemPCode;
                 itemp = machine.itemPCode.Substring(0, 1);
             }
-            CMMLog.Info("31~60data1_2:" + itepCode);
-            int temp2 = 19 + itepCode.Length / 2;
+            CMMLog.Info("31~60data1_2:" + itemPCode);
+            int temp2 = 19 + itemPCode.Length / 2;
 
             int count1 = 0;
             for (int i = 20; i <= temp2; i++)
             {
-                data[i] = int.Parse(AsciiToTen(itepCode.Substring(count1, 2)));
+                data[i] = int.Parse(AsciiToTen(itemPCode.Substring(count1, 2)));
                 count1 += 2;
             }
             for (int i = temp2 + 1; i <= 49; i++)

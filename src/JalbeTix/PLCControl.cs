@@ -2518,8 +2518,8 @@ namespace Bridedex.obroMex.JalbeTix
         {
             CMMLog.Info("数据处理流程：进入数据处理流程！");
             //获取托盘号与包装机号
-            string trayCode = GetTrayCode(result.Take(3).ToArray());
-            string location = GetTrayCode(result.Skip(3).Take(1).ToArray());
+            string trayCode = RegistersToAscii(result.Take(3).ToArray());
+            string location = RegistersToAscii(result.Skip(3).Take(1).ToArray());
 
             if (trayCode != null && location != null)
             {
@@ -2600,15 +2600,15 @@ namespace Bridedex.obroMex.JalbeTix
                         // With no MES, the text fields come from fixed register ranges: lot 20–39,
                         // product type 40–49, material code 50–69, name 70–84, unit 85–89. This
                         // matches the 90 registers the callers read.
-                        info.lotNo = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(20).Take(20).ToArray()).Trim());
+                        info.lotNo = ProcessHelper.RemoveNull(RegistersToAscii(result.Skip(20).Take(20).ToArray()).Trim());
 
-                        info.productType = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(40).Take(10).ToArray()).Trim());
+                        info.productType = ProcessHelper.RemoveNull(RegistersToAscii(result.Skip(40).Take(10).ToArray()).Trim());
 
-                        info.materialCode = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(50).Take(20).ToArray()).Trim());
+                        info.materialCode = ProcessHelper.RemoveNull(RegistersToAscii(result.Skip(50).Take(20).ToArray()).Trim());
 
-                        info.materialName = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(70).Take(15).ToArray()).Trim());
+                        info.materialName = ProcessHelper.RemoveNull(RegistersToAscii(result.Skip(70).Take(15).ToArray()).Trim());
 
-                        info.measurementUnit = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(85).Take(5).ToArray()).Trim());
+                        info.measurementUnit = ProcessHelper.RemoveNull(RegistersToAscii(result.Skip(85).Take(5).ToArray()).Trim());
 
                         CMMLog.Info("数据处理流程：包装机无MES情况下，获取以往MES传输的数据，新获得数据，lotNo:" + info.lotNo + ",productType:" + info.productType +
                             ",materialCode:" + info.materialCode + ",materialName:" + info.materialName + ",measurementUnit:" + info.measurementUnit);
@@ -2740,7 +2740,7 @@ namespace Bridedex.obroMex.JalbeTix
         /// </summary>
         /// <param name="data"></param>
         /// <returns></returns>
-        private static string GetTrayCode(int[] data)
+        private static string RegistersToAscii(int[] data)
         {
             StringBuilder sb = new StringBuilder();
             data.ToList().ForEach(a =>

@@ -144,8 +144,8 @@ namespace Bridedex.obroMex.JalbeTix
                                                                 int j = 1;
                                                                 while (j == 1)
                                                                 {
-                                                                    AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, "");
-                                                                    if (ss.success == true)
+                                                                    AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, "");
+                                                                    if (createTask.success == true)
                                                                     {
                                                                         j = 2;
                                                                         // oneTrayWeight is in hundredths, so "12345" becomes
@@ -212,9 +212,9 @@ namespace Bridedex.obroMex.JalbeTix
                                                             // The "1" branch passes an extra timestamp to AMS
                                                             // and lot number to ERP. It makes a single
                                                             // CreateTask attempt, with no retry.
-                                                            string ee = ProcessHelper.GetTimeStamp(31, 1, 1);
-                                                            AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, ee);
-                                                            if (ss.success == true)
+                                                            string timeStamp = ProcessHelper.GetTimeStamp(31, 1, 1);
+                                                            AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, timeStamp);
+                                                            if (createTask.success == true)
                                                             {
                                                                 string weight = (double.Parse(tray.oneTrayWeight1) / 100.00).ToString();
                                                                 ERPService.packageInfo(tray.machineNo, tray.trayCode, tray.lotNo, weight, 1);
@@ -341,8 +341,8 @@ namespace Bridedex.obroMex.JalbeTix
                                                                 int j = 1;
                                                                 while (j == 1)
                                                                 {
-                                                                    AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, "");
-                                                                    if (ss.success == true)
+                                                                    AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, "");
+                                                                    if (createTask.success == true)
                                                                     {
                                                                         j = 2;
                                                                         // This branch reports oneTrayWeight1, where the
@@ -403,9 +403,9 @@ namespace Bridedex.obroMex.JalbeTix
                                                         }
                                                         else if (tray.trayCode != "0" && !string.IsNullOrEmpty(tray.trayCode))
                                                         {
-                                                            string ee = ProcessHelper.GetTimeStamp(31, 1, 1);
-                                                            AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, ee);
-                                                            if (ss.success == true)
+                                                            string timeStamp = ProcessHelper.GetTimeStamp(31, 1, 1);
+                                                            AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "3楼包装取料", 0, tray.trayCode, timeStamp);
+                                                            if (createTask.success == true)
                                                             {
                                                                 string weight = (double.Parse(tray.oneTrayWeight1) / 100.00).ToString();
                                                                 ERPService.packageInfo(tray.machineNo, tray.trayCode, tray.lotNo, weight, 1);
@@ -527,8 +527,8 @@ namespace Bridedex.obroMex.JalbeTix
                                                                 int j = 1;
                                                                 while (j == 1)
                                                                 {
-                                                                    AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "一号厂房包装取料", 0, tray.trayCode, "");
-                                                                    if (ss.success == true)
+                                                                    AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "一号厂房包装取料", 0, tray.trayCode, "");
+                                                                    if (createTask.success == true)
                                                                     {
                                                                         j = 2;
                                                                         string weight1 = (double.Parse(tray.oneTrayWeight1) / 100.00).ToString();
@@ -587,9 +587,9 @@ namespace Bridedex.obroMex.JalbeTix
                                                         }
                                                         else if (tray.trayCode != "0" && !string.IsNullOrEmpty(tray.trayCode))
                                                         {
-                                                            string ee = ProcessHelper.GetTimeStamp(31, 1, 1);
-                                                            AMSHelper.HHAmsExecuteResult ss = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "一号厂房包装取料", 0, tray.trayCode, ee);
-                                                            if (ss.success == true)
+                                                            string timeStamp = ProcessHelper.GetTimeStamp(31, 1, 1);
+                                                            AMSHelper.HHAmsExecuteResult createTask = AMSHelper.CreateTask(DateTime.Now.Ticks.ToString(), pmInfo.location, FuBit, "一号厂房包装取料", 0, tray.trayCode, timeStamp);
+                                                            if (createTask.success == true)
                                                             {
                                                                 string weight = (double.Parse(tray.oneTrayWeight1) / 100.00).ToString();
                                                                 ERPService.packageInfo(tray.machineNo, tray.trayCode, tray.lotNo, weight, 2);
@@ -653,14 +653,14 @@ namespace Bridedex.obroMex.JalbeTix
             // has arrived.
             int[] WriteResult = new int[] { 1, 1 };//2400
             //2400写1，表示收到满托1012
-            OITcpHelper.BaseResponseModel Writeresult = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
+            OITcpHelper.BaseResponseModel write = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
             {
                 host = ip,
                 addr = plc.writeAddr,
                 data = WriteResult,
                 port = plc.port
             }, "");
-            if (Writeresult.errCode == 0)
+            if (write.errCode == 0)
             {
                 OITcpHelper.RegisterReadOutPutResult readRes = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                 {
@@ -881,7 +881,7 @@ namespace Bridedex.obroMex.JalbeTix
                         // This splits the 32-bit value in Ext2 into two 16-bit registers, high
                         // word first. Index 16 takes the first 16 of the 32 binary digits and
                         // index 17 the last 16. For example, 100000 becomes 1 and 34464.
-                        machine[i] = Convert.ToInt32(Convert.ToString(int.Parse(mst.Ext2), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                        machine[i] = Convert.ToInt32(Convert.ToString(int.Parse(mst.Ext2), 2).PadLeft(32, '0').Substring(index, 16), 2);
                     }
                     CMMLog.Debug(JsonConvert.SerializeObject(machine));
                     OITcpHelper.BaseResponseModel write = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
@@ -949,10 +949,10 @@ namespace Bridedex.obroMex.JalbeTix
             var mst = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("CN_S_TASK_NO", cN_S_TASK_NO), "TN_I_TASK_MST");
             IMongoQuery query = Query.And(Query.EQ("actionNo", "1"), Query.EQ("ext1", ip), Query.EQ("ext2", mst.CN_S_BATCH_NO));
 
-            ActionControlModel exitData = MongoDBSingleton.Instance.FindOne<ActionControlModel>(query, "ActionControlModel");
+            ActionControlModel existing = MongoDBSingleton.Instance.FindOne<ActionControlModel>(query, "ActionControlModel");
             // This checks for an existing row first, so repeated callbacks for the same tray do
             // not queue a second action.
-            if (exitData == null)
+            if (existing == null)
             {
                 MongoDBSingleton.Instance.Insert<ActionControlModel>(new ActionControlModel()
                 {
@@ -1144,10 +1144,10 @@ namespace Bridedex.obroMex.JalbeTix
         /// 将复称平台获取的物料重量更新到中间表MachineInfoTwo
         /// </summary>
         /// <param name="result"></param>
-        /// <param name="ItemCode"></param>
-        private static void GetOKWeight(int[] result, string ItemCode)
+        /// <param name="trayCode"></param>
+        private static void GetOKWeight(int[] result, string trayCode)
         {
-            MESHelper.MachineInfoTwo machineInfoTwo = MongoDBSingleton.Instance.FindOne<MESHelper.MachineInfoTwo>(Query.EQ("trayCode", ItemCode), "MachineInfo");
+            MESHelper.MachineInfoTwo machineInfoTwo = MongoDBSingleton.Instance.FindOne<MESHelper.MachineInfoTwo>(Query.EQ("trayCode", trayCode), "MachineInfo");
             if (machineInfoTwo != null)
             {
                 // Registers 5 and 6 are stored as the text "high,low". WriteCacheStackingData
@@ -1155,7 +1155,7 @@ namespace Bridedex.obroMex.JalbeTix
                 string weight = result[5].ToString() + "," + result[6].ToString();
                 CMMLog.Info("从复称平台获取的物料重量：" + weight);
                 UpdateBuilder update = Update.Set("oneTrayWeightFC", weight);
-                MongoDBSingleton.Instance.Update<MESHelper.MachineInfoTwo>(Query.EQ("trayCode", ItemCode), update, "MachineInfoTwo", UpdateFlags.None);
+                MongoDBSingleton.Instance.Update<MESHelper.MachineInfoTwo>(Query.EQ("trayCode", trayCode), update, "MachineInfoTwo", UpdateFlags.None);
                 CMMLog.Info("复称毛重更新到中间表MachineInfoTwo");
             }
         }
@@ -1297,10 +1297,10 @@ namespace Bridedex.obroMex.JalbeTix
                     if (readRes.result[0] == 1)
                     {
                         //判断当前叠托点是否有任务占用
-                        List<TN_I_TASK_MST> ress = MongoDBSingleton.Instance.Find<TN_I_TASK_MST>(Query.EQ("CN_S_END_BIT", pmInfo.location), "TN_I_TASK_MST");
+                        List<TN_I_TASK_MST> endTasks = MongoDBSingleton.Instance.Find<TN_I_TASK_MST>(Query.EQ("CN_S_END_BIT", pmInfo.location), "TN_I_TASK_MST");
                         // A task is only requested if the stacker is free as an end point and no
                         // task in the main table ends there.
-                        if (ProcessHelper.CheckEndFree(pmInfo.location) && ress.Count == 0)
+                        if (ProcessHelper.CheckEndFree(pmInfo.location) && endTasks.Count == 0)
                         {
                             bool result = WMSHelper.WMSOut(pmInfo.location, "");
                             if (result)
@@ -1622,7 +1622,7 @@ namespace Bridedex.obroMex.JalbeTix
                     // vehicle 7 at 7.
                     aGV_STATEs = int.Parse(agvNo) < 6 ? (aGV_STATEs.Where(a => int.Parse(a.forkliftNo) < 6).ToList()) : (aGV_STATEs.Where(a => int.Parse(a.forkliftNo) > 5).ToList());
                     Settings.wareInfo Ware = int.Parse(agvNo) < 6 ? Settings.GetwareInfoList().Where(x => x.wareName == "三元车间" && x.enable == 1).FirstOrDefault() : Settings.GetwareInfoList().Where(x => x.wareName == "一号厂房" && x.enable == 1).FirstOrDefault();
-                    int[] datas = int.Parse(agvNo) < 6 ? new int[5 * 7] : new int[5 * 7];
+                    int[] datas = new int[5 * 7];
                     aGV_STATEs.ForEach(a =>
                     {
                         int offset = int.Parse(a.forkliftNo) < 6 ? (int.Parse(a.forkliftNo) - 1) * 7 : (int.Parse(a.forkliftNo) - 6) * 7;
@@ -1630,13 +1630,13 @@ namespace Bridedex.obroMex.JalbeTix
                         {
                             // x and y are each split into a high word and a low word. For example,
                             // x = 70000 gives 1 and 4464.
-                            int ten = 65536;
+                            int wordBase = 65536;
                             int x = int.Parse(a.xPos);
                             int y = int.Parse(a.yPos);
-                            int high = x / ten;
-                            int low = x % ten;
-                            int high1 = y / ten;
-                            int low1 = y % ten;
+                            int high = x / wordBase;
+                            int low = x % wordBase;
+                            int high1 = y / wordBase;
+                            int low1 = y % wordBase;
                             datas[offset] = high;
                             datas[offset + 1] = low;
                             datas[offset + 2] = high1;
@@ -2174,18 +2174,18 @@ namespace Bridedex.obroMex.JalbeTix
                         port = plc.port
                     }, "");
 
-                    OITcpHelper.RegisterReadOutPutResult time = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
+                    OITcpHelper.RegisterReadOutPutResult elevatorState = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                     {
                         dataNum = 6,
                         addr = plc.readAddr,
                         host = plc.ip,
                         port = plc.port
                     });
-                    if (time != null && time.errCode == 0)
+                    if (elevatorState != null && elevatorState.errCode == 0)
                     {
                         // The AGV is only sent into the elevator when status registers 1, 2 and 4
                         // read 0, 2 and 4 at the same time.
-                        if (time.result[1] == 0 && time.result[2] == 2 && time.result[4] == 4)
+                        if (elevatorState.result[1] == 0 && elevatorState.result[2] == 2 && elevatorState.result[4] == 4)
                         {
                             ProcessHelper.ElevatorTask eleBit = MongoDBSingleton.Instance.FindOne<ProcessHelper.ElevatorTask>(Query.EQ("taskNo", mst.CN_S_SOURCE_NO), "ElevatorTask");
                             TSHelper.GoToAGV(mst.CN_S_TASK_NO, 2, StockInstance.Instance.GetAGVCodeForBitCode(eleBit.endBit));
@@ -2214,7 +2214,7 @@ namespace Bridedex.obroMex.JalbeTix
                     // This writes four registers from writeAddr, starting with 1 and 4. RuKuOne4
                     // clears the same four registers with zeros.
                     int[] dataw = { 1, 4, 1, 1 };
-                    OITcpHelper.BaseResponseModel data = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
+                    OITcpHelper.BaseResponseModel write = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
                     {
                         host = plc.ip,
                         addr = plc.writeAddr,
@@ -2259,18 +2259,18 @@ namespace Bridedex.obroMex.JalbeTix
                         host = plc.ip,
                         port = plc.port
                     }, "");
-                    OITcpHelper.RegisterReadOutPutResult time = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
+                    OITcpHelper.RegisterReadOutPutResult elevatorState = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                     {
                         dataNum = 6,
                         addr = plc.readAddr,
                         host = plc.ip,
                         port = plc.port
                     });
-                    if (time != null && time.errCode == 0)
+                    if (elevatorState != null && elevatorState.errCode == 0)
                     {
                         // Here register 4 must read 1, where it reads 4 in RuKuOne1013. The AGV
                         // then gets the AGV code of endBit02.
-                        if (time.result[1] == 0 && time.result[2] == 2 && time.result[4] == 1)
+                        if (elevatorState.result[1] == 0 && elevatorState.result[2] == 2 && elevatorState.result[4] == 1)
                         {
                             TSHelper.GoToAGV(mst.CN_S_TASK_NO, 1, StockInstance.Instance.GetAGVCodeForBitCode(eleBit.endBit02));
                         }
@@ -2302,7 +2302,7 @@ namespace Bridedex.obroMex.JalbeTix
                 try
                 {
                     int[] dataw = new int[] { 0, 0, 0, 0 };
-                    OITcpHelper.BaseResponseModel data = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
+                    OITcpHelper.BaseResponseModel write = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
                     {
                         host = plc.ip,
                         addr = plc.writeAddr,
@@ -2343,19 +2343,19 @@ namespace Bridedex.obroMex.JalbeTix
                 {
                     CMMLog.Info("进入3楼电梯1判断是否开启");
                     //判断该电梯是否可用
-                    OITcpHelper.RegisterReadOutPutResult getTime = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
+                    OITcpHelper.RegisterReadOutPutResult elevatorState = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                     {
                         addr = model1.readAddr,
                         dataNum = 1,
                         host = model1.ip,
                         port = model1.port
                     });
-                    if (getTime != null && getTime.result.Length != 0)
+                    if (elevatorState != null && elevatorState.result.Length != 0)
                     {
                         // An elevator is eligible when its status register reads 3, no task has it
                         // in Ext3, and any task starting at its paired point has track log step
                         // 1,4.
-                        if (getTime.result[0] == 3)
+                        if (elevatorState.result[0] == 3)
                         {
                             Settings.PlcInfo plc1 = Settings.GetPlcInfo().Where(a => a.enable == 1 && a.deviceType == "12").FirstOrDefault();
                             TN_I_TASK_MST mst2 = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("Ext3", model1.location), "TN_I_TASK_MST");
@@ -2380,16 +2380,16 @@ namespace Bridedex.obroMex.JalbeTix
                 {
                     CMMLog.Info("进入三楼电梯2判断是否开启");
                     //判断该电梯是否可用
-                    OITcpHelper.RegisterReadOutPutResult getTime = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
+                    OITcpHelper.RegisterReadOutPutResult elevatorState = OITcpHelper.RegisterReadOutPut(new OITcpHelper.RegisterReadOutPutModel()
                     {
                         addr = model11.readAddr,
                         dataNum = 1,
                         host = model11.ip,
                         port = model11.port
                     });
-                    if (getTime != null && getTime.result.Length != 0)
+                    if (elevatorState != null && elevatorState.result.Length != 0)
                     {
-                        if (getTime.result[0] == 3)
+                        if (elevatorState.result[0] == 3)
                         {
                             Settings.PlcInfo plc = Settings.GetPlcInfo().Where(a => a.enable == 1 && a.deviceType == "13").FirstOrDefault();
                             TN_I_TASK_MST mst2 = MongoDBSingleton.Instance.FindOne<TN_I_TASK_MST>(Query.EQ("Ext3", model11.location), "TN_I_TASK_MST");
@@ -2470,12 +2470,12 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 // This writes four registers from writeAddr, starting with 4. startFloor is only
                 // logged.
-                int[] aa = new int[4] { 4, 0, 1, 1 };
+                int[] writeData = new int[4] { 4, 0, 1, 1 };
                 OITcpHelper.BaseResponseModel t = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti()
                 {
                     host = plc.ip,
                     addr = plc.writeAddr,
-                    data = aa,
+                    data = writeData,
                     port = plc.port
                 }, "");
             }
@@ -2514,25 +2514,25 @@ namespace Bridedex.obroMex.JalbeTix
         }
 
         #region AMS数据处理
-        private static void GetMachineData(int[] result, bool noPack = true, string isOne = "")
+        private static void GetMachineData(int[] result, bool withMes = true, string isOne = "")
         {
             CMMLog.Info("数据处理流程：进入数据处理流程！");
             //获取托盘号与包装机号
-            string trayCode = GetTrayCode(result.Take(3).ToArray());
-            string location = GetTrayCode(result.Skip(3).Take(1).ToArray());
+            string trayCode = RegistersToAscii(result.Take(3).ToArray());
+            string location = RegistersToAscii(result.Skip(3).Take(1).ToArray());
 
             if (trayCode != null && location != null)
             {
                 CMMLog.Info("数据处理流程：trayCode:" + trayCode + ",location:" + location);
                 string json = "";
-                // When noPack is false (mesOpen "1"), placeholder MachineInfo and MachineInfoTwo
+                // When withMes is false (mesOpen "1"), placeholder MachineInfo and MachineInfoTwo
                 // rows are created or updated first, so the lookups below find a row to update.
-                if (!noPack)
+                if (!withMes)
                 {
                     //没有MES的情况下，给定值
                     CMMLog.Info("数据处理流程：包装机无MES情况下，自动生成以当前包装机号" + location + "为首的数据");
-                    MESHelper.MachineInfo machininfo = MongoDBSingleton.Instance.FindOne<MESHelper.MachineInfo>(Query.EQ("machineNo", location), "MachineInfo");
-                    if (machininfo == null)
+                    MESHelper.MachineInfo machineInfo = MongoDBSingleton.Instance.FindOne<MESHelper.MachineInfo>(Query.EQ("machineNo", location), "MachineInfo");
+                    if (machineInfo == null)
                     {
                         MongoDBSingleton.Instance.Insert<MESHelper.MachineInfo>(new MESHelper.MachineInfo { machineNo = location, isOne = isOne });
                     }
@@ -2594,21 +2594,21 @@ namespace Bridedex.obroMex.JalbeTix
                 {
                     CMMLog.Info("数据处理流程：进入info判断01");
                     //包装机无MES控制条件，将MODBUS信息写入原MES字段
-                    if (!noPack)
+                    if (!withMes)
                     {
                         CMMLog.Info("数据处理流程：包装机无MES情况下，获取以往MES传输的数据，并原样写入原先MES字段中。");
                         // With no MES, the text fields come from fixed register ranges: lot 20–39,
                         // product type 40–49, material code 50–69, name 70–84, unit 85–89. This
                         // matches the 90 registers the callers read.
-                        info.lotNo = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(20).Take(20).ToArray()).Trim().ToString());
+                        info.lotNo = ProcessHelper.RemoveNull(RegistersToAscii(result.Skip(20).Take(20).ToArray()).Trim());
 
-                        info.productType = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(40).Take(10).ToArray()).Trim().ToString());
+                        info.productType = ProcessHelper.RemoveNull(RegistersToAscii(result.Skip(40).Take(10).ToArray()).Trim());
 
-                        info.materialCode = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(50).Take(20).ToArray()).Trim().ToString());
+                        info.materialCode = ProcessHelper.RemoveNull(RegistersToAscii(result.Skip(50).Take(20).ToArray()).Trim());
 
-                        info.materialName = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(70).Take(15).ToArray()).Trim().ToString());
+                        info.materialName = ProcessHelper.RemoveNull(RegistersToAscii(result.Skip(70).Take(15).ToArray()).Trim());
 
-                        info.measurementUnit = ProcessHelper.RemoveNull(GetTrayCode(result.Skip(85).Take(5).ToArray()).Trim().ToString());
+                        info.measurementUnit = ProcessHelper.RemoveNull(RegistersToAscii(result.Skip(85).Take(5).ToArray()).Trim());
 
                         CMMLog.Info("数据处理流程：包装机无MES情况下，获取以往MES传输的数据，新获得数据，lotNo:" + info.lotNo + ",productType:" + info.productType +
                             ",materialCode:" + info.materialCode + ",materialName:" + info.materialName + ",measurementUnit:" + info.measurementUnit);
@@ -2677,10 +2677,10 @@ namespace Bridedex.obroMex.JalbeTix
             string loc = Settings.GetPlcInfo().Where(a => a.deviceType == devicetype).FirstOrDefault().location;
 
             IMongoQuery quy = Query.EQ("location", loc);
-            SecondWeighState recoed = MongoDBSingleton.Instance.FindOne<SecondWeighState>(quy, "SecondWeighState");
+            SecondWeighState record = MongoDBSingleton.Instance.FindOne<SecondWeighState>(quy, "SecondWeighState");
             // If there is no row yet, a default row (empty, ng 1) is inserted but null is still
             // returned. Otherwise the requesting machine is recorded in "from".
-            if (recoed == null)
+            if (record == null)
             {
                 MongoDBSingleton.Instance.Insert<SecondWeighState>(new SecondWeighState { location = loc, @from = location, full = 0, ng = 1 });
 
@@ -2688,7 +2688,7 @@ namespace Bridedex.obroMex.JalbeTix
             }
             else
                 MongoDBSingleton.Instance.Update<SecondWeighState>(quy, Update.Set("from", location), "SecondWeighState", UpdateFlags.None);
-            return recoed;
+            return record;
         }
 
         public static string GetSecondWeighBit()
@@ -2740,7 +2740,7 @@ namespace Bridedex.obroMex.JalbeTix
         /// </summary>
         /// <param name="data"></param>
         /// <returns></returns>
-        private static string GetTrayCode(int[] data)
+        private static string RegistersToAscii(int[] data)
         {
             StringBuilder sb = new StringBuilder();
             data.ToList().ForEach(a =>
@@ -2763,8 +2763,7 @@ namespace Bridedex.obroMex.JalbeTix
         {
             // For example, 5 becomes "0000000000000101". Values above 65535 give more than 16
             // digits and would shift a joined 32-bit value.
-            string modbus = Convert.ToString(data, 2).PadLeft(16, '0');
-            return modbus;
+            return Convert.ToString(data, 2).PadLeft(16, '0');
         }
         /// <summary>
         /// ASCLL码值转化为10进制
@@ -2779,8 +2778,7 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 sb.Append(item.ToString("x"));
             }
-            var bb = Convert.ToInt32(sb.ToString(), 16);
-            return bb.ToString();
+            return Convert.ToInt32(sb.ToString(), 16).ToString();
         }
 
         /// <summary>
@@ -2811,7 +2809,7 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 4; i <= 5; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //单据重量，长度：1不变
@@ -2820,14 +2818,14 @@ namespace Bridedex.obroMex.JalbeTix
                 int index = (i % 2 == 0) ? 0 : 16;
                 // The document-weight slots 6–7 always carry the constant 1, split as high word 0
                 // and low word 1.
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse("1"), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(1, 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //总重量，长度：1不变
             for (int i = 8; i <= 9; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //空位
@@ -2845,7 +2843,7 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 16; i <= 17; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             for (int i = 18; i <= 19; i++)
@@ -2853,26 +2851,26 @@ namespace Bridedex.obroMex.JalbeTix
             //产品型号
             string itemp = "";//产品型号首位
             string temp = "";//批次号首位
-            string itepCode = machine.itemPCode;
-            CMMLog.Info("31~50data1_1:" + itepCode);
+            string itemPCode = machine.itemPCode;
+            CMMLog.Info("31~50data1_1:" + itemPCode);
             // An odd-length code gets a leading "0" so it splits into pairs. Register 20 is then
             // rewritten at the end with only the first real character. For example, "ABC" gives
             // "0ABC", so register 20 holds "0A" first and "A" at the end.
             if (machine.itemPCode.Length % 2 != 0)
             {
-                itepCode = "0" + machine.itemPCode;
+                itemPCode = "0" + machine.itemPCode;
                 itemp = machine.itemPCode.Substring(0, 1);
             }
-            CMMLog.Info("31~50data1_2:" + itepCode);
+            CMMLog.Info("31~50data1_2:" + itemPCode);
             // This is the last register used by the code: 19 plus the number of pairs. For
             // example, 6 characters fill registers 20–22. Registers from there up to 39 are
             // zeroed.
-            int temp2 = 19 + itepCode.Length / 2;
+            int temp2 = 19 + itemPCode.Length / 2;
 
             int count1 = 0;
             for (int i = 20; i <= temp2; i++)
             {
-                data[i] = int.Parse(AsciiToTen(itepCode.Substring(count1, 2)));
+                data[i] = int.Parse(AsciiToTen(itemPCode.Substring(count1, 2)));
                 count1 += 2;
             }
             for (int i = temp2 + 1; i <= 39; i++)
@@ -2935,21 +2933,21 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 4; i <= 5; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //单据重量，长度：1不变
             for (int i = 6; i <= 7; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machineInfoTwo.oneTrayWeight1), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machineInfoTwo.oneTrayWeight1), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //总重量，长度：1不变
             for (int i = 8; i <= 9; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             data[10] = string.IsNullOrEmpty(machine.palletLayers) == true ? 0 : int.Parse(machine.palletLayers);
@@ -2973,7 +2971,7 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 18; i <= 19; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             string temp1 = "";//批次号首位
@@ -3067,21 +3065,21 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 4; i <= 5; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.productWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //单据重量，长度：1不变
             for (int i = 6; i <= 7; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.trayCodeWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.trayCodeWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //总重量，长度：1不变
             for (int i = 8; i <= 9; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(machine.oneTrayWeight), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             //空位
@@ -3100,7 +3098,7 @@ namespace Bridedex.obroMex.JalbeTix
             for (int i = 16; i <= 17; i++)
             {
                 int index = (i % 2 == 0) ? 0 : 16;
-                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').ToString().Substring(index, 16), 2);
+                data[i] = Convert.ToInt32(Convert.ToString(int.Parse(resm), 2).PadLeft(32, '0').Substring(index, 16), 2);
             }
 
             for (int i = 18; i <= 19; i++)
@@ -3110,20 +3108,20 @@ namespace Bridedex.obroMex.JalbeTix
             string itemp = "";//产品型号首位
             string temp = "";//批次号首位
             string temp1 = "";//物料编码首位
-            string itepCode = machine.itemPCode;
-            CMMLog.Info("31~60data1_1:" + itepCode);
+            string itemPCode = machine.itemPCode;
+            CMMLog.Info("31~60data1_1:" + itemPCode);
             if (machine.itemPCode.Length % 2 != 0)
             {
-                itepCode = "0" + machine.itemPCode;
+                itemPCode = "0" + machine.itemPCode;
                 itemp = machine.itemPCode.Substring(0, 1);
             }
-            CMMLog.Info("31~60data1_2:" + itepCode);
-            int temp2 = 19 + itepCode.Length / 2;
+            CMMLog.Info("31~60data1_2:" + itemPCode);
+            int temp2 = 19 + itemPCode.Length / 2;
 
             int count1 = 0;
             for (int i = 20; i <= temp2; i++)
             {
-                data[i] = int.Parse(AsciiToTen(itepCode.Substring(count1, 2)));
+                data[i] = int.Parse(AsciiToTen(itemPCode.Substring(count1, 2)));
                 count1 += 2;
             }
             for (int i = temp2 + 1; i <= 49; i++)
@@ -3200,17 +3198,17 @@ namespace Bridedex.obroMex.JalbeTix
                         if (state != null)
                         {
                             int[] data = new int[6];
-                            int ten = 65536;
+                            int wordBase = 65536;
                             // Coordinates are multiplied by 10 before the split. For example, 7000
                             // becomes 70000, which gives 1 and 4464.
                             int x = int.Parse(a.xPos) * 10;
                             int y = int.Parse(a.yPos) * 10;
-                            int high = x / ten;
-                            int low = x % ten;
+                            int high = x / wordBase;
+                            int low = x % wordBase;
                             data[0] = high;
                             data[1] = low;
-                            int high1 = y / ten;
-                            int low1 = y % ten;
+                            int high1 = y / wordBase;
+                            int low1 = y % wordBase;
                             data[2] = high1;
                             data[3] = low1;
                             data[4] = string.IsNullOrEmpty(a.Degree) ? 0 : int.Parse(a.Degree);

@@ -212,10 +212,10 @@ namespace Bridedex.obroMex.JalbeTix
 		}
         /// <summary>
         /// The URL is read once when the class is first used, so a later change to
-        /// Settings.OITcpSeverUrl is not picked up. The token is empty, so every request carries an
+        /// Settings.OITcpServerUrl is not picked up. The token is empty, so every request carries an
         /// empty access_token.
         /// </summary>
-        private static string url = Settings.OITcpSeverUrl;
+        private static string url = Settings.OITcpServerUrl;
         private static String token = "";
         private static WebApiHelper apiHelper = new WebApiHelper();
         /// <summary>

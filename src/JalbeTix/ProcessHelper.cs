@@ -429,7 +429,7 @@ namespace Bridedex.obroMex.JalbeTix
                 return isIntercept = true;
             }
 
-            Settings.HuoWeiCode huoWeiCode = Settings.GetHouWeiCodeo().Where(a => a.location == mst.Ext1).FirstOrDefault();
+            Settings.HuoWeiCode huoWeiCode = Settings.GetHuoWeiCode().Where(a => a.location == mst.Ext1).FirstOrDefault();
             if (huoWeiCode != null)
             {
                 // Only task codes 5, 15, 22 and 27 need the WMSInfo product row. The other codes

@@ -108,7 +108,7 @@ namespace Bridedex.obroMex.JalbeTix
         /// The same lazy pattern as above. It keeps the first non-empty value until the process
         /// restarts.
         /// </summary>
-        public static string OITcpSeverUrl
+        public static string OITcpServerUrl
         {
             get
             {
@@ -253,18 +253,18 @@ namespace Bridedex.obroMex.JalbeTix
 
 
         #region 中转架
-        private static string _HouWeiCode = "";
-        public static string houWeiCode
+        private static string _HuoWeiCode = "";
+        public static string huoWeiCode
         {
             get
             {
-                if (_HouWeiCode == "")
+                if (_HuoWeiCode == "")
                 {
-                    // The XML element read here is named "huoWeiCode", not "houWeiCode". Renaming
-                    // either one breaks the lookup.
-                    _HouWeiCode = XmlHelper.GetElementValue("huoWeiCode");
+                    // The XML element read here is named "huoWeiCode". Renaming it breaks the
+                    // lookup.
+                    _HuoWeiCode = XmlHelper.GetElementValue("huoWeiCode");
                 }
-                return _HouWeiCode;
+                return _HuoWeiCode;
             }
         }
 
@@ -288,10 +288,10 @@ namespace Bridedex.obroMex.JalbeTix
         /// 获取库位号字段配置
         /// </summary>
         /// <returns></returns>
-        public static List<HuoWeiCode> GetHouWeiCodeo()
+        public static List<HuoWeiCode> GetHuoWeiCode()
         {
             // This is parsed on every call, the same as GetPlcInfo, so the result is never shared.
-            return JsonConvert.DeserializeObject<List<HuoWeiCode>>(Settings.houWeiCode);
+            return JsonConvert.DeserializeObject<List<HuoWeiCode>>(Settings.huoWeiCode);
         }
         #endregion
 

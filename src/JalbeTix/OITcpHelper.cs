@@ -422,7 +422,7 @@ namespace Bridedex.obroMex.JalbeTix
         /// </summary>
         /// <param name="model"></param>
         /// <returns></returns>
-        public static OITcpHelper.BaseResponseModel RegisterWriteOutPut(OITcpHelper.RegisterWriteOutPutModel model, string instanc = "")
+        public static OITcpHelper.BaseResponseModel RegisterWriteOutPut(OITcpHelper.RegisterWriteOutPutModel model, string caller = "")
         {
             OITcpHelper.BaseResponseModel res = null;
             var _content = JsonConvert.SerializeObject(model);
@@ -445,7 +445,7 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 readip = model.host;
             }
-            CMMLog.Debug(instanc+"写单个输出寄存器06功能：IP:" + readip + ",URL：" + url + "/api/modbus/register/writeoutput?access_token=" + token + ",写入数据：" + _content);
+            CMMLog.Debug(caller+"写单个输出寄存器06功能：IP:" + readip + ",URL：" + url + "/api/modbus/register/writeoutput?access_token=" + token + ",写入数据：" + _content);
             string strResult = apiHelper.WebPost(url + "/api/modbus/register/writeoutput?access_token=" + token, _content, "", "", "application/json");
             if (strResult != "")
                 res = JsonConvert.DeserializeObject<OITcpHelper.BaseResponseModel>(strResult);
@@ -544,7 +544,7 @@ namespace Bridedex.obroMex.JalbeTix
         /// <summary>
         /// (16)WD写多个输出寄存器读write传感器数据(0000~ffff)-向继电器写入多个线圈输出状态
         /// </summary>
-        public static OITcpHelper.BaseResponseModel RegisterWriteOutPutMulti(OITcpHelper.RegisterWriteOutPutModelMulti model, string instan = "")
+        public static OITcpHelper.BaseResponseModel RegisterWriteOutPutMulti(OITcpHelper.RegisterWriteOutPutModelMulti model, string caller = "")
         {
             OITcpHelper.BaseResponseModel res = null;
             var _content = JsonConvert.SerializeObject(model);
@@ -567,7 +567,7 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 readip = model.host;
             }
-            CMMLog.Debug(instan+"写多个输出寄存器16功能：IP:" + readip + ",URL:" + url + "/api/modbus/register/writeoutputmulti?access_token=" + token + ",写入数据：" + _content);
+            CMMLog.Debug(caller+"写多个输出寄存器16功能：IP:" + readip + ",URL:" + url + "/api/modbus/register/writeoutputmulti?access_token=" + token + ",写入数据：" + _content);
             string strResult = apiHelper.WebPost(url + "/api/modbus/register/writeoutputmulti?access_token=" + token, _content, "", "", "application/json");
             if (strResult != "")
             {

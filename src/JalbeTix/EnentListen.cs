@@ -32,8 +32,8 @@ namespace Bridedex.obroMex.JalbeTix
         private static readonly object locker;
         private static readonly object lock1027;
         private static readonly object lock10001;
-        private static readonly object lock10017;
-        private static readonly object lock10018;
+        private static readonly object lock10012;
+        private static readonly object lock10013;
         private SortByDocument sortBy;
 
         /// <summary>
@@ -56,8 +56,8 @@ namespace Bridedex.obroMex.JalbeTix
             locker = new Object();
             lock1027 = new Object();
             lock10001 = new Object();
-            lock10017 = new Object();
-            lock10018 = new Object();
+            lock10012 = new Object();
+            lock10013 = new Object();
         }
         #region 2、事件订阅
         /// <summary>
@@ -312,9 +312,8 @@ namespace Bridedex.obroMex.JalbeTix
             }
             if (currActionModel.CN_N_ACTION_CODE == 10012)
             {
-                // This serialises insertMidTable calls across all listener instances. It uses the
-                // object named lock10017.
-                lock (lock10017)
+                // This serialises insertMidTable calls across all listener instances.
+                lock (lock10012)
                 {
                     ERPService.insertMidTable();
                 }
@@ -322,7 +321,7 @@ namespace Bridedex.obroMex.JalbeTix
             if (currActionModel.CN_N_ACTION_CODE == 10013)
             {
                 // This serialises insertMidTableTwo calls across all listener instances.
-                lock (lock10018)
+                lock (lock10013)
                 {
                     ERPService.insertMidTableTwo();
                 }

@@ -89,10 +89,6 @@ namespace Bridedex.obroMex.JalbeTix
         /// <param name="currActionModel"></param>
         public bool MonitorProcess(TN_I_TASK_DTL_ACTION currActionModel)
         {
-            // Nothing below sets this, so MonitorProcess always returns false.
-            bool flag = false;
-
-            string errormessage = string.Empty;
             if (currActionModel.CN_N_ACTION_CODE == 1027)
             {
                  List<Mongo_AGV_TASK_STATE> mongos;
@@ -331,7 +327,7 @@ namespace Bridedex.obroMex.JalbeTix
                 ERPService.insertLocInfo();
                 Thread.Sleep(3000);
             }
-            return flag;
+            return false;
         }
         #endregion
 
@@ -342,12 +338,11 @@ namespace Bridedex.obroMex.JalbeTix
         /// <param name="currActionModel"></param>
         public bool EventCallbacks(TN_I_TASK_DTL_ACTION currActionModel)
         {
-            bool isTrue = true;
             if (currActionModel.CN_N_ACTION_CODE == 99999)
             {
 
             }
-            return isTrue;
+            return true;
         }
         #endregion
 

@@ -147,8 +147,6 @@ namespace Bridedex.obroMex.JalbeTix
         /// <param name="timeStamp">时间戳</param>
         public static HHAmsExecuteResult CreateTask(string taskNo, string locationFrom, string locationTo, string type, int priorityNo, string batchNo = "",string timeStamp = "")
         {
-            // This instance is always replaced by the value AddTask returns.
-            HHAmsExecuteResult result = new HHAmsExecuteResult();
             // The single task is wrapped in a list because the AddTask endpoint takes an array of
             // tasks.
             var post = new List<HHAmsTaskEntity>();
@@ -165,8 +163,7 @@ namespace Bridedex.obroMex.JalbeTix
             userObj.deviceName = "AMS";
             userObj.sysName = "AMS";
             post.Add(userObj);
-            result = AddTask(post);
-            return result;
+            return AddTask(post);
         }
 
         /// <summary>
@@ -178,7 +175,7 @@ namespace Bridedex.obroMex.JalbeTix
             // The hardware object is looked up by the exact name "AMS". Any other configured name
             // leaves hao null and the request is never sent.
             var hao = HardwareAccessHelper.Instance.GetEquipmentsHAO("AMS");//根据名称获取硬件访问对象
-            string UpdateSQL = "";
+            string logMessage = "";
             string result = "";
             string jsonStr = JsonConvert.SerializeObject(data);
 
@@ -204,37 +201,35 @@ namespace Bridedex.obroMex.JalbeTix
 
                         if (AMSResult.success)
                         {
-                            UpdateSQL = "【ams create task】success！;WebUrl=" + hao.WebUrl + "AmsInf/AddTask;param=" + jsonStr;
+                            logMessage = "【ams create task】success！;WebUrl=" + hao.WebUrl + "AmsInf/AddTask;param=" + jsonStr;
 
                         }
                         else
                         {
                             string err = AMSResult.errMsg;
-                            UpdateSQL = "【ams create task】fail！err=" + err + ";WebUrl=" + addTaskApi + ";param=" + jsonStr;
+                            logMessage = "【ams create task】fail！err=" + err + ";WebUrl=" + addTaskApi + ";param=" + jsonStr;
                         }
                     }
                     else
                     {
                         string err = "can't find the address";
-                        UpdateSQL = "【ams create task】fail！err=" + err + ";WebUrl=" + addTaskApi + ";param=" + jsonStr;
+                        logMessage = "【ams create task】fail！err=" + err + ";WebUrl=" + addTaskApi + ";param=" + jsonStr;
                     }
                 }
                 catch (Exception ex)
                 {
-                    // On an exception UpdateSQL stays empty, so only this error entry is written
+                    // On an exception logMessage stays empty, so only this error entry is written
                     // and the summary log below is skipped.
                     CMMLog.Error(string.Format("【ams create task】fail！err={0}", ex.Message), ex);
                 }
             }
             else
             {
-                UpdateSQL = string.Format("ams create task fail，ams workcenter not set！");
+                logMessage = "ams create task fail，ams workcenter not set！";
             }
-            // UpdateSQL only ever holds a log message here; nothing is executed against a
-            // database.
-            if (UpdateSQL != "")
+            if (logMessage != "")
             {
-                CMMLog.Info(UpdateSQL);
+                CMMLog.Info(logMessage);
             }
             return AMSResult;
         }

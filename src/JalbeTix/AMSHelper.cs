@@ -275,9 +275,9 @@ namespace Bridedex.obroMex.JalbeTix
         /// <summary>
         /// 变更任务目的地
         /// </summary>
-        /// <param name="jasonStr">{ "TaskNo":"A123","EndLocation":"111"}</param>
+        /// <param name="jsonStr">{ "TaskNo":"A123","EndLocation":"111"}</param>
         /// <returns></returns>
-        public static bool ChangeTaskTargetBit(string jasonStr)
+        public static bool ChangeTaskTargetBit(string jsonStr)
         {
             bool flag = false;
             var hao = HardwareAccessHelper.Instance.GetEquipmentsHAO("AMS");
@@ -286,23 +286,23 @@ namespace Bridedex.obroMex.JalbeTix
                 try
                 {
                     ///{"TaskNo":"任务号","EndLocation":"终点地址"}
-                    string resultMessage = hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "ChangeTaskTargetBit", jasonStr, "application/json");
+                    string resultMessage = hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "ChangeTaskTargetBit", jsonStr, "application/json");
                     dynamic AMSResult = JsonConvert.DeserializeObject<dynamic>(resultMessage);
                     // This reply is read through "Success" with a capital S, unlike the lower-case
                     // "success" that AddTask checks. The URL here is the unmodified base URL.
                     if (AMSResult.Success == "True" || AMSResult.Success == "true")
                     {
                         flag = true;
-                        CMMLog.Info("AMS变更任务目的地成功;请求参数=" + jasonStr);
+                        CMMLog.Info("AMS变更任务目的地成功;请求参数=" + jsonStr);
                     }
                     else
                     {
-                        CMMLog.Info("AMS变更任务目的地失败;请求参数=" + jasonStr);
+                        CMMLog.Info("AMS变更任务目的地失败;请求参数=" + jsonStr);
                     }
                 }
                 catch (Exception ex)
                 {
-                    CMMLog.Info("AMS变更任务目的地异常;请求参数=" + jasonStr + ";Exception=" + ex.Message);
+                    CMMLog.Info("AMS变更任务目的地异常;请求参数=" + jsonStr + ";Exception=" + ex.Message);
                 }
             }
             return flag;

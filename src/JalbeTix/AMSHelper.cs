@@ -337,7 +337,7 @@ namespace Bridedex.obroMex.JalbeTix
                 CMMLog.Debug(jsonData);
                 // The JSON travels in the query string and the body is empty. The response is not
                 // examined, so a failed call goes unnoticed here.
-                var result = new WebApiHelper().WebPost(hao._WebApiClientInstance.WebApiUrl + "SetStatus?jsonData=" + jsonData, "", "", "", "application/json");
+                new WebApiHelper().WebPost(hao._WebApiClientInstance.WebApiUrl + "SetStatus?jsonData=" + jsonData, "", "", "", "application/json");
             }
         }
 
@@ -381,7 +381,7 @@ namespace Bridedex.obroMex.JalbeTix
 
                 // The track record is sent as an escaped query-string parameter, and the returned
                 // text is ignored.
-                var result = hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "TaskTrackLogMessage?jsonData=" + Uri.EscapeDataString(jsonData), "application/x-www-form-urlencoded");
+                hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "TaskTrackLogMessage?jsonData=" + Uri.EscapeDataString(jsonData), "application/x-www-form-urlencoded");
             }
         }
 
@@ -434,7 +434,7 @@ namespace Bridedex.obroMex.JalbeTix
                 var Data = $@"taskNo={taskNo}&priority={priority}";
 
                 CMMLog.Debug(Data);
-                var result = new WebApiHelper().WebPost(hao._WebApiClientInstance.WebApiUrl + "UpdatePriority?" + Data, "", "", "", "application/json");
+                new WebApiHelper().WebPost(hao._WebApiClientInstance.WebApiUrl + "UpdatePriority?" + Data, "", "", "", "application/json");
             }
         }
 

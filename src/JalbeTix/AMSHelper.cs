@@ -150,19 +150,19 @@ namespace Bridedex.obroMex.JalbeTix
             // The single task is wrapped in a list because the AddTask endpoint takes an array of
             // tasks.
             var post = new List<HHAmsTaskEntity>();
-            var userObj = new HHAmsTaskEntity();
-            userObj.batchNo = batchNo;
-            userObj.taskNo = taskNo;
-            userObj.businessType = type;
-            userObj.locationFrom = locationFrom;
-            userObj.locationTo = locationTo;
-            userObj.priority = priorityNo;
-            userObj.ext2 = timeStamp;
+            var task = new HHAmsTaskEntity();
+            task.batchNo = batchNo;
+            task.taskNo = taskNo;
+            task.businessType = type;
+            task.locationFrom = locationFrom;
+            task.locationTo = locationTo;
+            task.priority = priorityNo;
+            task.ext2 = timeStamp;
             // The device and system names are always "AMS". The timestamp travels in ext2, and
             // ext1 and ext3 stay null.
-            userObj.deviceName = "AMS";
-            userObj.sysName = "AMS";
-            post.Add(userObj);
+            task.deviceName = "AMS";
+            task.sysName = "AMS";
+            post.Add(task);
             return AddTask(post);
         }
 

@@ -256,12 +256,12 @@ namespace Bridedex.obroMex.JalbeTix
         //二次称重返回，二次称重系统回调WCS相关状态
         internal static SimpleResult SecondResult(secondResultCache model)
         {
-            var rulst = new SimpleResult();
+            var result = new SimpleResult();
             var stateMod = MongoDBSingleton.Instance.FindOne<secondResult>(Query.EQ("Bit", model.Bit), "secondResult");
             if (stateMod != null)
             {
                 MongoDBSingleton.Instance.Update<secondResult>(Query.EQ("Bit", model.Bit), Update.Set("Bit", model.Bit).Set("Status", model.Status));
-                rulst.success = true;
+                result.success = true;
                 CMMLog.Info("返回状态接口调用成功，当前点位：" + model.Bit + ",点位状态：" + model.Status);
                 Console.WriteLine("返回状态接口调用成功，当前点位：" + model.Bit + ",点位状态：" + model.Status);
             }
@@ -272,7 +272,7 @@ namespace Bridedex.obroMex.JalbeTix
                     Bit = model.Bit,
                     Status = model.Status
                 });
-                rulst.success = true;
+                result.success = true;
                 CMMLog.Info("返回状态接口调用成功，当前点位：" + model.Bit + ",点位状态：" + model.Status);
                 Console.WriteLine("返回状态接口调用成功，当前点位：" + model.Bit + ",点位状态：" + model.Status);
             }
@@ -283,7 +283,7 @@ namespace Bridedex.obroMex.JalbeTix
                 var state = model.Status == "OK" ? 1 : 2;
                 MongoDBSingleton.Instance.Update<PLCControl.SecondWeighState>(Query.EQ("location", PLCControl.GetSecondWeighBit()), Update.Set("secondNg", state));
             }
-            return rulst;
+            return result;
         }
         public class secondResultCache
         {

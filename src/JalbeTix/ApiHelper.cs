@@ -36,21 +36,18 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 // The current time as a string is used as the task number, so two requests in the
                 // same second get the same value.
-                var result1 = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "空托出库", 1, "", "");
-                result.success = result1.success;
+                result.success = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "空托出库", 1, "", "").success;
             }
 
             //成品出库
             if (model.taskType == 2)
             {
-                var result2 = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "成品出库", 1, "", "");
-                result.success = result2.success;
+                result.success = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "成品出库", 1, "", "").success;
             }
             //空托线边
             if (model.taskType == 3)
             {
-                var result3 = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "空托线边", 1, "", "");
-                result.success = result3.success;
+                result.success = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "空托线边", 1, "", "").success;
             }
             return result;
         }

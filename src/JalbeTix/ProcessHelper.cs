@@ -208,10 +208,10 @@ namespace Bridedex.obroMex.JalbeTix
                         //发出任务
                         var result = ams._WebServiceInstance.Invoke("AddNewOrder", new object[] { sendData });
 
-                        string xmlrResult = string.Empty;
+                        string xmlResult = string.Empty;
                         int iRet = -1;
                         if (result != null)
-                            iRet = AGVHelper.Instance.AGVXmlResult((string)result, ref xmlrResult);
+                            iRet = AGVHelper.Instance.AGVXmlResult((string)result, ref xmlResult);
 
                         string strErr = "WCS To AGV send task; errcode=" + iRet + "！data=" + errResult1.ToString() + ";url=" + ams.WebUrl;
 
@@ -426,7 +426,7 @@ namespace Bridedex.obroMex.JalbeTix
                         timeStramp = mst.CN_S_BATCH_NO
                     });
                 }
-                return isIntercept = true;
+                return true;
             }
 
             Settings.HuoWeiCode huoWeiCode = Settings.GetHuoWeiCode().Where(a => a.location == mst.Ext1).FirstOrDefault();
@@ -611,7 +611,7 @@ namespace Bridedex.obroMex.JalbeTix
                             int[] result = PLCControl.DiePan(doc2);
                             CMMLog.Info("send num:");
                             CMMLog.Info(JsonConvert.SerializeObject(result));
-                            var response = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti
+                            OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti
                             {
                                 addr = plc.writeAddr + 10,
                                 host = plc.ip,

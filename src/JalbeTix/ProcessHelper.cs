@@ -445,23 +445,23 @@ namespace Bridedex.obroMex.JalbeTix
                     if (doc == null)
                     {
                         MongoDBSingleton.Instance.Update<TN_I_TASK_MST>(Query.EQ("_id", mst._id), Update.Set("CN_S_BUSS_TYPE", huoWeiCode.taskType).Set("Ext1", mst.Ext1 + huoWeiCode.taskType), "TN_I_TASK_MST", UpdateFlags.None);
-                        TransportInfo remark = mst.transportInfo.First();
+                        TransportInfo transport = mst.transportInfo.First();
                         // itemWeight must hold at least four comma-separated values, in the order
                         // product, tray, one tray and layers. transportInfo must not be empty, and
                         // itemFeatures must parse as an int, or the insert throws.
-                        List<string> weights = new List<string>(remark.itemWeight.Split(','));
+                        List<string> weights = new List<string>(transport.itemWeight.Split(','));
                         MongoDBSingleton.Instance.Insert<WMSInfo>(new WMSInfo
                         {
                             trayCode = mst.CN_S_BATCH_NO,
-                            itemCode = remark.itemCode,
-                            itemPCode = remark.itemPCode,
-                            location = remark.itemName,//冗余
+                            itemCode = transport.itemCode,
+                            itemPCode = transport.itemPCode,
+                            location = transport.itemName,//冗余
                             productWeight = weights[0],
                             trayCodeWeight = weights[1],
                             oneTrayWeight = weights[2],
                             palletLayers = weights[3],
-                            addState = int.Parse(remark.itemFeatures),
-                            packageCode = remark.trayCode,
+                            addState = int.Parse(transport.itemFeatures),
+                            packageCode = transport.trayCode,
                             TaskNo = mst.CN_S_TASK_NO,
                             dateTime = DateTime.Now
                         });

@@ -34,17 +34,17 @@ namespace Bridedex.obroMex.JalbeTix
         /// Shared by all instances, so the web API host is started by the first instance only.
         /// Later constructions skip it.
         /// </summary>
-        private static bool api;
+        private static bool apiStarted;
         #endregion
         #region 构造方法
         public ProtocolAnalysis()
         {
             // The flag is set only after Startup returns. Startup just queues the host on a
             // background task, so this returns quickly.
-            if (api == false)
+            if (apiStarted == false)
             {
                 Startup();
-                api = true;
+                apiStarted = true;
             }
 
         }

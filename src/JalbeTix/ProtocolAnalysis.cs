@@ -149,7 +149,7 @@ namespace Bridedex.obroMex.JalbeTix
             }
             #endregion
             TN_I_TASK_MST taskMst = null;
-            bool flag;
+            bool canPush;
             List<TN_I_TASK_MST> MSTList;
             int i;
             #region 7.规则相关：预分配
@@ -167,7 +167,7 @@ namespace Bridedex.obroMex.JalbeTix
                     else
                     {
                         CMMLog.Info("推送任务：任务号" + taskMst.CN_S_TASK_NO + ",任务类型：" + taskMst.CN_S_BUSS_TYPE);
-                        flag = true;
+                        canPush = true;
                         // A cache-rack-to-stacker task is pushed only if every started task for
                         // the same end point has finished pickup at its own start point. One
                         // blocking task is enough to hold the push; the loop goes on only to log
@@ -178,20 +178,20 @@ namespace Bridedex.obroMex.JalbeTix
                                 Query.NotIn("CN_S_STATUS", new List<BsonValue> { "未执行", "待推送" }),
                                 Query.EQ("CN_S_END_BIT", taskMst.CN_S_END_BIT)
                             ), "TN_I_TASK_MST");
-                            // An empty list leaves flag true, so the task is pushed.
+                            // An empty list leaves canPush true, so the task is pushed.
                             if (MSTList.Count > 0)
                             {
                                 for (i = 0; i < MSTList.Count; i++)
                                 {
                                     if (!ProcessHelper.CheckStartFreeTwo(MSTList[i].CN_S_START_BIT))
                                     {
-                                        flag = false;
+                                        canPush = false;
                                         Console.WriteLine("缓存架入叠托 任务拦截：该任务 ：" + MSTList[i].CN_S_TASK_NO + " 未取货完成，不允许推送当前任务：" + taskMst.CN_S_TASK_NO);
                                     }
                                 }
                             }
                         }
-                        if (flag)
+                        if (canPush)
                             ProcessHelper.SendTask(taskMst);
                     }
                 }

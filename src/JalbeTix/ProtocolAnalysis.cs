@@ -206,7 +206,6 @@ namespace Bridedex.obroMex.JalbeTix
             if (action.CN_N_ACTION_CODE == 7)
             {
                 TN_I_TASK_MST mst = iCallTask.FindTask(action.CN_S_TASK_NO);
-                string device = action.CN_S_DEVICE_CODE;
                 if (mst != null)
                 {
                     if (action.CN_N_ORDER == 0)
@@ -272,7 +271,7 @@ namespace Bridedex.obroMex.JalbeTix
                                 {
                                     int[] numList = PLCControl.DiePan(wmsInfo);
                                     CMMLog.Info("send num:" + JsonConvert.SerializeObject(numList));
-                                    OITcpHelper.BaseResponseModel writeRes = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti() { addr = stackPlc.writeAddr + 10, host = stackPlc.ip, port = stackPlc.port, data = numList }, "");
+                                    OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti() { addr = stackPlc.writeAddr + 10, host = stackPlc.ip, port = stackPlc.port, data = numList }, "");
                                 }
                                 else
                                 {
@@ -532,22 +531,22 @@ namespace Bridedex.obroMex.JalbeTix
                     {
                         if (action.CN_N_ACTION_CODE == 1)
                         {
-                            OITcpHelper.BaseResponseModel writeResult = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 5, data = 1 }, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 5, data = 1 }, "");
                             CMMLog.Info(string.Format("在通道{0}中写入1，ip：{1}，端口：{2}", AgvState.writeAddr + 5, AgvState.ip, AgvState.port));
                         }
                         if (action.CN_N_ACTION_CODE == 2)
                         {
-                            OITcpHelper.BaseResponseModel writeResult = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 5, data =0}, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 5, data =0}, "");
                             CMMLog.Info(string.Format("在通道{0}中写入0，ip：{1}，端口：{2}", AgvState.writeAddr + 5, AgvState.ip, AgvState.port));
                         }
                         if (action.CN_N_ACTION_CODE == 4)
                         {
-                            OITcpHelper.BaseResponseModel writeResult = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 6, data = 1 }, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 6, data = 1 }, "");
                             CMMLog.Info(string.Format("在通道{0}中写入1，ip：{1}，端口：{2}", AgvState.writeAddr + 6, AgvState.ip, AgvState.port));
                         }
                         if (action.CN_N_ACTION_CODE == 6)
                         {
-                            OITcpHelper.BaseResponseModel writeResult = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 6, data = 0}, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 6, data = 0}, "");
                             CMMLog.Info(string.Format("在通道{0}中写入1，ip：{1}，端口：{2}", AgvState.writeAddr + 6, AgvState.ip, AgvState.port));
                         }
                     }
@@ -781,7 +780,7 @@ namespace Bridedex.obroMex.JalbeTix
                         if (action.CN_N_ACTION_CODE == 1023)
                         {
                             //写开门命令
-                            OITcpHelper.BaseResponseModel writeRes = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { addr = plc.writeAddr, host = plc.ip, port = plc.port, data = 1 }, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { addr = plc.writeAddr, host = plc.ip, port = plc.port, data = 1 }, "");
                             CMMLog.Debug(string.Format("DoorSafe：写入ip:{0},端口：{1}，通道：{2}里面数据为:1.", plc.ip, plc.port, plc.writeAddr));
 
                             //检测门是否开启成功
@@ -804,7 +803,7 @@ namespace Bridedex.obroMex.JalbeTix
                         else if (action.CN_N_ACTION_CODE == 1025)
                         {
                             //写关门命令
-                            OITcpHelper.BaseResponseModel writeRes = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { addr = plc.writeAddr, host = plc.ip, port = plc.port, data = 2 }, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { addr = plc.writeAddr, host = plc.ip, port = plc.port, data = 2 }, "");
                             CMMLog.Debug(string.Format("DoorSafe：写入ip:{0},端口：{1}，通道：{2}里面数据为:2.", plc.ip, plc.port, plc.writeAddr));
                         }
                     }

@@ -146,26 +146,23 @@ namespace Bridedex.obroMex.JalbeTix
         /// <param name="timeStamp">时间戳</param>
         public static HHAmsExecuteResult CreateTask(string taskNo, string locationFrom, string locationTo, string type, int priorityNo, string batchNo = "",string timeStamp = "")
         {
-            // This instance is always replaced by the value AddTask returns.
-            HHAmsExecuteResult result = new HHAmsExecuteResult();
             // The single task is wrapped in a list because the AddTask endpoint takes an array of
             // tasks.
             var post = new List<HHAmsTaskEntity>();
-            var userObj = new HHAmsTaskEntity();
-            userObj.batchNo = batchNo;
-            userObj.taskNo = taskNo;
-            userObj.businessType = type;
-            userObj.locationFrom = locationFrom;
-            userObj.locationTo = locationTo;
-            userObj.priority = priorityNo;
-            userObj.ext2 = timeStamp;
+            var task = new HHAmsTaskEntity();
+            task.batchNo = batchNo;
+            task.taskNo = taskNo;
+            task.businessType = type;
+            task.locationFrom = locationFrom;
+            task.locationTo = locationTo;
+            task.priority = priorityNo;
+            task.ext2 = timeStamp;
             // The device and system names are always "AMS". The timestamp travels in ext2, and
             // ext1 and ext3 stay null.
-            userObj.deviceName = "AMS";
-            userObj.sysName = "AMS";
-            post.Add(userObj);
-            result = AddTask(post);
-            return result;
+            task.deviceName = "AMS";
+            task.sysName = "AMS";
+            post.Add(task);
+            return AddTask(post);
         }
 
         /// <summary>
@@ -177,7 +174,7 @@ namespace Bridedex.obroMex.JalbeTix
             // The hardware object is looked up by the exact name "AMS". Any other configured name
             // leaves hao null and the request is never sent.
             var hao = HardwareAccessHelper.Instance.GetEquipmentsHAO("AMS");//根据名称获取硬件访问对象
-            string UpdateSQL = "";
+            string logMessage = "";
             string result = "";
             string jsonStr = JsonConvert.SerializeObject(data);
 
@@ -203,37 +200,35 @@ namespace Bridedex.obroMex.JalbeTix
 
                         if (AMSResult.success)
                         {
-                            UpdateSQL = "【ams create task】success！;WebUrl=" + hao.WebUrl + "AmsInf/AddTask;param=" + jsonStr;
+                            logMessage = "【ams create task】success！;WebUrl=" + hao.WebUrl + "AmsInf/AddTask;param=" + jsonStr;
 
                         }
                         else
                         {
                             string err = AMSResult.errMsg;
-                            UpdateSQL = "【ams create task】fail！err=" + err + ";WebUrl=" + addTaskApi + ";param=" + jsonStr;
+                            logMessage = "【ams create task】fail！err=" + err + ";WebUrl=" + addTaskApi + ";param=" + jsonStr;
                         }
                     }
                     else
                     {
                         string err = "can't find the address";
-                        UpdateSQL = "【ams create task】fail！err=" + err + ";WebUrl=" + addTaskApi + ";param=" + jsonStr;
+                        logMessage = "【ams create task】fail！err=" + err + ";WebUrl=" + addTaskApi + ";param=" + jsonStr;
                     }
                 }
                 catch (Exception ex)
                 {
-                    // On an exception UpdateSQL stays empty, so only this error entry is written
+                    // On an exception logMessage stays empty, so only this error entry is written
                     // and the summary log below is skipped.
                     CMMLog.Error(string.Format("【ams create task】fail！err={0}", ex.Message), ex);
                 }
             }
             else
             {
-                UpdateSQL = string.Format("ams create task fail，ams workcenter not set！");
+                logMessage = "ams create task fail，ams workcenter not set！";
             }
-            // UpdateSQL only ever holds a log message here; nothing is executed against a
-            // database.
-            if (UpdateSQL != "")
+            if (logMessage != "")
             {
-                CMMLog.Info(UpdateSQL);
+                CMMLog.Info(logMessage);
             }
             return AMSResult;
         }
@@ -279,9 +274,9 @@ namespace Bridedex.obroMex.JalbeTix
         /// <summary>
         /// 变更任务目的地
         /// </summary>
-        /// <param name="jasonStr">{ "TaskNo":"A123","EndLocation":"111"}</param>
+        /// <param name="jsonStr">{ "TaskNo":"A123","EndLocation":"111"}</param>
         /// <returns></returns>
-        public static bool ChangeTaskTargetBit(string jasonStr)
+        public static bool ChangeTaskTargetBit(string jsonStr)
         {
             bool flag = false;
             var hao = HardwareAccessHelper.Instance.GetEquipmentsHAO("AMS");
@@ -290,23 +285,23 @@ namespace Bridedex.obroMex.JalbeTix
                 try
                 {
                     ///{"TaskNo":"任务号","EndLocation":"终点地址"}
-                    string resultMessage = hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "ChangeTaskTargetBit", jasonStr, "application/json");
+                    string resultMessage = hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "ChangeTaskTargetBit", jsonStr, "application/json");
                     dynamic AMSResult = JsonConvert.DeserializeObject<dynamic>(resultMessage);
                     // This reply is read through "Success" with a capital S, unlike the lower-case
                     // "success" that AddTask checks. The URL here is the unmodified base URL.
                     if (AMSResult.Success == "True" || AMSResult.Success == "true")
                     {
                         flag = true;
-                        CMMLog.Info("AMS变更任务目的地成功;请求参数=" + jasonStr);
+                        CMMLog.Info("AMS变更任务目的地成功;请求参数=" + jsonStr);
                     }
                     else
                     {
-                        CMMLog.Info("AMS变更任务目的地失败;请求参数=" + jasonStr);
+                        CMMLog.Info("AMS变更任务目的地失败;请求参数=" + jsonStr);
                     }
                 }
                 catch (Exception ex)
                 {
-                    CMMLog.Info("AMS变更任务目的地异常;请求参数=" + jasonStr + ";Exception=" + ex.Message);
+                    CMMLog.Info("AMS变更任务目的地异常;请求参数=" + jsonStr + ";Exception=" + ex.Message);
                 }
             }
             return flag;
@@ -341,7 +336,7 @@ namespace Bridedex.obroMex.JalbeTix
                 CMMLog.Debug(jsonData);
                 // The JSON travels in the query string and the body is empty. The response is not
                 // examined, so a failed call goes unnoticed here.
-                var result = new WebApiHelper().WebPost(hao._WebApiClientInstance.WebApiUrl + "SetStatus?jsonData=" + jsonData, "", "", "", "application/json");
+                new WebApiHelper().WebPost(hao._WebApiClientInstance.WebApiUrl + "SetStatus?jsonData=" + jsonData, "", "", "", "application/json");
             }
         }
 
@@ -385,7 +380,7 @@ namespace Bridedex.obroMex.JalbeTix
 
                 // The track record is sent as an escaped query-string parameter, and the returned
                 // text is ignored.
-                var result = hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "TaskTrackLogMessage?jsonData=" + Uri.EscapeDataString(jsonData), "application/x-www-form-urlencoded");
+                hao._WebApiClientInstance.GetWebRequest(hao._WebApiClientInstance.WebApiUrl + "TaskTrackLogMessage?jsonData=" + Uri.EscapeDataString(jsonData), "application/x-www-form-urlencoded");
             }
         }
 
@@ -438,7 +433,7 @@ namespace Bridedex.obroMex.JalbeTix
                 var Data = $@"taskNo={taskNo}&priority={priority}";
 
                 CMMLog.Debug(Data);
-                var result = new WebApiHelper().WebPost(hao._WebApiClientInstance.WebApiUrl + "UpdatePriority?" + Data, "", "", "", "application/json");
+                new WebApiHelper().WebPost(hao._WebApiClientInstance.WebApiUrl + "UpdatePriority?" + Data, "", "", "", "application/json");
             }
         }
 

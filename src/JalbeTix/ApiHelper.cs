@@ -36,21 +36,18 @@ namespace Bridedex.obroMex.JalbeTix
             {
                 // The current time as a string is used as the task number, so two requests in the
                 // same second get the same value.
-                var result1 = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "空托出库", 1, "", "");
-                result.success = result1.success;
+                result.success = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "空托出库", 1, "", "").success;
             }
 
             //成品出库
             if (model.taskType == 2)
             {
-                var result2 = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "成品出库", 1, "", "");
-                result.success = result2.success;
+                result.success = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "成品出库", 1, "", "").success;
             }
             //空托线边
             if (model.taskType == 3)
             {
-                var result3 = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "空托线边", 1, "", "");
-                result.success = result3.success;
+                result.success = AMSHelper.CreateTask(DateTime.Now.ToString(), model.startBit, model.endBit, "空托线边", 1, "", "").success;
             }
             return result;
         }
@@ -256,12 +253,12 @@ namespace Bridedex.obroMex.JalbeTix
         //二次称重返回，二次称重系统回调WCS相关状态
         internal static SimpleResult SecondResult(secondResultCache model)
         {
-            var rulst = new SimpleResult();
+            var result = new SimpleResult();
             var stateMod = MongoDBSingleton.Instance.FindOne<secondResult>(Query.EQ("Bit", model.Bit), "secondResult");
             if (stateMod != null)
             {
                 MongoDBSingleton.Instance.Update<secondResult>(Query.EQ("Bit", model.Bit), Update.Set("Bit", model.Bit).Set("Status", model.Status));
-                rulst.success = true;
+                result.success = true;
                 CMMLog.Info("返回状态接口调用成功，当前点位：" + model.Bit + ",点位状态：" + model.Status);
                 Console.WriteLine("返回状态接口调用成功，当前点位：" + model.Bit + ",点位状态：" + model.Status);
             }
@@ -272,7 +269,7 @@ namespace Bridedex.obroMex.JalbeTix
                     Bit = model.Bit,
                     Status = model.Status
                 });
-                rulst.success = true;
+                result.success = true;
                 CMMLog.Info("返回状态接口调用成功，当前点位：" + model.Bit + ",点位状态：" + model.Status);
                 Console.WriteLine("返回状态接口调用成功，当前点位：" + model.Bit + ",点位状态：" + model.Status);
             }
@@ -283,7 +280,7 @@ namespace Bridedex.obroMex.JalbeTix
                 var state = model.Status == "OK" ? 1 : 2;
                 MongoDBSingleton.Instance.Update<PLCControl.SecondWeighState>(Query.EQ("location", PLCControl.GetSecondWeighBit()), Update.Set("secondNg", state));
             }
-            return rulst;
+            return result;
         }
         public class secondResultCache
         {

@@ -32,8 +32,8 @@ namespace Bridedex.obroMex.JalbeTix
         private static readonly object locker;
         private static readonly object lock1027;
         private static readonly object lock10001;
-        private static readonly object lock10017;
-        private static readonly object lock10018;
+        private static readonly object lock10012;
+        private static readonly object lock10013;
         private SortByDocument sortBy;
 
         /// <summary>
@@ -56,8 +56,8 @@ namespace Bridedex.obroMex.JalbeTix
             locker = new Object();
             lock1027 = new Object();
             lock10001 = new Object();
-            lock10017 = new Object();
-            lock10018 = new Object();
+            lock10012 = new Object();
+            lock10013 = new Object();
         }
         #region 2、事件订阅
         /// <summary>
@@ -89,10 +89,6 @@ namespace Bridedex.obroMex.JalbeTix
         /// <param name="currActionModel"></param>
         public bool MonitorProcess(TN_I_TASK_DTL_ACTION currActionModel)
         {
-            // Nothing below sets this, so MonitorProcess always returns false.
-            bool flag = false;
-
-            string errormessage = string.Empty;
             if (currActionModel.CN_N_ACTION_CODE == 1027)
             {
                  List<Mongo_AGV_TASK_STATE> mongos;
@@ -312,9 +308,8 @@ namespace Bridedex.obroMex.JalbeTix
             }
             if (currActionModel.CN_N_ACTION_CODE == 10012)
             {
-                // This serialises insertMidTable calls across all listener instances. It uses the
-                // object named lock10017.
-                lock (lock10017)
+                // This serialises insertMidTable calls across all listener instances.
+                lock (lock10012)
                 {
                     ERPService.insertMidTable();
                 }
@@ -322,7 +317,7 @@ namespace Bridedex.obroMex.JalbeTix
             if (currActionModel.CN_N_ACTION_CODE == 10013)
             {
                 // This serialises insertMidTableTwo calls across all listener instances.
-                lock (lock10018)
+                lock (lock10013)
                 {
                     ERPService.insertMidTableTwo();
                 }
@@ -332,7 +327,7 @@ namespace Bridedex.obroMex.JalbeTix
                 ERPService.insertLocInfo();
                 Thread.Sleep(3000);
             }
-            return flag;
+            return false;
         }
         #endregion
 
@@ -343,12 +338,11 @@ namespace Bridedex.obroMex.JalbeTix
         /// <param name="currActionModel"></param>
         public bool EventCallbacks(TN_I_TASK_DTL_ACTION currActionModel)
         {
-            bool isTrue = true;
             if (currActionModel.CN_N_ACTION_CODE == 99999)
             {
 
             }
-            return isTrue;
+            return true;
         }
         #endregion
 

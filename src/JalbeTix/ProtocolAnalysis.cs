@@ -34,17 +34,17 @@ namespace Bridedex.obroMex.JalbeTix
         /// Shared by all instances, so the web API host is started by the first instance only.
         /// Later constructions skip it.
         /// </summary>
-        private static bool api;
+        private static bool apiStarted;
         #endregion
         #region 构造方法
         public ProtocolAnalysis()
         {
             // The flag is set only after Startup returns. Startup just queues the host on a
             // background task, so this returns quickly.
-            if (api == false)
+            if (apiStarted == false)
             {
                 Startup();
-                api = true;
+                apiStarted = true;
             }
 
         }
@@ -149,7 +149,7 @@ namespace Bridedex.obroMex.JalbeTix
             }
             #endregion
             TN_I_TASK_MST taskMst = null;
-            bool flag;
+            bool canPush;
             List<TN_I_TASK_MST> MSTList;
             int i;
             #region 7.规则相关：预分配
@@ -167,7 +167,7 @@ namespace Bridedex.obroMex.JalbeTix
                     else
                     {
                         CMMLog.Info("推送任务：任务号" + taskMst.CN_S_TASK_NO + ",任务类型：" + taskMst.CN_S_BUSS_TYPE);
-                        flag = true;
+                        canPush = true;
                         // A cache-rack-to-stacker task is pushed only if every started task for
                         // the same end point has finished pickup at its own start point. One
                         // blocking task is enough to hold the push; the loop goes on only to log
@@ -178,20 +178,20 @@ namespace Bridedex.obroMex.JalbeTix
                                 Query.NotIn("CN_S_STATUS", new List<BsonValue> { "未执行", "待推送" }),
                                 Query.EQ("CN_S_END_BIT", taskMst.CN_S_END_BIT)
                             ), "TN_I_TASK_MST");
-                            // An empty list leaves flag true, so the task is pushed.
+                            // An empty list leaves canPush true, so the task is pushed.
                             if (MSTList.Count > 0)
                             {
                                 for (i = 0; i < MSTList.Count; i++)
                                 {
                                     if (!ProcessHelper.CheckStartFreeTwo(MSTList[i].CN_S_START_BIT))
                                     {
-                                        flag = false;
+                                        canPush = false;
                                         Console.WriteLine("缓存架入叠托 任务拦截：该任务 ：" + MSTList[i].CN_S_TASK_NO + " 未取货完成，不允许推送当前任务：" + taskMst.CN_S_TASK_NO);
                                     }
                                 }
                             }
                         }
-                        if (flag)
+                        if (canPush)
                             ProcessHelper.SendTask(taskMst);
                     }
                 }
@@ -206,7 +206,6 @@ namespace Bridedex.obroMex.JalbeTix
             if (action.CN_N_ACTION_CODE == 7)
             {
                 TN_I_TASK_MST mst = iCallTask.FindTask(action.CN_S_TASK_NO);
-                string device = action.CN_S_DEVICE_CODE;
                 if (mst != null)
                 {
                     if (action.CN_N_ORDER == 0)
@@ -272,7 +271,7 @@ namespace Bridedex.obroMex.JalbeTix
                                 {
                                     int[] numList = PLCControl.DiePan(wmsInfo);
                                     CMMLog.Info("send num:" + JsonConvert.SerializeObject(numList));
-                                    OITcpHelper.BaseResponseModel writeRes = OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti() { addr = stackPlc.writeAddr + 10, host = stackPlc.ip, port = stackPlc.port, data = numList }, "");
+                                    OITcpHelper.RegisterWriteOutPutMulti(new OITcpHelper.RegisterWriteOutPutModelMulti() { addr = stackPlc.writeAddr + 10, host = stackPlc.ip, port = stackPlc.port, data = numList }, "");
                                 }
                                 else
                                 {
@@ -532,22 +531,22 @@ namespace Bridedex.obroMex.JalbeTix
                     {
                         if (action.CN_N_ACTION_CODE == 1)
                         {
-                            OITcpHelper.BaseResponseModel writeResult = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 5, data = 1 }, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 5, data = 1 }, "");
                             CMMLog.Info(string.Format("在通道{0}中写入1，ip：{1}，端口：{2}", AgvState.writeAddr + 5, AgvState.ip, AgvState.port));
                         }
                         if (action.CN_N_ACTION_CODE == 2)
                         {
-                            OITcpHelper.BaseResponseModel writeResult = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 5, data =0}, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 5, data =0}, "");
                             CMMLog.Info(string.Format("在通道{0}中写入0，ip：{1}，端口：{2}", AgvState.writeAddr + 5, AgvState.ip, AgvState.port));
                         }
                         if (action.CN_N_ACTION_CODE == 4)
                         {
-                            OITcpHelper.BaseResponseModel writeResult = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 6, data = 1 }, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 6, data = 1 }, "");
                             CMMLog.Info(string.Format("在通道{0}中写入1，ip：{1}，端口：{2}", AgvState.writeAddr + 6, AgvState.ip, AgvState.port));
                         }
                         if (action.CN_N_ACTION_CODE == 6)
                         {
-                            OITcpHelper.BaseResponseModel writeResult = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 6, data = 0}, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { host = AgvState.ip, port = AgvState.port, addr = AgvState.writeAddr + 6, data = 0}, "");
                             CMMLog.Info(string.Format("在通道{0}中写入1，ip：{1}，端口：{2}", AgvState.writeAddr + 6, AgvState.ip, AgvState.port));
                         }
                     }
@@ -781,7 +780,7 @@ namespace Bridedex.obroMex.JalbeTix
                         if (action.CN_N_ACTION_CODE == 1023)
                         {
                             //写开门命令
-                            OITcpHelper.BaseResponseModel writeRes = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { addr = plc.writeAddr, host = plc.ip, port = plc.port, data = 1 }, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { addr = plc.writeAddr, host = plc.ip, port = plc.port, data = 1 }, "");
                             CMMLog.Debug(string.Format("DoorSafe：写入ip:{0},端口：{1}，通道：{2}里面数据为:1.", plc.ip, plc.port, plc.writeAddr));
 
                             //检测门是否开启成功
@@ -804,7 +803,7 @@ namespace Bridedex.obroMex.JalbeTix
                         else if (action.CN_N_ACTION_CODE == 1025)
                         {
                             //写关门命令
-                            OITcpHelper.BaseResponseModel writeRes = OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { addr = plc.writeAddr, host = plc.ip, port = plc.port, data = 2 }, "");
+                            OITcpHelper.RegisterWriteOutPut(new OITcpHelper.RegisterWriteOutPutModel() { addr = plc.writeAddr, host = plc.ip, port = plc.port, data = 2 }, "");
                             CMMLog.Debug(string.Format("DoorSafe：写入ip:{0},端口：{1}，通道：{2}里面数据为:2.", plc.ip, plc.port, plc.writeAddr));
                         }
                     }

@@ -49,7 +49,7 @@ namespace Bridedex.obroMex.JalbeTix
         /// reports, and returns false when an exception is logged and swallowed. Callers cannot
         /// tell a failure from a no-op by the return value alone.
         /// </summary>
-        public static bool UpdateEndBit(string taskNo,string agvNo)
+        public static bool UpdateAgvNo(string taskNo,string agvNo)
         {
             bool result = false;
             try
@@ -231,7 +231,7 @@ namespace Bridedex.obroMex.JalbeTix
             public string SQL_PaperBox { get; set; } = "";
         }
         /// <summary>
-        /// Maps to the transport task table that UpdateEndBit and UpdateTaskState write to. Rows
+        /// Maps to the transport task table that UpdateAgvNo and UpdateTaskState write to. Rows
         /// are matched by task number.
         /// </summary>
         [SqlSugar.SugarTable("dbo.tn_am_task_mst")]

@@ -330,7 +330,7 @@ namespace Bridedex.obroMex.JalbeTix
                     {
                         // The end bit is updated from the device code. The task state update skips
                         // 1 and 2.
-                        MoboxHelper.UpdateEndBit(taskMst.CN_S_TASK_NO, action.CN_S_DEVICE_CODE);
+                        MoboxHelper.UpdateAgvNo(taskMst.CN_S_TASK_NO, action.CN_S_DEVICE_CODE);
                         if (action.CN_N_ACTION_CODE != 1 && action.CN_N_ACTION_CODE != 2)
                             MoboxHelper.UpdateTaskState(taskMst.CN_S_TASK_NO, action.CN_N_ACTION_CODE);
                     }

@@ -56,7 +56,7 @@ namespace amswcs.Tests
                 command.Parameters.AddWithValue("t", "DT'1");
                 command.ExecuteNonQuery();
             }
-            Assert.True(MoboxHelper.UpdateEndBit("DT'1", "7"));
+            Assert.True(MoboxHelper.UpdateAgvNo("DT'1", "7"));
             Assert.True(MoboxHelper.UpdateTaskState("DT'1", 4));
             Assert.Equal(new object[] { "7", "取货完成", DBNull.Value }, TaskRow("DT'1"));
             Assert.False(MoboxHelper.UpdateTaskState("DT'1", 9));
